@@ -1,0 +1,8 @@
+namespace TelreRex.Enterprise.Domain.Servers.Connection;
+
+public enum ServersListChangedAction
+{
+    Add,
+    Remove,
+    Clear
+}

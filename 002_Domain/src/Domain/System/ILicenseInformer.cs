@@ -1,0 +1,10 @@
+using TelreRex.Enterprise.Domain.Reporters;
+
+namespace TelreRex.Enterprise.Domain.System;
+
+public interface ILicenseInformer
+{
+    ValueTask<LicenseInfo> GetLicenseInfoAsync(CancellationToken cancellationToken);
+
+    void ForceLicenseChecking(IGuardantErrorReporter reporter);
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace TelreRex.Enterprise.Domain.UsersConfig;
+
+public interface ILdapLogger
+{
+    void LdapConnectionFailed(Exception exception);
+}

@@ -1,0 +1,19 @@
+using Microsoft.FeatureManagement;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace TelreRex.Enterprise.App.Infrastructure
+{
+	public static class FeatureHelper
+	{
+		public static ValueTask<bool> IsFeatureDefinedAndEnabled(this IFeatureManager featureManager, string featureName, CancellationToken cancellationToken)
+		{
+			IAsyncEnumerable<string> definedFeatures = featureManager.GetFeatureNamesAsync();
+
+			return definedFeatures.AnyAwaitWithCancellationAsync((feature, cancel) => feature == featureName
+				? new ValueTask<bool>(featureManager.IsEnabledAsync(featureName, cancel))
+				: new ValueTask<bool>(false), cancellationToken);
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using Microsoft.Extensions.Logging;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Localization.Properties;
+
+using System;
+
+namespace TelreRex.Enterprise.Localization.Reporters;
+
+internal class MoveUserToGroupReporter : UserOperationReporter, IMoveUserToGroupReporter
+{
+  public MoveUserToGroupReporter (
+    ILogger logger,
+    IErrorsCollector errors = null,
+    LogLevel logLevel = LogLevel.Error,
+    IDisposable logScope = null) : base (logger, errors, logLevel, logScope) { }
+
+  public void UserGroupNotFound ()
+  {
+    this.AddError (Resource.UserGroupNotFound,
+      404);
+  }
+}

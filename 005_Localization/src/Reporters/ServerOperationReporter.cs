@@ -1,0 +1,28 @@
+using Microsoft.Extensions.Logging;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Localization.Properties;
+
+namespace TelreRex.Enterprise.Localization.Reporters;
+
+/// <summary>
+/// Класс отчетов операций с сервером
+/// </summary>
+internal class ServerOperationReporter<TId> : RepositoryReporter, IServerOperationReporter<TId>
+    where TId : IServerId
+{
+    /// <summary>
+    /// Конструктор
+    /// </summary>
+    public ServerOperationReporter(ILogger logger, IErrorsCollector? errors,
+        LogLevel logLevel = LogLevel.Error, IDisposable? logScope = null)
+        : base(logger, errors, logLevel, logScope)
+    {
+    }
+
+    /// <inheritdoc />
+    public void ServerNotFound() => AddError(
+        Resource.ServerNotFound,
+        404);
+}

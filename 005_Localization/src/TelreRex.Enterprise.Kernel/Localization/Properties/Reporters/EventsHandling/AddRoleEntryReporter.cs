@@ -1,0 +1,35 @@
+using Microsoft.Extensions.Logging;
+using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.Shared.EventsHandling;
+using TelreRex.Enterprise.Localization.Properties;
+
+namespace TelreRex.Enterprise.Localization.Reporters
+{
+  internal class AddRoleEntryReporter: ConfigGroupOperationReporter,
+    IAddRoleEntryReporter
+  {
+    public AddRoleEntryReporter(
+      ILogger logger, 
+      IErrorsCollector errors = default!, 
+      LogLevel logLevel = LogLevel.Error, 
+      IDisposable? 
+      logScope = default!) 
+      : base(logger, errors, logLevel, logScope)
+    {
+    }
+
+    public void RoleEntryAlreadyExistInGroup(
+      ConfigGroupId groupId, 
+      string groupName, 
+      RoleId roleId)
+    {
+      AddError(
+        string.Format(
+          Resource.EventsHandling_RoleEntryAlreadyExistInGroup_Template,
+          roleId, groupName),
+        400);
+    }
+  }
+}

@@ -1,0 +1,94 @@
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using TelreRex.Enterprise.Domain.ChannelsReserving;
+using TelreRex.Enterprise.Domain.EventsHandling;
+using TelreRex.Enterprise.Domain.Reporters;
+using TelreRex.Enterprise.Domain.Servers.Config;
+using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.Domain.Storage.Exceptions;
+using TelreRex.Enterprise.Domain.UserActions;
+using TelreRex.Enterprise.Domain.UsersConfig;
+using TelreRex.Enterprise.Storage.Entities;
+using NodaTime;
+
+namespace TelreRex.Enterprise.Storage;
+
+public abstract partial class BaseImplementationStorage :
+    IStorage,
+    IVideoServersConfigurationRepository,
+    IServersConfigurationRepository<VideoServerId, VideoServerConfiguration, VideoServerIdentity>,
+    IAnalyticsServersConfigurationRepository,
+    IServersConfigurationRepository<AnalyticsServerId, AnalyticsServerConfiguration, AnalyticsServerIdentity>,
+    IUsersRepository,
+    IRolesRepository,
+    IChannelsReservingConfigStorage,
+    IChannelsReservingStateStorage,
+    IChannelsReservingHistoryStorage,
+    IUserActionsRepository,
+    IUserActionsWriter,
+    IEventsHandlingConfigStorage,
+    IEventsHandlingHistoryStorage,
+    IEventsHandlingHistoryWriter
+{
+    [ReservationHistoryStorageProcedure(@"ReservationHistoryGetReservationsByServerAndChannels")]
+    public async ValueTask<IReadOnlyList<ChannelReservingRecord>> GetReservationsByServerAndChannels(
+        VideoServerId serverId,
+        IReadOnlyList<uint> channelsIndexes,
+        DateTime time,
+        DateTime serverCurrentTime,
+        IRepositoryReporter reporter, CancellationToken cancellationToken)
+    {
+        LocalDateTime nTime = LocalDateTime.FromDateTime(time);
+        await using DBContext context = GetContext();
+        try {
+            ReservationHistoryDTO[] dtos = await context.ReservationHistories
+                                                        .AsNoTracking()
+                                                        .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
+                                                            && channelsIndexes.Contains(dto.ReservedChannelIndex)
+                                                            && dto.ReservedChannelDateTimeStart <= nTime
+                                                            && dto.ReservedChannelDateTimeEnd >= nTime
+                                                        )
+                                                        .OrderBy(dto => dto.ReservedChannelDateTimeStart)
+                                                        .ToArrayAsync(cancellationToken);
+            ReservationHistoryDTO[] previous = await context.ReservationHistories
+                                                            .AsNoTracking()
+                                                            .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
+                                                                && channelsIndexes.Contains(dto.ReservedChannelIndex)
+                                                                && dto.ReservedChannelDateTimeEnd <= nTime
+                                                            )
+                                                            .OrderByDescending(dto => dto.ReservedChannelDateTimeStart)
+                                                            .Take(1)
+                                                            .ToArrayAsync(cancellationToken);
+
+            ReservationHistoryDTO[] next = await context.ReservationHistories
+                                                        .AsNoTracking()
+                                                        .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
+                                                            && channelsIndexes.Contains(dto.ReservedChannelIndex)
+                                                            && dto.ReservedChannelDateTimeStart >= nTime
+                                                        )
+                                                        .OrderBy(dto => dto.ReservedChannelDateTimeStart)
+                                                        .Take(1)
+                                                        .ToArrayAsync(cancellationToken);
+
+            IEnumerable<ReservationHistoryDTO> enumerable = AmendEndByServerTime(previous.Concat(dtos).Concat(next), serverCurrentTime);
+
+            return Convert(enumerable, previous.Length + next.Length + dtos.Length, reporter).ToList();
+        } catch (Exception exception) {
+            throw StorageException.GetTypical(exception);
+        }
+    }
+
+    [ReservationHistoryStorageProcedure(@"ReservationHistoryDeleteReservationsByBackupServerInternalId")]
+    public async ValueTask DeleteReservationsByBackupServerInternalId(VideoServerId serverId, CancellationToken cancellationToken)
+    {
+        await using DBContext context = GetContext();
+        try {
+            await context.ReservationHistories
+                         .AsNoTracking()
+                         .Where(r => r.BackupVideoServerInternalId == serverId.ToString())
+                         .ExecuteDeleteAsync(cancellationToken);
+        } catch (Exception exception) {
+            throw StorageException.GetTypical(exception);
+        }
+    }
+}
