@@ -1,0 +1,6 @@
+namespace TelreRex.Enterprise.Domain.Reporters;
+
+public interface IGuardantErrorReporter : IRepositoryReporter
+{
+    void GuardantError(string error);
+}

@@ -1,0 +1,6 @@
+namespace TelreRex.Enterprise.Domain.Reporters;
+
+public interface IQueryBuilderReporter : IRepositoryReporter
+{
+    void BuildQueryError(string msg);
+}

@@ -1,0 +1,8 @@
+namespace TelreRex.Enterprise.Domain.Shared;
+
+/// <summary>
+/// Идентификатор сервера (видео или аналитики)
+/// </summary>
+public interface IServerId
+{
+}
