@@ -29,8 +29,8 @@ public class HandlingEventsReportersFactory: IHandlingEventsReportersFactory
 			["Method"] = method,
 			["RoleId"] = roleId,
 		});
-		return new SearchAllUsersForRoleReporter(roleId, logger,
-			logLevel: logLevel, scope: scope);
+		return new SearchAllUsersForRoleReporter(roleId, logger, errors: null,
+			logLevel: logLevel, logScope: scope);
 	}
 
 	public Domain.UsersConfig.IUserOperationReporter CreateUserOperationReporter(
@@ -43,7 +43,7 @@ public class HandlingEventsReportersFactory: IHandlingEventsReportersFactory
 			["Method"] = method,
 			["UserId"] = userId,
 		});
-		return new UserOperationReporter(logger, logLevel: logLevel, scope: scope);
+		return new UserOperationReporter(logger, logLevel: logLevel, logScope: scope);
 	}
 
 	public Domain.UsersConfig.IUserOperationReporter CreateUserOperationReporter(
@@ -56,7 +56,7 @@ public class HandlingEventsReportersFactory: IHandlingEventsReportersFactory
 			["Method"] = method,
 			["UserName"] = userName,
 		});
-		return new UserOperationReporter(logger, logLevel: logLevel, scope: scope);
+		return new UserOperationReporter(logger, logLevel: logLevel, logScope: scope);
 	}
 
 	public IRepositoryReporter CreateRepositoryReporter(
@@ -67,7 +67,7 @@ public class HandlingEventsReportersFactory: IHandlingEventsReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new RepositoryReporter(logger, logLevel: logLevel, scope: scope);
+		return new RepositoryReporter(logger, errors: null, logLevel: logLevel, logScope: scope);
 	}
 
 	public Domain.Servers.Connection.IEventsSourceLogger CreateEventsSourceLogger<TServerId>(TServerId serverId)
@@ -94,7 +94,7 @@ public class HandlingEventsReportersFactory: IHandlingEventsReportersFactory
 		if (userId.HasValue)
 			dictionary.Add("UserId", userId.Value);
 		var scope = logger.BeginScope(dictionary);
-		return new EventsHandlingReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new EventsHandlingReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public ICommonReporter CreateCommonLogger<T>(string connectionId, LogLevel logLevel = LogLevel.Error, [System.Runtime.CompilerServices.CallerMemberName] string method = "")
@@ -106,6 +106,6 @@ public class HandlingEventsReportersFactory: IHandlingEventsReportersFactory
 			["ConnectionId"] = connectionId,
 		};
 		var scope = logger.BeginScope(dictionary);
-		return new CommonReporter(logger, logLevel: logLevel, scope: scope);
+		return new CommonReporter(logger, errors: null, logLevel: logLevel, logScope: scope);
 	}
 }

@@ -69,7 +69,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new CommonReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new CommonReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public IRepositoryReporter CreateRepositoryReporter(IErrorsCollector? errors = null,
@@ -80,7 +80,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new RepositoryReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new RepositoryReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public IGuardantErrorReporter CreateGuardantErrorReporter(IErrorsCollector? errors = null,
@@ -91,7 +91,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new GuardantErrorReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new GuardantErrorReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DUC.ISearchAllRolesForUserReporter CreateSearchAllRolesForUserReporter(
@@ -104,7 +104,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 			["Method"] = method,
 			["UserId"] = userId,
 		});
-		return new SearchAllRolesForUserReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new SearchAllRolesForUserReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DUC.IServerOperationReporter<TId> CreateServerOperationReporter<TId>(TId serverId, 
@@ -118,7 +118,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 			["Method"] = method,
 			["ServerId"] = serverId,
 		});
-		return new ServerOperationReporter<TId>(logger, errors, logLevel: logLevel, scope: scope);
+		return new ServerOperationReporter<TId>(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DSC.IServerConfigurationReporter CreateServerConfigurationReporter(IErrorsCollector? errors = null,
@@ -129,7 +129,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new ServerConfigurationReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new ServerConfigurationReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DCR.IChannelReservingReporter CreateChannelReservingReporter(IErrorsCollector? errors = null,
@@ -140,7 +140,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new ChannelReservingReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new ChannelReservingReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DCR.IChannelSettingsReaderWriterReporter CreateChannelSettingsReaderWriterReporter(IErrorsCollector? errors = null,
@@ -151,7 +151,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 		{
 			["Method"] = method,
 		});
-		return new ChannelSettingsReaderWriterReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new ChannelSettingsReaderWriterReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DUC.IUserOperationReporter CreateUserOperationReporter(
@@ -164,7 +164,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 			["Method"] = method,
 			["UserName"] = userName,
 		});
-		return new UserOperationReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new UserOperationReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DUC.ISearchAllUsersForRoleReporter CreateSearchAllUsersForRoleReporter(Domain.Shared.RoleId roleId,
@@ -176,7 +176,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 			["Method"] = method,
 			["RoleId"] = roleId,
 		});
-		return new SearchAllUsersForRoleReporter(roleId, logger, errors, logLevel: logLevel, scope: scope);
+		return new SearchAllUsersForRoleReporter(roleId, logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DUC.IUserGroupOperationReporter CreateUserGroupOperationReporter(
@@ -190,7 +190,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 			["Method"] = method,
 			["UserGroupName"] = userGroupName,
 		});
-		return new UserGroupOperationReporter(logger, errors, logLevel: logLevel, scope: scope);
+		return new UserGroupOperationReporter(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 
 	public DUC.IServerPermissionsCompositionReporter<TServerId> 
@@ -207,7 +207,7 @@ public class ServiceReportersFactory<T>: IReportersFactory
 			["Method"] = method,
 			["ServerId"] = serverId,
 		});
-		return new ServerPermissionsCompositionReporter<TServerId>(logger, errors, logLevel: logLevel, scope: scope);
+		return new ServerPermissionsCompositionReporter<TServerId>(logger, errors, logLevel: logLevel, logScope: scope);
 	}
 	#endregion
 }
@@ -232,7 +232,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new QueryBuilderReporter(logger, errors, scope: scope);
+		return new QueryBuilderReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IEventsHandlingHistoryReporter CreateEventsHandlingHistoryReporter(
@@ -243,7 +243,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new EventsHandlingHistoryReporter(logger, errors, scope: scope);
+		return new EventsHandlingHistoryReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IToDoListWriteOperationReporter CreateToDoListWriteOperationReporter(IErrorsCollector? errors = null, string method = "")
@@ -253,7 +253,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new ToDoListWriteOperationReporter(logger, errors, scope: scope);
+		return new ToDoListWriteOperationReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IAddTriggerReporter CreateAddTriggerReporter(IErrorsCollector? errors = null, string method = "")
@@ -263,7 +263,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new AddTriggerReporter(logger, errors, scope: scope);
+		return new AddTriggerReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IAddRoleEntryReporter CreateAddRoleEntryReporter(IErrorsCollector? errors = null, string method = "")
@@ -273,7 +273,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new AddRoleEntryReporter(logger, errors, scope: scope);
+		return new AddRoleEntryReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IAddConfigGroupReporter CreateAddConfigGroupOperationReporter(IErrorsCollector? errors = null, string method = "")
@@ -283,7 +283,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new AddConfigGroupOperationReporter(logger, errors, scope: scope);
+		return new AddConfigGroupOperationReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IConfigGroupOperationReporter CreateConfigGroupOperationReporter(IErrorsCollector? errors = null, string method = "")
@@ -293,7 +293,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new ConfigGroupOperationReporter(logger, errors, scope: scope);
+		return new ConfigGroupOperationReporter(logger, errors, logScope: scope);
 	}
 
 	public DUC.ICreateOrUpdateRoleReporter CreateCreateOrUpdateRoleReporter(IErrorsCollector? errors = null, string method = "")
@@ -303,7 +303,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new CreateOrUpdateRoleReporter(logger, errors, scope: scope);
+		return new CreateOrUpdateRoleReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IRoleEntryOperationReporter CreateRoleEntryOperationReporter(IErrorsCollector? errors = null, string method = "")
@@ -313,7 +313,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new RoleEntryOperationReporter(logger, errors, scope: scope);
+		return new RoleEntryOperationReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.ITriggerOperationReporter CreateTriggerOperationReporter(IErrorsCollector? errors = null, string method = "")
@@ -323,7 +323,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new TriggerOperationReporter(logger, errors, scope: scope);
+		return new TriggerOperationReporter(logger, errors, logScope: scope);
 	}
 
 	public DEH.IRemoveToDoListReporter CreateRemoveToDoListReporter(IErrorsCollector? errors = null, string method = "")
@@ -333,7 +333,7 @@ public class TestsReportersFactory<T>: ServiceReportersFactory<T>, ITestsReporte
 		{
 			["Method"] = method,
 		});
-		return new RemoveToDoListReporter(logger, errors, scope: scope);
+		return new RemoveToDoListReporter(logger, errors, logScope: scope);
 	}
 	#endregion
 }

@@ -1,0 +1,6 @@
+namespace TelreRex.Enterprise.Domain.Reporters;
+
+public interface IReportersFactoryFactory
+{
+    IReportersFactory Create<TCategory>();
+}

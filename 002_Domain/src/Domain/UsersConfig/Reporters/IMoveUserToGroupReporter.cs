@@ -1,0 +1,5 @@
+namespace TelreRex.Enterprise.Domain.UsersConfig;
+
+public interface IMoveUserToGroupReporter : IUserOperationReporter, IUserGroupOperationReporter
+{
+}

@@ -1,0 +1,6 @@
+namespace TelreRex.Enterprise.Domain.UsersConfig;
+
+public interface ISearchAllUsersForRoleReporter : IRolesOperationReporter
+{
+    bool IsSuccess { get; }
+}
