@@ -2,8 +2,7 @@ using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 
 namespace TelreRex.Enterprise.Domain.EventsHandling;
 
-public interface IAddTriggerReporter : IConfigGroupOperationReporter
+public interface IAddTriggerReporter : IConfigGroupOperationReporter, IToDoListReadOperationReporter
 {
     void InvalidTriggerName(string requestName);
-    void ToDoListNotFound(ToDoListId toDoListId);
 }

@@ -2,8 +2,7 @@ using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 
 namespace TelreRex.Enterprise.Domain.EventsHandling;
 
-public interface ITriggerOperationReporter : IConfigGroupOperationReporter
+public interface ITriggerOperationReporter : IConfigGroupOperationReporter, IToDoListReadOperationReporter
 {
     void TriggerNotFound(TriggerId triggerId);
-    void ToDoListNotFound(ToDoListId toDoListId);
 }

@@ -1,0 +1,16 @@
+namespace TelreRex.Enterprise.Domain.Shared.EventsHandling;
+
+/// <summary>
+/// Время до эскалации события по уровням важности
+/// </summary>
+public sealed record EscalateTimes(TimeSpan Low, TimeSpan Medium, TimeSpan High, TimeSpan Critical)
+{
+    public TimeSpan this[HandlingEventSeverity severity] => severity switch
+    {
+        HandlingEventSeverity.Low => Low,
+        HandlingEventSeverity.Medium => Medium,
+        HandlingEventSeverity.High => High,
+        HandlingEventSeverity.Critical => Critical,
+        _ => throw new ArgumentOutOfRangeException(nameof(severity), severity, null),
+    };
+}
