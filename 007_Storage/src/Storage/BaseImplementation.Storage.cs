@@ -1,19 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.ChannelsReserving.Config;
-using TelreRex.Enterprise.Domain.ChannelsReserving.History;
-using TelreRex.Enterprise.Domain.ChannelsReserving.State;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.EventsHandling.Config;
-using TelreRex.Enterprise.Domain.EventsHandling.History;
-using TelreRex.Enterprise.Domain.Servers;
+using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Utils;
-using TelreRex.Utils.Serializers;
 using NodaTime;
 using System;
 using System.Collections.Generic;
@@ -31,6 +24,7 @@ namespace TelreRex.Enterprise.Storage
         IUserActionsRepository, IUserActionsWriter,
         IEventsHandlingConfigStorage, IEventsHandlingHistoryStorage, IEventsHandlingHistoryWriter
     {
+#if OUT_OF_BUILD // alien: TelreRex.Utils serializers and DbSets UserPermissions/SubordinatesPermission exist nowhere, Roles.FindAsync(name) searches the key with a name; this piece builds only TrimAsync (below)
         protected static readonly ISerializer serializer =
             new DefaultSerializer();
         protected static readonly IDeserializer deserializer =
@@ -144,9 +138,10 @@ namespace TelreRex.Enterprise.Storage
         }
 
         #endregion
+#endif
 
-        public async ValueTask TrimReservationHistory(
-            VideoServerId serverId, DateTime trimTime, 
+        public async Task TrimAsync(
+            VideoServerId serverId, DateTime trimTime, ICommonReporter reporter,
             CancellationToken cancellationToken)
         {
             await using var context = GetContext();
@@ -158,11 +153,9 @@ namespace TelreRex.Enterprise.Storage
                 .ToArrayAsync(cancellationToken);
             var nearest = entries
                 .Where(r => r.ReservedChannelDateTimeStart < nTrimTime &&
-                        r.ReservedChannelDateTimeStart +
-                        Period.FromSeconds(r.ReserveDuration) >= nTrimTime);
+                        r.ReservedChannelDateTimeEnd >= nTrimTime);
             var abandoned = entries
-                .Where(r => r.ReservedChannelDateTimeStart +
-                        Period.FromSeconds(r.ReserveDuration) <= nTrimTime);
+                .Where(r => r.ReservedChannelDateTimeEnd <= nTrimTime);
 
             foreach (var entity in nearest)
             {

@@ -22,7 +22,7 @@ public abstract partial class BaseImplementationStorage:
     Domain.EventsHandling.IEventsHandlingConfigStorage, Domain.EventsHandling.IEventsHandlingHistoryStorage,
     Domain.EventsHandling.IEventsHandlingHistoryWriter
 {
-    UserRepositoryCapabilities IUsersRepository.Capabilities { get; }
+    UserRepositoryCapabilities IUsersRepository.Capabilities { get; } = UserRepositoryCapabilities.Full;
 
     #region Writing user actions
 
@@ -224,7 +224,7 @@ public abstract partial class BaseImplementationStorage:
 
             case WatchedChannelsInRealtime watchedChannelsInRealtime:
             {
-                GetDetails(watchedChannelsInRealtime.Details, out var channels);
+                Convert(watchedChannelsInRealtime.Details, out var channels);
                 userAction = new UserWatchedChannelsInRealtimeAction(
                     localTime, 
                     serverId, 
@@ -235,7 +235,7 @@ public abstract partial class BaseImplementationStorage:
 
             case WatchedChannelsInArchive watchedChannelsInArchive:
             {
-                GetDetails(watchedChannelsInArchive.Details, out var channels, out var range);
+                Convert(watchedChannelsInArchive.Details, out var channels, out var range);
                 userAction = new UserWatchedChannelsInArchiveAction(
                     localTime, 
                     serverId, 
@@ -246,7 +246,7 @@ public abstract partial class BaseImplementationStorage:
 
             case ExportedChannels exportedChannels:
             {
-                GetDetails(exportedChannels.Details, out var channels, out var range);
+                Convert(exportedChannels.Details, out var channels, out var range);
                 userAction = new UserExportedChannelsAction(
                     localTime, 
                     serverId, 
@@ -290,7 +290,7 @@ public abstract partial class BaseImplementationStorage:
 
             case GotServersLog gotServersLog:
             {
-                var range = new TimeRange(To(gotServersLog.Details.Start), To(gotServersLog.Details.End));
+                var range = new TimeRange(Convert(gotServersLog.Details.Start), Convert(gotServersLog.Details.End));
                 userAction = new UserGotServersLogAction(localTime, serverId, userId, dto.UserName, dto.UserAddress, 
                     range);
                 return true;
@@ -307,7 +307,7 @@ public abstract partial class BaseImplementationStorage:
                 }
 
                 userAction = new UserTookSnapshotAction(localTime, serverId, userId, dto.UserName, dto.UserAddress, 
-                    channelId, To(d.SnapshootTime), d.Description);
+                    channelId, Convert(d.SnapshootTime), d.Description);
                 return true;
             }
             

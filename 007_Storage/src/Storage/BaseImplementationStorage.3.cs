@@ -2,23 +2,13 @@ using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.ChannelsReserving.Config;
-using TelreRex.Enterprise.Domain.ChannelsReserving.History;
-using TelreRex.Enterprise.Domain.ChannelsReserving.State;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using Domain_ = TelreRex.Enterprise.Domain;
-using DomainShared_ = TelreRex.Enterprise.Domain.Shared;
-using Entities = TelreRex.Enterprise.Storage.Entities;
-using Entities_BaseDTO_ = TelreRex.Enterprise.Storage.Entities.ServerConfigurationBaseDTO;
-using Entities_ProtectionKeyDTO_ = TelreRex.Enterprise.Storage.Entities.ProtectionKeyDTO;
-using File = TelreRex.Enterprise.Domain.Servers.Config.File;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -33,9 +23,9 @@ public abstract partial class BaseImplementationStorage :
     IUserActionsRepository, IUserActionsWriter,
     IEventsHandlingConfigStorage, IEventsHandlingHistoryStorage, IEventsHandlingHistoryWriter
 {
-    private async Task<IReadOnlyList<HandlingEventHistoryBase>?> ApplyHandlingFilterInternal(
-        IQueryBuilderReporter reporter,
+    public async Task<IReadOnlyList<HandlingEventHistoryBase>?> TryGetHistoryAsync(
         Action<IHandlingEventsFilterBuilder> tryBuildFilter,
+        IQueryBuilderReporter reporter,
         CancellationToken cancellationToken)
     {
         await using var context = GetContext();
@@ -63,13 +53,13 @@ public abstract partial class BaseImplementationStorage :
             .ToListAsync(cancellationToken);
 
         return uts
-            .Select(u => u.ConvertToHandlingEvent(triggers, reporter))
+            .Select(u => TryConvert(u, triggers, reporter, out var history) ? history : null)
             .Where(item => item != null)
             .Cast<HandlingEventHistoryBase>()
             .ToList();
     }
 
-    private async Task<VideoServerConfiguration?> GetServerConfigurationInternal(VideoServerId serverId, IServerConfigurationReporter reporter, 
+    public async Task<VideoServerConfiguration?> TryGetServerConfigurationAsync(VideoServerId serverId, IServerConfigurationReporter reporter, 
         CancellationToken cancellationToken)
     {
         await using var context = GetContext();
@@ -90,6 +80,7 @@ public abstract partial class BaseImplementationStorage :
             : null;
     }
     
+#if OUT_OF_BUILD // alternate; the copy built is Storage/BaseImplementationStorage.cs TryGetServerConfigurationAsync (analytics)
     private async Task<AnalyticsServerConfiguration?> GetServerConfigurationInternal(AnalyticsServerId serverId, IServerConfigurationReporter reporter, 
         CancellationToken cancellationToken)
     {
@@ -108,4 +99,5 @@ public abstract partial class BaseImplementationStorage :
             ? result
             : null;
     }
+#endif
 }

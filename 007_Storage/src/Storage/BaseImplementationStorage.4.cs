@@ -2,11 +2,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
 using NodaTime;
-using TelreRex.Enterprise.Domain.Cameras.Config;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.EventsCommon;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.Exceptions;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
@@ -14,13 +11,7 @@ using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Utilities;
-using RoleDTO = TelreRex.Enterprise.Storage.Entities.RoleDTO;
-using SubjectLocalSecurityDTO = TelreRex.Enterprise.Storage.Entities.SubjectLocalSecurityDTO;
-using ToDoListDTO = TelreRex.Enterprise.Storage.Entities.EventsHandling.ToDoListDTO;
-using UserDTO = TelreRex.Enterprise.Storage.Entities.UserDTO;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -44,10 +35,10 @@ public abstract partial class BaseImplementationStorage : IStorage,
     IEventsHandlingHistoryWriter
 {
     /// <inheritdoc/>
-    public async Task<bool> UpdateRoleAsync(
+    public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id,
-        ICreateOrUpdateRoleReporter reporter,
         RolePropertiesUpdateRequest properties,
+        ICreateOrUpdateRoleReporter reporter,
         CancellationToken cancellationToken)
     {
         var isChangedPrimaryProperty = false;
@@ -96,7 +87,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
                     localSecurityUpdate?.ForbidSnapshots);
             }
 
-            var savedWithNoErrors = await SaveChangesAnd(CheckUniqueViolation, context, () => { }, cancellationToken);
+            var savedWithNoErrors = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.RoleWithTheSameNameAlreadyExist(properties.RoleName!), cancellationToken);
             if (!savedWithNoErrors)
                 return false;
 
@@ -112,7 +103,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         return true;
     }
     /// <inheritdoc/>
-    public async Task<AnalyticsEventTrigger?> UpdateAnalyticsEventTriggerAsync(
+    public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(
         TriggerId triggerId,
         UpdateAnalyticsEventTriggerRequest request,
         ITriggerOperationReporter reporter,
@@ -125,7 +116,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
                 await context.EventsHandlingTriggers.Where(dto =>
                         dto.Id == triggerId.InternalId && dto.GroupId != null)
                     .OfType<AnalyticsEventTriggerDTO>()
-                    .Include(t => t.Channels).FirstOrDefaultAsync(cancellationToken);
+                    .Include(t => t.Channels).Include(t => t.ToDoList).FirstOrDefaultAsync(cancellationToken);
             if (analyticsDto is null)
             {
                 reporter.TriggerNotFound(triggerId);
@@ -167,6 +158,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         ConfigGroupTriggersChanged?.Invoke();
         return updatedTrigger;
     }
+#if OUT_OF_BUILD // alien (context.AnalyticsServers, Address, AnalyticsServerAddressChanged exist nowhere); the copy built of TryUpdateUriAsync is 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs
     /// <inheritdoc/>
     public async Task<bool> SetServerAddressAsync(
         AnalyticsServerId serverId,
@@ -193,4 +185,5 @@ public abstract partial class BaseImplementationStorage : IStorage,
         AnalyticsServerAddressChanged?.Invoke(serverId, newServerAddress);
         return true;
     }
+#endif
 }

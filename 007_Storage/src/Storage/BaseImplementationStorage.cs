@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using TelreRex.Enterprise.Domain;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Infrastructure;
@@ -136,7 +135,7 @@ public abstract partial class BaseImplementationStorage
                .SingleOrDefault(a => a.InternalId == oldServerId.ToString());
         if (dto is null)
         {
-            reporter.OldServerIdNotFound(oldServerId);
+            reporter.ServerNotFound();
             return false;
         }
 
@@ -144,11 +143,11 @@ public abstract partial class BaseImplementationStorage
 
         return await SaveChangesAnd(CheckUniqueViolation,
                                     writeContext,
-                                    () => reporter.NewServerIdAlreadyTaken(oldServerId,
-                                                                           newServerId),
+                                    reporter.ConfigurationAlreadyExist,
                                     cancellationToken);
     }
 
+#if OUT_OF_BUILD // alternates using another Guardant API; the copies built are TelreRex.Enterprise.Storage/Storages/BaseImplementationStorage.cs TryUpdatePasswordAsync (analytics) and 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs TryUpdateUriAsync
     public async Task<bool>
         TryUpdatePasswordAsync(AnalyticsServerId serverId,
                                string            password,
@@ -214,6 +213,7 @@ public abstract partial class BaseImplementationStorage
                                     () => reporter.NewAddressAndConnectionAlreadyTaken(serverId),
                                     cancellationToken);
     }
+#endif
 
     public async Task<bool>
         TryUpdateLastKnownTitleAsync(AnalyticsServerId serverId,
@@ -227,7 +227,7 @@ public abstract partial class BaseImplementationStorage
                               .SingleOrDefault(a => a.InternalId == serverId.ToString());
         if (dto is null)
         {
-            reporter.ServerIdNotFound(serverId);
+            reporter.ServerNotFound();
             return false;
         }
 
@@ -235,7 +235,7 @@ public abstract partial class BaseImplementationStorage
 
         return await SaveChangesAnd(CheckUniqueViolation,
                                     writeContext,
-                                    () => reporter.NewAddressAndConnectionAlreadyTaken(serverId),
+                                    () => reporter.DatabaseIntegrityViolated(title),
                                     cancellationToken);
     }
 
@@ -248,10 +248,10 @@ public abstract partial class BaseImplementationStorage
         await using var writeContext = GetContext();
         var result = writeContext
                     .AnalyticsServerConfigurations
-                    .ExecuteDelete(a => a.InternalId == serverId.ToString());
+                    .Where(a => a.InternalId == serverId.ToString()).ExecuteDelete();
         if (0 == result)
         {
-            reporter.ServerIdNotFound(serverId);
+            reporter.ServerNotFound();
             return false;
         }
 
@@ -290,7 +290,7 @@ public abstract partial class BaseImplementationStorage
     {
         var password = string.Empty;
         if (false == string.IsNullOrEmpty(dto.Password)
-         && false == GuardantService.TryDecodeString(new EncryptedValue(dto.Password,
+         && false == GuardantService.TryDecodeString(new EncryptedValue<string>(dto.Password,
                                                                         dto.EncryptMethod),
                                                      new IV(dto.Salt),
                                                      reporter,
@@ -322,26 +322,20 @@ public abstract partial class BaseImplementationStorage
                                                            CancellationToken            cancellationToken)
     {
         await using var context    = GetContext();
-        var             encription = GuardantService.GetEncryptedString(cfg.Password);
-        var dto = new AnalyticsServerConfigurationDTO
-        {
-            InternalId    = cfg.ConnectionIdentity.ToString(),
-            Url           = cfg.ServerAddress.ToString(),
-            Password      = encription.DataEncrypted,
-            EncryptMethod = encription.EncryptionMethod,
-            Salt          = encription.IV.Value.ToArray(),
-            LastKnowTitle = cfg.LastKnowTitle,
-        };
+        var             iv         = GuardantService.GetRandomIV(reporter);
+        if (false == GuardantService.TryEncodeString(cfg.Password, iv, reporter, out var encription))
+            return false;
+        var dto = new AnalyticsServerConfigurationDTO(cfg.ServerId.ToString(), cfg.Address.ToString(), encription.Value,
+                                                      encription.Method, iv.Value, cfg.LastKnownTitle ?? string.Empty);
 
         context.AnalyticsServerConfigurations.Add(dto);
 
         var result = await SaveChangesAnd(CheckUniqueViolation,
                                           context,
-                                          () => reporter.ThisConnectionAlreadyTaken(cfg.ServerAddress,
-                                                                                    cfg.ConnectionIdentity),
+                                          reporter.ConfigurationAlreadyExist,
                                           cancellationToken);
         if (result)
-            AnalyticsServerAdded?.Invoke(cfg.ConnectionIdentity, cfg);
+            AnalyticsServerAdded?.Invoke(cfg.ServerId, cfg);
 
         return result;
     }
@@ -452,6 +446,7 @@ public abstract partial class BaseImplementationStorage
         return ConvertToDescriptions(dtos, reporter);
     }
 
+#if OUT_OF_BUILD // broken (ServerConfiguration.ServerId, OriginalVideoServerInternalId, a 6-argument ReservingChannelDTO exist nowhere); the copies built are TelreRex.Enterprise/Domain/CSharp/Storage/BaseImplementationStorage.cs GetReservingChannelsDescriptionsAsync (by server) and Storage/SourceCode/Impl/BaseImplementationStorage.cs UpdateReservingChannelsDescriptionsAsync
     public async Task<IReadOnlyList<ReservingChannelDescription>>
         GetReservingChannelsDescriptionsAsync(VideoServerId    videoServerId,
                                               IRepositoryReporter
@@ -517,6 +512,7 @@ public abstract partial class BaseImplementationStorage
 
         await retrieveContext.SaveChangesAsync(cancellationToken);
     }
+#endif
     #endregion
 
     #region IChannelsReservingStateStorage
@@ -591,6 +587,7 @@ public abstract partial class BaseImplementationStorage
         return Convert(dtos, dtos.Length, reporter);
     }
 
+#if OUT_OF_BUILD // broken (written against another schema: ReservationHistoryPlayInfoDTO, EndpointMediaType, Source* members exist nowhere); the copies built are TelreRex.Enterprise.Storage/BaseImplementationStorage.3.cs ReadHistoryAsync (by server) and Enterprise/Storage/BaseImplementationStorage.cs ReadNearbyHistoryAsync
     public async Task<IReadOnlyList<ChannelReservingRecord>>
         ReadHistoryAsync(VideoServerId               serverId,
                          IReadOnlyList<uint>         channelsIndexes,
@@ -659,6 +656,7 @@ public abstract partial class BaseImplementationStorage
 
         return Convert(dtos, dtos.Length, reporter);
     }
+#endif
     #endregion
     #endregion
 }

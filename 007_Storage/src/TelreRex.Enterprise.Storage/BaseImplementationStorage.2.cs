@@ -8,7 +8,6 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Extensions;
 
 namespace TelreRex.Enterprise.Storage
 {
@@ -101,6 +100,7 @@ namespace TelreRex.Enterprise.Storage
       return await readContext.Users.FirstOrDefaultAsync(r => r.Login == login, cancellationToken);
     }
 
+#if OUT_OF_BUILD // broken (Password/Profile/GroupId members that UserDTO lacks); the copies built are TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAddUserAsync and 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs TryUpdateUserAsync
     public async Task<UserDescription?> TryAddUserAsync(UserName name, string password, UserGroupId? groupId, string? profileName, ICreateOrUpdateUserReporter reporter, CancellationToken cancellationToken)
     {
       var writeSettings = await GetSettingsWroteWithoutCacheOptimizedAsync(cancellationToken);
@@ -179,6 +179,7 @@ namespace TelreRex.Enterprise.Storage
 
       return true;
     }
+#endif
 
     public async Task<bool> TryDeleteUserAsync(UserId userId, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {
@@ -198,6 +199,7 @@ namespace TelreRex.Enterprise.Storage
 
     }
 
+#if OUT_OF_BUILD // broken (Password/Profile/Roles members that UserDTO and GroupDTO lack); the copies built are TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAuthenticateAsync, TryAddUserGroupAsync and 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs TryUpdateUserGroupAsync
     public async Task<UserIdentity?> TryAuthenticateAsync(UserName login, string password, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {
       await using var readContext = GetContext();
@@ -311,6 +313,7 @@ namespace TelreRex.Enterprise.Storage
       await updateContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
       return true;
     }
+#endif
     public async Task<bool> TryDeleteUserGroupAsync(UserGroupId groupId, IDeleteUserGroupReporter reporter, CancellationToken cancellationToken)
     {
       await using var deleteContext = GetContext();
@@ -329,7 +332,7 @@ namespace TelreRex.Enterprise.Storage
 
       if (findValue.Groups.Count > 0 || findValue.Users.Count > 0)
       {
-        reporter.UserGroupIsNotEmpty(findValue.Users.Count, findValue.Groups.Count);
+        reporter.UserGroupContainsChildren();
         return false;
       }
 
@@ -342,6 +345,7 @@ namespace TelreRex.Enterprise.Storage
     public Task UpdateCacheAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
     public Task CheckRolesStillExist(IReadOnlyList<RoleIdentity> roles, IRolesOperationReporter reporter, CancellationToken cancellationToken) => Task.CompletedTask;
+#if OUT_OF_BUILD // broken (UsersTreeHelpers exists nowhere); the copy built is StorageImplementation/BaseImplementation/BaseImplementationStorage.Config.cs GetUsersByNameAsync
     public async Task<IEnumerable<TreeItem<Entity>>> GetUsersByNameAsync(string? filter, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
     {
       await using var readContext = GetContext();
@@ -362,6 +366,7 @@ namespace TelreRex.Enterprise.Storage
 
       return result;
     }
+#endif
     public async Task<UserIdentity?> TryGetUserIdentityByIdAsync(UserId userId, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {
       await using var readContext = GetContext();
@@ -423,6 +428,7 @@ namespace TelreRex.Enterprise.Storage
       return ConvertToServersIdentities(settings, reporter);
     }
 
+#if OUT_OF_BUILD // broken (looks up r.Id == serverId.InternalId; ToConfig, InternalErrors exist nowhere); the copy built is Storage/BaseImplementationStorage.3.cs TryGetServerConfigurationAsync (video)
     public async Task<VideoServerConfiguration?> TryGetServerConfigurationAsync(VideoServerId serverId, IServerConfigurationReporter reporter, CancellationToken cancellationToken)
     {
       await using var readContext = GetContext();
@@ -437,5 +443,6 @@ namespace TelreRex.Enterprise.Storage
 
       return settingsDto.ToConfig();
     }
+#endif
   }
 }

@@ -8,14 +8,13 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Mapping;
 using NodaTime;
 
 namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage
 {
-    public async Task<IReadOnlyList<ChannelReservingRecord>> ReadChannelReservingRecordsAsync(
+    public async Task<IReadOnlyList<ChannelReservingRecord>> ReadHistoryAsync(
         VideoServerId serverId,
         IReadOnlyList<uint> channelsIndexes,
         TimeRange timeRange,

@@ -8,17 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain;
-using TelreRex.Enterprise.Storage.Entities.VideoServers;
-using TelreRex.Enterprise.Storage.Entities.VideoServers.Channels;
-using Domain;
-using TelreRex.Enterprise.Domain.Playbacks.VideoServers.Omnicast;
-using TelreRex.Enterprise.Storage.Entities.VideoServers.Onvif;
-using TelreRex.Enterprise.Storage.Entities.VideoServers.Rtsp;
 using System.Threading.Channels;
-using TelreRex.Enterprise.Domain.Playbacks.VideoServers.Rtsp;
-using TelreRex.Enterprise.Domain.Playbacks.VideoServers.Onvif;
-using TelreRex.Enterprise.Domain.PatternsOfUses;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
@@ -28,14 +18,9 @@ using HandlingEventHistoryDTO = TelreRex.Enterprise.Storage.Entities.EventsHandl
 using AnalyticsServerHandlingEventHistoryDTO = TelreRex.Enterprise.Storage.Entities.EventsHandling.AnalyticsServerHandlingEventHistoryDTO;
 using HistoryActionBaseDTO = TelreRex.Enterprise.Storage.Entities.EventsHandling.HistoryActionBaseDTO;
 using NodaTime;
-using TelreRex.Enterprise.Storage.Entities.PatternsOfUses;
-using TelreRex.Enterprise.Domain.Shared.PatternsOfUses;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
-using TelreRex.Enterprise.Domain.ExecutionQueues;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Storage.Entities.UsersRoles;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
 
@@ -171,6 +156,7 @@ namespace TelreRex.Enterprise.Storage
             return true;
         }
 
+#if OUT_OF_BUILD // broken (context.EventsHandlingConfiguration, ToIdentity exist nowhere); the copy built is TelreRex.Server.Storage/BaseImplementationStorage.cs TryGetEvent
         public async Task<HandlingEventHistoryBase?> TryGetEvent(HandlingEventId eventId, IEventsHandlingHistoryReporter reporter, CancellationToken cancellationToken)
         {
             await using var readContext = GetContext();
@@ -189,6 +175,7 @@ namespace TelreRex.Enterprise.Storage
             return TryConvert(dto, triggers.Select(c => c.ToIdentity()).ToList(), reporter, out var history) ?
                 history : null;
         }
+#endif
 
         private static bool TryConvert(
             HandlingEventHistoryDTO dto,
@@ -229,6 +216,7 @@ namespace TelreRex.Enterprise.Storage
             return false;
         }
 
+#if OUT_OF_BUILD // broken (HandlingEventsFilterBuilderReference exists nowhere); the copy built is Storage/BaseImplementationStorage.3.cs TryGetHistoryAsync
         public async Task<IReadOnlyList<HandlingEventHistoryBase>> TryGetHistoryAsync(Action<IHandlingEventsFilterBuilder> tryBuildFilter, IQueryBuilderReporter reporter, CancellationToken cancellationToken)
         {
             var filterBuilder = new HandlingEventsFilterBuilderReference();
@@ -292,6 +280,7 @@ namespace TelreRex.Enterprise.Storage
                     h => true;
             }
         }
+#endif
 
         public async Task<IReadOnlyList<HandlingEventHistoryBase>> TryGetInitialHistoryAsync(uint count, IRepositoryReporter reporter, CancellationToken cancellationToken)
             => await TryGetHistoryAsync(context => context
@@ -302,6 +291,7 @@ namespace TelreRex.Enterprise.Storage
 
         void IEventsHandlingHistoryStorage.UpdateSettings(TimeSpan archiveDepth) => _eventsHandlingArchiveDepth = archiveDepth;
 
+#if OUT_OF_BUILD // load the whole history into memory; the copies built are StorageImplementation/BaseImplementation/BaseImplementationStorage.Config.cs RemoveOutdated and RemoveByServer (set-based)
         async Task IEventsHandlingHistoryStorage.RemoveOutdated(DateTime now, IRepositoryReporter reporter, CancellationToken cancellationToken)
         {
             var localNow = LocalDateTime.FromDateTime(now);
@@ -339,6 +329,7 @@ namespace TelreRex.Enterprise.Storage
 
             await writeContext.SaveChangesAsync(cancellationToken);
         }
+#endif
 
         private static bool CreateActionDTO(HandlingEventNotification notification, IRepositoryReporter reporter,
             [NotNullWhen(true)] out HistoryActionBaseDTO? dto)
@@ -451,6 +442,7 @@ namespace TelreRex.Enterprise.Storage
 
         RolesRepositoryCapabilities IRolesRepository.Capabilities => RolesRepositoryCapabilities.UserCreating | RolesRepositoryCapabilities.UserModifying | RolesRepositoryCapabilities.UserSecurityModifying | RolesRepositoryCapabilities.ServerSecurityModifying;
 
+#if OUT_OF_BUILD // broken (a RoleDTO initializer without the name argument; Convert(RoleDTO), OnRolePropertiesChanged exist nowhere); the copy built is TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAddRoleAsync
         public async Task<RoleIdentity?> TryAddRoleAsync(string name, ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken)
         {
             await using var writeContext = GetContext();
@@ -471,6 +463,7 @@ namespace TelreRex.Enterprise.Storage
 
             return result;
         }
+#endif
         #endregion
     }
 }

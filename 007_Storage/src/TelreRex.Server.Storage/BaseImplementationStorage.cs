@@ -3,29 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Domain.Aggregates;
-using Domain.Aggregates.EventsHandling;
-using Domain.Aggregates.EventsHandling.Entities;
 using Microsoft.EntityFrameworkCore;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.ChannelsReserving;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Storage.Converters;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Entities.Groups;
-using TelreRex.Enterprise.Storage.Entities.Pagination;
-using TelreRex.Enterprise.Storage.Entities.Servers;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
-using TelreRex.Enterprise.Storage.Entities.Users;
-using TelreRex.Enterprise.Storage.Pagination;
 using NodaTime;
 
 namespace TelreRex.Enterprise.Storage;
@@ -46,6 +35,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
     IEventsHandlingHistoryStorage,
     IEventsHandlingHistoryWriter
 {
+#if OUT_OF_BUILD // alternate (no emptiness check; TrySave and GroupNotFound exist nowhere); the copy built is TelreRex.Enterprise.Storage/BaseImplementationStorage.2.cs TryDeleteUserGroupAsync
     public async Task<bool> Delete(UserGroupId groupId, CancellationToken cancellationToken, 
         IDeleteUserGroupReporter reporter)
     {
@@ -63,8 +53,9 @@ public abstract partial class BaseImplementationStorage : IStorage,
         var result = await db.TrySave(cancellationToken, reporter);
         return result;
     }
+#endif
 
-	public async Task<HandlingEventHistoryBase?> GetById(HandlingEventId eventId,
+	public async Task<HandlingEventHistoryBase?> TryGetEvent(HandlingEventId eventId,
 		IEventsHandlingHistoryReporter reporter, CancellationToken cancellationToken)
 	{
 		await using var db = GetContext();
@@ -95,6 +86,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 			: null;
 	}
 
+#if OUT_OF_BUILD // alternate; the copy built is backend/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryGetAllTriggersAsync
 	public async Task<IReadOnlyList<TriggerIdentity>> GetTriggersIdentity(CancellationToken cancellationToken)
 	{
 		await using var db = GetContext();
@@ -108,8 +100,9 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
 		return result;
 	}
+#endif
 
-	public async Task<IReadOnlyList<ConfigGroupIdentity>> GetEventsConfigGroupIdentities(
+	public async Task<IReadOnlyList<ConfigGroupIdentity>> TryGetGroupsNamesAsync(IRepositoryReporter reporter,
 		CancellationToken cancellationToken)
 	{
 		await using var db = GetContext();

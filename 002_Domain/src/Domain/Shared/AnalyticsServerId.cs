@@ -16,6 +16,9 @@ public sealed record AnalyticsServerId(Guid InternalId) : IServerId
         return id is not null;
     }
 
+    public static AnalyticsServerId Parse(string value)
+        => TryCreate(value, out var id) ? id : throw new FormatException($"'{value}' isn't AnalyticsServerId");
+
     public static bool TryParse(string? value, IFormatProvider? provider, [NotNullWhen(true)] out AnalyticsServerId? id)
         => TryCreate(value, out id);
 

@@ -779,12 +779,12 @@ public abstract class BaseStorageService :
 
     Task IUserActionsRepository.RemoveOutdated(DateTime now, IRepositoryReporter reporter, CancellationToken cancellationToken)
     {
-        return ((IUserActionsRepository)Imp).RemoveOutdated(now, reporter, cancellationToken);
+        return Do(() => ((IUserActionsRepository)Imp).RemoveOutdated(now, reporter, cancellationToken), reporter);
     }
 
     Task IUserActionsRepository.RemoveByServer(IServerId serverId, IRepositoryReporter reporter, CancellationToken cancellationToken)
     {
-        return ((IUserActionsRepository)Imp).RemoveByServer(serverId, reporter, cancellationToken);
+        return Do(() => ((IUserActionsRepository)Imp).RemoveByServer(serverId, reporter, cancellationToken), reporter);
     }
 
     public Task<IReadOnlyList<UserAction>> GetAllAsync(Action<IUserActionsFilterBuilder> tryBuildFilter, IQueryBuilderReporter reporter,

@@ -1,12 +1,10 @@
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Mapping;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using Microsoft.EntityFrameworkCore;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.MediaConvert.Common;
 using TelreRex.Enterprise.Domain.Shared.Security;
 using TelreRex.Enterprise.Domain.UserActions;
 
@@ -37,6 +35,7 @@ public abstract partial class BaseImplementationStorage :
             RoleDTO? roleDto = updateContext.Roles
                 .Include(r => r.Users)
                 .Include(r => r.ParentRoles)
+                .Include(r => r.Roles)
                 .FirstOrDefault(r => r.Id == id.InternalId);
 
             if (roleDto == null)
@@ -74,6 +73,7 @@ public abstract partial class BaseImplementationStorage :
         return true;
     }
 
+#if OUT_OF_BUILD // broken (Name/ParentId members the request lacks, RoleDTO.Identity, a 5-argument RolePropertiesChanged); the copy built is Storage/BaseImplementationStorage.4.cs TryUpdateRolePropertiesAsync
     public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id, RolePropertiesUpdateRequest properties,
         ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken)
@@ -132,6 +132,7 @@ public abstract partial class BaseImplementationStorage :
         RolePropertiesChanged?.Invoke(id, oldName, newName, oldParentId, newParentId);
         return true;
     }
+#endif
 
     public async Task<bool> TryDeleteRoleAsync(RoleId id, IRoleOperationReporter reporter, CancellationToken cancellationToken)
     {
@@ -268,12 +269,12 @@ public abstract partial class BaseImplementationStorage :
         return new RoleGraphEntry(
             roleDto.ToRoleDescription(),
             roleDto.Users.Select(r => new UserIdentity(
-                id: new UserId(r.Id),
-                name: new UserName(string.Empty, r.Login))
+                Id: new UserId(r.Id),
+                UserName: new UserName(string.Empty, r.Login))
                 ).ToArray(),
             roleDto.Roles.Select(r => new RoleIdentity(
-                id: new RoleId(r.Id),
-                name: r.Name)
+                Id: new RoleId(r.Id),
+                RoleName: r.Name)
                 ).ToArray()
             );
     }

@@ -5,7 +5,6 @@ using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Storage.Exceptions;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
@@ -30,8 +29,7 @@ public abstract partial class BaseImplementationStorage :
     IEventsHandlingHistoryStorage,
     IEventsHandlingHistoryWriter
 {
-    [ReservationHistoryStorageProcedure(@"ReservationHistoryGetReservationsByServerAndChannels")]
-    public async ValueTask<IReadOnlyList<ChannelReservingRecord>> GetReservationsByServerAndChannels(
+    public async Task<IReadOnlyList<ChannelReservingRecord>> ReadNearbyHistoryAsync(
         VideoServerId serverId,
         IReadOnlyList<uint> channelsIndexes,
         DateTime time,
@@ -74,12 +72,11 @@ public abstract partial class BaseImplementationStorage :
 
             return Convert(enumerable, previous.Length + next.Length + dtos.Length, reporter).ToList();
         } catch (Exception exception) {
-            throw StorageException.GetTypical(exception);
+            throw;
         }
     }
 
-    [ReservationHistoryStorageProcedure(@"ReservationHistoryDeleteReservationsByBackupServerInternalId")]
-    public async ValueTask DeleteReservationsByBackupServerInternalId(VideoServerId serverId, CancellationToken cancellationToken)
+    public async Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken)
     {
         await using DBContext context = GetContext();
         try {
@@ -88,7 +85,7 @@ public abstract partial class BaseImplementationStorage :
                          .Where(r => r.BackupVideoServerInternalId == serverId.ToString())
                          .ExecuteDeleteAsync(cancellationToken);
         } catch (Exception exception) {
-            throw StorageException.GetTypical(exception);
+            throw;
         }
     }
 }

@@ -18,6 +18,7 @@ namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage
 {
+#if OUT_OF_BUILD // written against a days configuration and a DaysOfChannelHistory shape that exist nowhere (ConfigurationId, VideoServerDaysConfigurations); the copy built is Sources/Storage/TelreRex.Enterprise.Storage.InMemory/Storage.cs ReadDaysHistoryAsync
     public async Task<IReadOnlyList<DaysOfChannelHistory>> ReadDaysHistoryAsync(VideoServerId serverId,
         IReadOnlyList<uint> channelsIndexes, DateTime serverCurrentTime, ICommonReporter reporter, CancellationToken cancellationToken)
     {
@@ -74,6 +75,7 @@ public abstract partial class BaseImplementationStorage : IStorage
                 : (TimeSpan.FromMilliseconds(dayConfig.ActionsTime), TimeSpan.FromMilliseconds(dayConfig.LoadTime));
         }
     }
+#endif
 
     internal static bool IsMaxValue(DateTime value) => DateTime.MaxValue - value < DateTimeSavingInaccuracy;
 
@@ -95,6 +97,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         await writeContext.SaveChangesAsync(cancellationToken);
     }
 
+#if OUT_OF_BUILD // slip (orders by a random Guid, leaves the backup end open); the copy built is TelreRex.Enterprise/Domain/CSharp/Storage/BaseImplementationStorage.cs EndReservingRecordAsync
     public async Task EndReservingRecordAsync(ChannelId<VideoServerId> reservedChannel,
         ChannelId<VideoServerId> backupChannel, DateTime ownTime, IChannelReservingReporter reporter,
         CancellationToken cancellationToken)
@@ -125,7 +128,9 @@ public abstract partial class BaseImplementationStorage : IStorage
         await writeContext.SaveChangesAsync(cancellationToken);
         reporter.NotCompleteListUpdated(isNotCompleteList.Id);
     }
+#endif
 
+#if OUT_OF_BUILD // written against a schema that does not exist (ReservingConfigGroups, stored procedure trimreservehistory); the copy built is Storage/BaseImplementation.Storage.cs TrimAsync
     public async Task TrimAsync(VideoServerId serverId, DateTime trimTime, ICommonReporter reporter, CancellationToken cancellationToken)
     {
         await using var writeContext = GetContext();
@@ -139,7 +144,9 @@ public abstract partial class BaseImplementationStorage : IStorage
             $"CALL trimreservehistory({channelsReservingConfigId}, {serverId.ToString()}, {LocalDateTime.FromDateTime(trimTime)})",
             cancellationToken);
     }
+#endif
 
+#if OUT_OF_BUILD // slip (takes the removed backup server for a reserved one and deletes backup servers' configurations); the copy built is Enterprise/Storage/BaseImplementationStorage.cs RemoveBackupsAsync
     public async Task RemoveBackupsAsync(VideoServerId serverId, ICommonReporter reporter, CancellationToken cancellationToken)
     {
         await using var writeContext = GetContext();
@@ -150,6 +157,7 @@ public abstract partial class BaseImplementationStorage : IStorage
                     rd.BackupVideoServerInternalId == dto.InternalId))
             .ExecuteDeleteAsync(cancellationToken);
     }
+#endif
 
 
     public event Action? ConfigGroupRolesChanged;
@@ -195,6 +203,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return await ReadConfigInternalAsync(readContext, reporter, cancellationToken);
     }
 
+#if OUT_OF_BUILD // broken (a ServerConfigurationDTO constructor and reporter members that exist nowhere; deletes whole server rows); the copy built is Storage/SourceCode/Impl/BaseImplementationStorage.cs UpdateBackupVideoServers
     public async Task UpdateBackupVideoServers(IReadOnlyList<VideoServerId> backupVideoServers,
         IChannelReservingConfigReporter reporter, CancellationToken cancellationToken)
     {
@@ -233,6 +242,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         await writeContext.SaveChangesAsync(cancellationToken);
     }
+#endif
 
     private static async Task<Config> ReadConfigInternalAsync(DBContext readContext, IRepositoryReporter reporter, CancellationToken cancellationToken)
     {
@@ -400,9 +410,11 @@ public abstract partial class BaseImplementationStorage : IStorage
 
             reservationHistoryDTO.BackupChannelDateTimeEnd = reservedChannelDateTimeEnd + lenOfBackupProcess;
             reservationHistoryDTO.ReservedChannelDateTimeEnd = reservedChannelDateTimeEnd;
+            yield return reservationHistoryDTO;
         }
     }
 
+#if OUT_OF_BUILD // broken (passes a string where ConfigGroupIdentity takes a ConfigGroupId); the copy built is TelreRex.Server.Storage/BaseImplementationStorage.cs TryGetGroupsNamesAsync
     public async Task<IReadOnlyList<ConfigGroupIdentity>?> TryGetGroupsNamesAsync(IRepositoryReporter reporter,
         CancellationToken cancellationToken)
     {
@@ -414,4 +426,5 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         return configIdentities.Select(dto => new ConfigGroupIdentity(dto.Id.ToString(), dto.Name)).ToArray();
     }
+#endif
 }

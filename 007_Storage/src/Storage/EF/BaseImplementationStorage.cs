@@ -4,15 +4,11 @@ using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.ChannelsReserving;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Profiles;
-using TelreRex.Enterprise.Storage.Utils;
 using NodaTime;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -29,7 +25,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
     IUserActionsRepository, IUserActionsWriter,
     IEventsHandlingConfigStorage, IEventsHandlingHistoryStorage, IEventsHandlingHistoryWriter
 {
-    async Task<bool> IVideoServersConfigurationRepository.RemoveVideoServerAsync(
+    public async Task<bool> TryRemoveServerConfigurationAsync(
         VideoServerId serverId, IServerConfigurationReporter reporter,
         CancellationToken cancellationToken = default)
     {
@@ -69,6 +65,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         return true;
     }
 
+#if OUT_OF_BUILD // RemoveAnalyticsServerAsync and GetAnalyticsServersPermissionAsync: alternates of members of interfaces that lack them (the copies built are Storage/BaseImplementationStorage.cs TryRemoveServerConfigurationAsync (analytics) and backend/TelreRex.Enterprise/Storage/BaseImplementationStorage.cs TryGetServerPermissionsAsync (analytics)); RemoveConfigGroupAsync: alien (context.ConfigGroups, AnalyticsSources)
     async Task<bool> IAnalyticsServersConfigurationRepository.RemoveAnalyticsServerAsync(
         AnalyticsServerId serverId, IServerConfigurationReporter reporter,
         CancellationToken cancellationToken = default)
@@ -181,4 +178,5 @@ public abstract partial class BaseImplementationStorage : IStorage,
             return false;
         }
     }
+#endif
 }

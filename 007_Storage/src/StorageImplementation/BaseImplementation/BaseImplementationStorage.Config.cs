@@ -1,15 +1,12 @@
 using TelreRex.Enterprise.Domain.UsersConfig;
 using Microsoft.EntityFrameworkCore;
-using TelreRex.Enterprise.Domain;
+using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Domain.ChannelsReserving.Config;
-using TelreRex.Enterprise.Domain.ChannelsReserving.State;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.EventsHandling.Config;
 using System.Linq.Expressions;
 using NodaTime;
 
@@ -19,7 +16,7 @@ public abstract partial class BaseImplementationStorage
 {
 	#region UsersConfiguration
 
-	public async Task<IEnumerable<TreeItem<Entity>>> GetUsersTreeAsync(string? filter, CancellationToken cancellationToken = default)
+	public async Task<IEnumerable<TreeItem<Entity>>> GetUsersByNameAsync(string? filter, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
 	{
 		await using DBContext context = GetContext();
 
@@ -32,7 +29,7 @@ public abstract partial class BaseImplementationStorage
 
 		//	Пользователи без группы
 		UserDTO[] usersWithOutGroup = users.Where(r => r.Group == null).ToArray();
-		if (usersWithOutGroup.Any()) selection.AddRange(usersWithOutGroup.Select(CreateUserTreeItem));
+		if (usersWithOutGroup.Any()) selection.AddRange(usersWithOutGroup.Select(ToTreeItem));
 
 		var usersWithGroup = users.Where(r => r.Group != null).GroupBy(r => r.Group).ToArray();
 		if (!usersWithGroup.Any()) return selection;
@@ -42,11 +39,11 @@ public abstract partial class BaseImplementationStorage
 			if (userGroup.Key == null) continue;
 			if (userGroup.Key.ParentGroup == null)
 			{
-				selection.Add(new TreeItem<Entity>(new Group(new UserGroupId(userGroup.Key.Id), userGroup.Key.Name, string.Empty, string.Empty), userGroup.Select(CreateUserTreeItem)));
+				selection.Add(new TreeItem<Entity>(new Group(new UserGroupId(userGroup.Key.Id), userGroup.Key.Name, string.Empty, string.Empty), userGroup.Select(ToTreeItem)));
 				continue;
 			}
 
-			selection.Add(CreateGroupTreeItem(userGroup.Key, userGroup.Select(r => r)));
+			selection.Add(ToTreeItem(userGroup.Key, userGroup.Select(r => r)));
 		}
 
 		return selection;
@@ -56,7 +53,7 @@ public abstract partial class BaseImplementationStorage
 
 	#region EventsHandlingHistory
 
-	public async Task CleanupEventsHandlingHistoryAsync(IServerId serverId, CancellationToken cancellationToken = default)
+	async Task IEventsHandlingHistoryStorage.RemoveByServer(IServerId serverId, IRepositoryReporter reporter, CancellationToken cancellationToken)
 	{
 		await using DBContext context = GetContext();
 		await context.EventsHandlingHistory
@@ -64,7 +61,7 @@ public abstract partial class BaseImplementationStorage
 				.ExecuteDeleteAsync(cancellationToken);
 	}
 
-	public async Task CleanupEventsHandlingHistoryAsync(DateTime now, CancellationToken cancellationToken = default)
+	async Task IEventsHandlingHistoryStorage.RemoveOutdated(DateTime now, IRepositoryReporter reporter, CancellationToken cancellationToken)
 	{
 		LocalDateTime threshold = LocalDateTime.FromDateTime(now.Subtract(_eventsHandlingArchiveDepth));
 		await using DBContext context = GetContext();

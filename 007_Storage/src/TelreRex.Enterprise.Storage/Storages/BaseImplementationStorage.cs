@@ -3,31 +3,19 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.ChannelsReserving.APIProviders;
-using TelreRex.Enterprise.Domain.ChannelsReserving.ChannelProviders;
-using TelreRex.Enterprise.Domain.ChannelsReserving.QueryParameters;
-using TelreRex.Enterprise.Domain.ChannelsReserving.ReservingReport;
-using TelreRex.Enterprise.Domain.Common;
-using TelreRex.Enterprise.Domain.Common.QueryParameters;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.Execution.Validators;
 using TelreRex.Enterprise.Domain.Infrastructure;
-using TelreRex.Enterprise.Domain.Jobs;
-using TelreRex.Enterprise.Domain.Scripts.Language;
-using TelreRex.Enterprise.Domain.Servers.Auth;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Storage.Common;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Enterprise.Storage.Visitors;
 
 namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage
 {
-    public async Task<bool> RemoveAnalyticsServerPassword(AnalyticsServerId serverId,
+    public async Task<bool> TryUpdatePasswordAsync(AnalyticsServerId serverId,
         string password,
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
@@ -66,7 +54,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return true;
     }
 
-    public async Task<bool> RemoveVideoServerPassword(VideoServerId serverId,
+    public async Task<bool> TryUpdatePasswordAsync(VideoServerId serverId,
         string password,
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
@@ -119,7 +107,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return true;
     }
 
-    public async Task<bool> RemoveVideoServerPublicKey(VideoServerId serverId,
+    public async Task<bool> TryUpdatePublicKeyAsync(VideoServerId serverId,
         byte[] publicKey,
         IServerConfigurationReporter reporter,
         CancellationToken cancellationToken)
@@ -166,11 +154,12 @@ public abstract partial class BaseImplementationStorage : IStorage
         if (TryConvert(entity, serverId, reporter, out var newConfiguration))
         {
             VideoServerUpdated?.Invoke(serverId, newConfiguration,
-                newConfiguration with { PublicKey = encodedPublicKey.Value });
+                newConfiguration with { PublicKey = publicKey });
         }
 
         return true;
     }
+#if OUT_OF_BUILD // alien (RoleLocalSecurity.TryCreate, RolesValidator, context.UpdateRole exist nowhere); the copy built of TryUpdateRolePropertiesAsync is Storage/BaseImplementationStorage.4.cs
     public async Task<bool> UpdateRole(RoleId id, RolePropertiesUpdateRequest properties,
         ICreateOrUpdateRoleReporter reporter,
         CancellationToken cancellationToken)
@@ -224,4 +213,5 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         return true;
     }
+#endif
 }

@@ -9,12 +9,12 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Storage.Entities;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using StorageId = TelreRex.Enterprise.Domain.Shared.StorageId;
 
 namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage, IVideoServersConfigurationRepository, IAnalyticsServersConfigurationRepository, IUsersRepository, IRolesRepository, IChannelsReservingConfigStorage, IChannelsReservingStateStorage, IChannelsReservingHistoryStorage, IUserActionsRepository, IUserActionsWriter, IEventsHandlingConfigStorage, IEventsHandlingHistoryStorage, IEventsHandlingHistoryWriter
 {
+#if OUT_OF_BUILD // alien (ServerConfigurationDTO(cfg), context.VideoServersConfigurations exist nowhere); the copies built of TryAddServerConfigurationAsync are TelreRexEnterprise2018/Storage/BaseImplementationStorage.cs (video) and Storage/BaseImplementationStorage.cs (analytics)
     public async Task<bool> AddConfigurationAsync(IAddConfigurationReporter reporter, VideoServerConfiguration cfg, CancellationToken cancellationToken)
     {
         await using var context = GetContext();
@@ -28,8 +28,9 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
         var entry = await context.AnalyticsServersConfigurations.AddAsync(new AnalyticsServerConfigurationDTO(cfg), cancellationToken);
         return await SaveChangesAnd(CheckUniqueViolation, context, () => { reporter.SetNewId(entry.Entity.Id); }, cancellationToken);
     }
+#endif
 
-    public async Task<UserDescription?> AddUserAsync(UserName name, string password, UserGroupId? groupId, string? profileName, ICreateOrUpdateUserReporter reporter,
+    public async Task<UserDescription?> TryAddUserAsync(UserName name, string password, UserGroupId? groupId, string? profileName, ICreateOrUpdateUserReporter reporter,
                                                       CancellationToken cancellationToken)
     {
         if(!GuardantService.TryCalcPasswordHash(password, reporter, out var hash))
@@ -45,6 +46,7 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
             if(parent == null)
             {
                 reporter.UserGroupNotFound();
+                return null;
             }
             else
             {
@@ -54,12 +56,12 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
         await context.Users.AddAsync(dto, cancellationToken);
 
 
-        var result = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.SetNewUserId(dto.Id), cancellationToken);
+        var result = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserWithTheSameNameAlreadyExist(name), cancellationToken);
 
         return !result ? null : dto.ToUserDescription();
     }
 
-    public async Task<UserGroupDescription?> AddUserGroupAsync(UserGroupId? parentGroupId, string name, ICreateOrUpdateUserGroupReporter reporter, CancellationToken cancellationToken)
+    public async Task<UserGroupDescription?> TryAddUserGroupAsync(string name, UserGroupId? parentGroupId, ICreateOrUpdateUserGroupReporter reporter, CancellationToken cancellationToken)
     {
         var dto = new GroupDTO(name);
         await using var context = GetContext();
@@ -74,12 +76,12 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
             parent.Groups.Add(dto);
         }
         await context.Groups.AddAsync(dto, cancellationToken);
-        var result = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.SetNewUserGroupId(dto.Id), cancellationToken);
+        var result = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserGroupWithTheSameNameAlreadyExist(name), cancellationToken);
 
         return !result ? null : new UserGroupDescription(new UserGroupId(dto.Id), dto.Name);
     }
 
-    public async Task<UserIdentity?> VerifyPasswordAsync(UserName login, string password, IUserOperationReporter reporter, CancellationToken cancellationToken)
+    public async Task<UserIdentity?> TryAuthenticateAsync(UserName login, string password, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {
         var user = await TryGetUserByNameInternalAsync(login.Name, cancellationToken);
         if(user == null)
@@ -92,12 +94,12 @@ public abstract partial class BaseImplementationStorage : IStorage, IVideoServer
         return result && ok ? user.ToUserIdentity() : null;
     }
 
-    public async Task<RoleIdentity?> AddRoleAsync(string name, ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken)
+    public async Task<RoleIdentity?> TryAddRoleAsync(string name, ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken)
     {
         var dto = new RoleDTO(name);
         await using var context = GetContext();
         await context.Roles.AddAsync(dto, cancellationToken);
-        var result = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.SetNewRoleId(dto.Id), cancellationToken);
+        var result = await SaveChangesAnd(CheckUniqueViolation, context, () => reporter.RoleWithTheSameNameAlreadyExist(name), cancellationToken);
 
         return !result ? null : new RoleIdentity(new RoleId(dto.Id), dto.Name);
     }

@@ -3,13 +3,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
-using TelreRex.Enterprise.Domain.AnalyticsEvents;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Infrastructure;
-using TelreRex.Enterprise.Domain.Licenses;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Resources;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
@@ -20,9 +17,6 @@ using TelreRex.Enterprise.Storage.Entities.EventsHandling;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
 using NodaTime;
 using DomainTriggerId = TelreRex.Enterprise.Domain.Shared.EventsHandling.TriggerId;
-using DtoTriggerId = TelreRex.Enterprise.Storage.Entities.TriggerId;
-using DtoTreeItem = TelreRex.Enterprise.Storage.Entities.TreeItem;
-using TreeItemInternalId = TelreRex.Enterprise.Domain.UsersConfig.TreeItem<TelreRex.Enterprise.Domain.UsersConfig.Entity>.InternalId;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -60,7 +54,7 @@ public abstract partial class BaseImplementationStorage : IStorage
                 new EncryptedValue<string>(dto.Password, dto.EncryptMethod),
                 salt,
                 reporter,
-                ref decodedPassword))
+                out decodedPassword))
         {
             result = null;
             return false;
@@ -79,14 +73,15 @@ public abstract partial class BaseImplementationStorage : IStorage
         IAddConfigurationReporter reporter,
         CancellationToken cancellationToken)
     {
-        if (!GuardantService.TryEncode(cfg.PublicKey, reporter, out var encodedPublicKey))
+        var iv = GuardantService.GetRandomIV(reporter);
+        if (!GuardantService.TryEncode(cfg.PublicKey, iv, reporter, out var encodedPublicKey))
             return false;
 
-        var password = string.Empty;
-        if (!string.IsNullOrEmpty(cfg.Password) && !GuardantService.TryEncodeString(cfg.Password, reporter, out password))
+        var password = new EncryptedValue<string>(string.Empty, encodedPublicKey.Method);
+        if (!string.IsNullOrEmpty(cfg.Password) && !GuardantService.TryEncodeString(cfg.Password, iv, reporter, out password, encodedPublicKey.Method))
             return false;
 
-        return await TryAddServerConfigurationToDatabaseAsync(cfg, encodedPublicKey, password, cancellationToken);
+        return await TryAddServerConfigurationToDatabaseAsync(cfg, iv, encodedPublicKey, password, reporter, cancellationToken);
     }
 
     /// <exception cref="ArgumentOutOfRangeException">
@@ -110,6 +105,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return true;
     }
 
+#if OUT_OF_BUILD // alternates; the copies built are TelreRex.Enterprise.Storage/Storages/BaseImplementationStorage.cs TryUpdatePublicKeyAsync/TryUpdatePasswordAsync (video)
     public async Task<bool> TryUpdatePublicKeyAsync(
         VideoServerId serverId,
         byte[] publicKey,
@@ -145,6 +141,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         return true;
     }
+#endif
 
     public async Task<bool> TryUpdateLastKnownTitleAsync(VideoServerId serverId, string title, IServerConfigurationReporter reporter, CancellationToken cancellationToken)
     {
@@ -157,6 +154,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return true;
     }
 
+#if OUT_OF_BUILD // alternate; the copy built is Storage/EF/BaseImplementationStorage.cs TryRemoveServerConfigurationAsync (video)
     public async Task<bool> TryRemoveServerConfigurationAsync(
         VideoServerId serverId,
         IServerConfigurationReporter reporter,
@@ -170,6 +168,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         return true;
     }
+#endif
 
     #endregion
 

@@ -1,21 +1,15 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using TelreRex.Enterprise.Domain;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Domain.Events;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Storage.Entities.EventsHandling;
-using TelreRex.Enterprise.Storage.Entities.Servers.Config;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
-using TelreRex.Enterprise.Storage.Entities.UsersConfig;
-using TelreRex.Enterprise.Storage.Remoting;
 using Npgsql;
 using System;
 using System.Collections.Generic;
@@ -42,9 +36,11 @@ public abstract partial class BaseImplementationStorage :
     IEventsHandlingHistoryStorage,
     IEventsHandlingHistoryWriter
 {
+#if OUT_OF_BUILD // the same declarations as Storage/BaseImplementationStorage.cs, the copy built
     protected abstract DBContext GetContext();
     
     protected abstract bool CheckForeignKeyViolation(Exception exception);
+#endif
     
     #region EventsHandling
     
@@ -101,6 +97,7 @@ public abstract partial class BaseImplementationStorage :
         return trigger;
     }
     
+#if OUT_OF_BUILD // broken (RequestProperty, Expression, ReplaceChannels exist nowhere); the copy built is Storage/BaseImplementationStorage.4.cs TryUpdateTriggerAsync
     public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(TriggerId triggerId, UpdateAnalyticsEventTriggerRequest request, ITriggerOperationReporter reporter, CancellationToken cancellationToken)
     {
         var updateContext = GetContext();
@@ -168,13 +165,14 @@ public abstract partial class BaseImplementationStorage :
         ConfigGroupTriggersChanged?.Invoke();
         return analyticsTrigger;
     }
+#endif
 
     public async Task<bool> TryRemoveAnalyticsTriggerFromGroupAsync(ConfigGroupId groupId, TriggerId triggerId, ITriggerOperationReporter reporter, CancellationToken cancellationToken)
     {
         var deleteContext = GetContext();
         await using var ignored = deleteContext;
 
-        var triggerDto = await deleteContext.EventsHandlingTriggers.Where(dto => dto.Id == triggerId.InternalId && dto.GroupId != null)
+        var triggerDto = await deleteContext.EventsHandlingTriggers.Where(dto => dto.Id == triggerId.InternalId && dto.GroupId == groupId.InternalId)
             .FirstOrDefaultAsync(cancellationToken);
         
         if (triggerDto == null)
@@ -189,7 +187,7 @@ public abstract partial class BaseImplementationStorage :
 
         await deleteContext.EventsHandlingTriggersChannels.Where(c => c.TriggerId == triggerId.InternalId).ExecuteDeleteAsync(cancellationToken);
         
-        ConfigGroupRolesChanged?.Invoke();
+        ConfigGroupTriggersChanged?.Invoke();
         return true;
     }
 
@@ -200,7 +198,7 @@ public abstract partial class BaseImplementationStorage :
 
         return await readContext.EventsHandlingTriggers.AsNoTracking()
             .OrderBy(dto => dto.Name)
-            .Select(dto => new TriggerIdentity(dto.Id, dto.Kind, dto.Name)).ToArrayAsync(cancellationToken);
+            .Select(dto => new TriggerIdentity(new TriggerId(dto.Id), dto.Name)).ToArrayAsync(cancellationToken);
     }
     
     #region to do lists
@@ -303,7 +301,8 @@ public abstract partial class BaseImplementationStorage :
         }
         
         deleteContext.EventsHandlingToDoLists.Remove(dto);
-        await deleteContext.SaveChangesAsync(cancellationToken);
+        if (!await SaveChangesAnd(CheckForeignKeyViolation, deleteContext, () => reporter.SomeTriggersHaveReferencesToThisTodoList(toDoListId), cancellationToken))
+            return false;
 
         return true;
     }

@@ -4,12 +4,10 @@ using TelreRex.Enterprise.Domain.Shared;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
-using EntitiesDomain = TelreRex.Enterprise.Storage.Entities.Domain;
 using TelreRex.Enterprise.Domain.Reporters;
 using NodaTime;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using Claim = TelreRex.Enterprise.Domain.UserActions.Claim;
 
 namespace TelreRex.Enterprise.Storage;
 

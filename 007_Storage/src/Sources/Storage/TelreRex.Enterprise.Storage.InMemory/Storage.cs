@@ -10,21 +10,14 @@ using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.Storage.Entities.Servers;
-using TelreRex.Enterprise.Storage.Entities.Users;
 using TelreRex.Enterprise.Storage.Entities.UserActions;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Binders.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.ChannelReserving;
 using System.Text.Json;
-using TelreRex.Enterprise.Storage.Entities.ChannelsReserving;
 using TelreRex.Enterprise.Domain.UserActions;
 using NodaTime;
 using System.Text.Json.Serialization;
-using TelreRex.Enterprise.Storage.Entities.Processors;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.EventsHandling;
-using TelreRex.Enterprise.Storage.Entities.EventHandles;
 
 namespace TelreRex.Enterprise.Storage;
 
@@ -44,6 +37,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
     IEventsHandlingHistoryStorage,
     IEventsHandlingHistoryWriter
 {
+#if OUT_OF_BUILD // alien: written against another schema and API (AddOrUpdateOrDelete/GetAll* members, CallWrapper*, DbSet VideoServerConfigurations exist nowhere); this piece builds only ReadDaysHistoryAsync (below)
     private sealed class Logger : IRepositoryReporter
     {
         private readonly ILogger _logger;
@@ -1091,6 +1085,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
 
     #endregion
 
+#endif
     #region Statistic
 
     /// <summary>
@@ -1102,10 +1097,11 @@ public abstract partial class BaseImplementationStorage : IStorage,
     /// <param name="serverCurrentTime">Текущее время на сервере.</param>
     /// <param name="cancellationToken">Токен отмены операции.</param>
     /// <returns>Отсортированную по времени коллекцию событий.</returns>
-    public async Task<IReadOnlyList<DaysOfChannelHistory>> LoadChannelsHistoryDaysAsync(
+    public async Task<IReadOnlyList<DaysOfChannelHistory>> ReadDaysHistoryAsync(
         VideoServerId serverId,
         IReadOnlyList<UInt32> channelsIndexes,
         DateTime serverCurrentTime,
+        ICommonReporter reporter,
         CancellationToken cancellationToken)
     {
         await using var context = GetContext();
@@ -1139,6 +1135,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
                 serverCurrentTime.AddDays(-1)))
             .ToList();
     }
+#if OUT_OF_BUILD // alien: written against another schema and API; this piece builds only ReadDaysHistoryAsync (above)
 
     /// <summary>
     /// Загрузка событий резервирования для активных каналов сервера для расчёта статистики.
@@ -1176,8 +1173,10 @@ public abstract partial class BaseImplementationStorage : IStorage,
         return result;
     }
 
+#endif
     #endregion
 
+#if OUT_OF_BUILD // alien, as above
     #region JournalUserActions
 
     public IReadOnlyList<UserActionRecord> GetUserActions(IRepositoryReporter reporter,
@@ -1403,4 +1402,5 @@ public abstract partial class BaseImplementationStorage : IStorage,
     }
 
     #endregion
+#endif
 }

@@ -14,7 +14,7 @@ namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage
 {
-private async Task BackupServersChangedImpl(
+public async Task UpdateBackupVideoServers(
         IReadOnlyList<VideoServerId> backupVideoServers,
         IChannelReservingConfigReporter reporter,
         CancellationToken cancellationToken)
@@ -73,7 +73,7 @@ private async Task BackupServersChangedImpl(
         BackupServersChanged?.Invoke(backupVideoServers);
     }
     
-    private async Task ReservingChannelsChangedImpl(
+    public async Task UpdateReservingChannelsDescriptionsAsync(
         IReadOnlyList<ReservingChannelDescription> reservingChannelsDescriptions,
         IServersOperationReporter<VideoServerId> reporter,
         CancellationToken cancellationToken)

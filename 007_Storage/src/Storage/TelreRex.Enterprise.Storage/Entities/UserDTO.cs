@@ -13,7 +13,7 @@ public class UserDTO
     public string PasswordHash { get; set; }
     public EncryptMethod EncryptMethod { get; set; }
     public string? ProfileName { get; set; } = null;
-    public GroupDTO Group { get; set; }
+    public GroupDTO? Group { get; set; }
     
     public bool PutWatermark { get; set; }
     public bool ForbidSnapshots { get; set; }

@@ -287,8 +287,6 @@ public abstract partial class BaseImplementationStorage: IStorage
     {
         await using var updateContext = GetContext();
 
-        await deleteAction(updateContext, serverId);
-
         IReadOnlyList<RoleId> idsToRecalculate;
         try
         {
@@ -299,7 +297,7 @@ public abstract partial class BaseImplementationStorage: IStorage
             return Array.Empty<RoleId>();
         }
             
-        RemoveInRoles(serverId, idsToRecalculate, cancellationToken);
+        await deleteAction(updateContext, serverId);
 
         await updateContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
@@ -344,9 +342,7 @@ public abstract partial class BaseImplementationStorage: IStorage
     async Task IUserActionsRepository.RemoveOutdated(DateTime now, IRepositoryReporter reporter, CancellationToken cancellationToken)
     {
         await using var removeContext = GetContext();
-        var instant = Instant.FromDateTimeUtc(DateTime.SpecifyKind(now, DateTimeKind.Utc));
-        var removeBefore = instant.Minus(Duration.FromTimeSpan(_userActionsArchiveDepth))
-            .InZone(DateTimeZoneProviders.Tzdb.GetSystemDefault()).LocalDateTime;
+        var removeBefore = LocalDateTime.FromDateTime(now - _userActionsArchiveDepth);
         
         await removeContext.UserActions
             .Where(d => d.EnterpriseTime < removeBefore)

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using TelreRex.Enterprise.Storage.EF;
 using TelreRex.Enterprise.Storage.Entities;
-using TelreRex.Utils;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -19,7 +17,7 @@ namespace TelreRex.Enterprise.Storage
     public abstract partial class BaseImplementationStorage : IStorage
     {
 
-        public async Task<bool> SetAnalyticsServerAddress(AnalyticsServerId serverId, IServerConfigurationReporter reporter, ServerAddress newServerAddress, CancellationToken cancellationToken)
+        public async Task<bool> TryUpdateUriAsync(AnalyticsServerId serverId, ServerAddress newServerAddress, IServerConfigurationReporter reporter, CancellationToken cancellationToken)
         {
             AnalyticsServerConfigurationDTO? rec;
 
@@ -48,7 +46,7 @@ namespace TelreRex.Enterprise.Storage
             return true;
         }
 
-        public async Task<bool> CreateOrUpdateUser(UserId userId, ICreateOrUpdateUserReporter reporter, UserPropertiesUpdateRequest userProperties, CancellationToken cancellationToken)
+        public async Task<bool> TryUpdateUserAsync(UserId userId, UserPropertiesUpdateRequest userProperties, ICreateOrUpdateUserReporter reporter, CancellationToken cancellationToken)
         {
             await using (var context = this.GetContext())
             {
@@ -65,8 +63,7 @@ namespace TelreRex.Enterprise.Storage
 
                 if (userProperties.Password != null)
                 {
-                    Hash passwordHash = default;
-                    if (!this.GuardantService.TryCalcPasswordHash(userProperties.Password, reporter, ref passwordHash))
+                    if (!this.GuardantService.TryCalcPasswordHash(userProperties.Password, reporter, out var passwordHash))
                     {
                         return false;
                     }
@@ -88,7 +85,7 @@ namespace TelreRex.Enterprise.Storage
                     userDto.ForbidSnapshots = MethodsHelper.ChangedOrNotValueMethod(ref isChangedSecurityLocal, userDto.ForbidSnapshots, localSecurity?.ForbidSnapshots);
                 }
 
-                if (!await this.SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserLoginDuplicated(), cancellationToken))
+                if (!await this.SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserWithTheSameNameAlreadyExist(userProperties.Login!), cancellationToken))
                 {
                     return false;
                 }
@@ -106,7 +103,7 @@ namespace TelreRex.Enterprise.Storage
             }
         }
 
-        public async Task<bool> CreateOrUpdateUserGroup(UserGroupId groupId, ICreateOrUpdateUserGroupReporter reporter, UserGroupProperties properties, CancellationToken cancellationToken)
+        public async Task<bool> TryUpdateUserGroupAsync(UserGroupId groupId, UserGroupProperties properties, ICreateOrUpdateUserGroupReporter reporter, CancellationToken cancellationToken)
         {
             await using (var context = this.GetContext())
             {
@@ -122,7 +119,7 @@ namespace TelreRex.Enterprise.Storage
                     groupDTO.Name = properties.GroupName;
                 }
 
-                if (!await this.SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserGroupNameDuplicated(), cancellationToken))
+                if (!await this.SaveChangesAnd(CheckUniqueViolation, context, () => reporter.UserGroupWithTheSameNameAlreadyExist(properties.GroupName), cancellationToken))
                 {
                     return false;
                 }

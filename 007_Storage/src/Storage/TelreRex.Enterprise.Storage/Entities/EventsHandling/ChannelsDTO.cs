@@ -10,6 +10,7 @@ public abstract class ChannelsDTO
     public Guid TriggerId { get; set; }
     public string ServerId { get; set; } = string.Empty;
     public byte[] ChannelIndices { get; set; } = [];
+    public string Discriminator { get; set; }
 }
 
 public class AnalyticsServerChannelsDTO : ChannelsDTO

@@ -18,6 +18,7 @@ public abstract class HandlingEventHistoryDTO
     public TriggerDTO Trigger { get; init; }
 
     public List<HistoryActionBaseDTO> Actions { get; init; } = [];
+    public string Discriminator { get; init; }
 }
 
 public class AnalyticsServerHandlingEventHistoryDTO : HandlingEventHistoryDTO

@@ -10,6 +10,7 @@ namespace TelreRex.Enterprise.Storage;
 
 public abstract partial class BaseImplementationStorage : IStorage
 {
+#if OUT_OF_BUILD // alternate (another signature, no reporter); the copy built is Domain.Storage/Src/BaseImplementationStorage.cs GetRolesAsync
     #region Users
 
     public async Task<IReadOnlyList<RoleDescription>> GetRolesAsync(
@@ -31,10 +32,11 @@ public abstract partial class BaseImplementationStorage : IStorage
     }
 
     #endregion
+#endif
 
     #region Channels reserving
 
-    public async Task<IReadOnlyList<ReservingChannelDescription>> GetReservingChannelsFrom(
+    public async Task<IReadOnlyList<ReservingChannelDescription>> GetReservingChannelsDescriptionsAsync(
         VideoServerId videoServerId,
         IRepositoryReporter? reporter,
         CancellationToken cancellationToken)
@@ -54,7 +56,7 @@ public abstract partial class BaseImplementationStorage : IStorage
         return results;
     }
 
-    public async Task RemoveActualReservationRecordAsync(
+    public async Task EndReservingRecordAsync(
         ChannelId<VideoServerId> reservedChannel,
         ChannelId<VideoServerId> backupChannel,
         DateTime ownTime,
@@ -85,7 +87,7 @@ public abstract partial class BaseImplementationStorage : IStorage
             {
                 ReservationHistoryDTO reservingChannel = reservedChannels[0];
 
-                Period period = LocalDateTime.FromDateTime(ownTime) - reservingChannel.OwnStartTime;
+                Period period = Period.Between(reservingChannel.OwnStartTime, LocalDateTime.FromDateTime(ownTime), PeriodUnits.AllTimeUnits);
 
                 if (period.ToDuration() > Duration.Zero)
                 {
