@@ -5,8 +5,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-PG_PORT=55432
-PG_DIR=/tmp/telrerex-tests-pg
+PG_PORT=${PG_PORT:-55432}
+PG_DIR=${PG_DIR:-/tmp/telrerex-tests-pg}
 export TELREREX_TEST_DB_HOST=127.0.0.1 TELREREX_TEST_DB_PORT=$PG_PORT TELREREX_TEST_DB_USER=telrerex TELREREX_TEST_DB_PASSWORD=telrerex
 
 as_root() { if [ "$(id -u)" = 0 ]; then "$@"; else sudo "$@"; fi; }
