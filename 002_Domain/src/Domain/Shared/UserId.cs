@@ -15,4 +15,6 @@ public readonly record struct UserId(Guid InternalId)
     }
 
     public override string ToString() => InternalId.ToString();
+
+    public static implicit operator UserId(TelreRex.Messaging.UserGuid id) => new(id.Value);
 }

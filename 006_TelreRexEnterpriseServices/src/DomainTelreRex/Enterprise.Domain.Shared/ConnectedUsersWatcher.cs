@@ -1,6 +1,4 @@
 using TelreRex.Enterprise.Commons;
-using TelreRex.Enterprise.Domain.Commons;
-using TelreRex.Enterprise.Domain.Exceptions;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;
@@ -267,7 +265,7 @@ public sealed class ConnectedUsersWatcher: IConnectedUsersWatcher
                 .Where(x => !x.IsExternal)
                 .Select(client =>
                 {
-                    if (!_server.Security.Users.TryGetUserById(client.UserID, out TelreRexUser? user, out _))
+                    if (!_server.Security.Users.TryGetUserById(client.UserID, out TelreRexUser? user, out var _))
                         return null;
 
                     return new UserWithIp<string>(user.Login, HostIPToAddress(client.HostIP));

@@ -75,7 +75,7 @@ public abstract class RolesPermissionsWatcher<TId, TPermissions> : IHostedServic
         if (newPermissions is not null && !newPermissions.Equals(previouslySentPermissions))
         {
             _usersMap.TryUpdate(userIdentity.Id, serverId, newPermissions);
-            UserPermissionsSender.SendPermissionsAsync(userIdentity, serverId, newPermissions, cancellationToken);
+            await UserPermissionsSender.SendPermissionsAsync(userIdentity, serverId, newPermissions, cancellationToken);
         }
     }
 

@@ -1,6 +1,4 @@
 using TelreRex.Enterprise.Domain.Infrastructure;
-using TelreRex.Enterprise.Domain.Servers;
-using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 
 using System.Collections.Concurrent;

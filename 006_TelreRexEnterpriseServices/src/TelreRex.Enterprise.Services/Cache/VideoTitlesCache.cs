@@ -1,6 +1,5 @@
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Networking;
 
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;

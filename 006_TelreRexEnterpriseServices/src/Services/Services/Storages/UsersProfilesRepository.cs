@@ -1,5 +1,4 @@
 using TelreRex.Enterprise.Domain.Infrastructure;
-using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
 

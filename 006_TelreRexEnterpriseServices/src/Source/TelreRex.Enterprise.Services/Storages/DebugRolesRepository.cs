@@ -23,7 +23,7 @@ public class DebugRolesRepository : IRolesRepository
     public event Action CacheUpdated { add { } remove { } }
 
     public RolesRepositoryCapabilities Capabilities { get; } =
-        new(false, false, false, false, false, false);
+        RolesRepositoryCapabilities.None;
 
     private DebugServersRepository ServersRepository { get; }
 

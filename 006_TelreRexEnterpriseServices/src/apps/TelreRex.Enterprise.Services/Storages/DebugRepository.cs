@@ -22,7 +22,7 @@ namespace TelreRex.Enterprise.Services.Storages
         private readonly VideoServerConfiguration _server200Configuration;
         private readonly byte[] _server200PublicKey = new byte[65];
 
-        public RepositoryCapabilities Capabilities { get; } = new(false, false, false, false);
+        public RepositoryCapabilities Capabilities { get; } = RepositoryCapabilities.None;
 
         event Action<VideoServerId, VideoServerConfiguration> IServersConfigurationRepository<VideoServerId, VideoServerConfiguration, VideoServerIdentity>.ServerAdded
         {
@@ -223,7 +223,7 @@ namespace TelreRex.Enterprise.Services.Storages
 
         readonly UserGroupDescription _group;
 
-        public UserRepositoryCapabilities Capabilities { get; } = new(false, false, false, false, false);
+        public UserRepositoryCapabilities Capabilities { get; } = UserRepositoryCapabilities.None;
 
         static readonly UserTreeNode EmptyResult = new(null, new List<UserDescription>(), new List<UserGroupDescription>());
         public Task<UserTreeNode> GetTreeItemAsync(UserGroupId? groupId, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
@@ -309,19 +309,19 @@ namespace TelreRex.Enterprise.Services.Storages
 
         public Task<UserGroupDescription?> TryAddUserGroupAsync(string name, UserGroupId? parentGroupId, ICreateOrUpdateUserGroupReporter reporter, CancellationToken cancellationToken)
         {
-            reporter.NotImplemented(nameof(IUsersConfigurationRepository.TryAddUserGroupAsync));
+            reporter.NotImplemented(nameof(IUsersRepository.TryAddUserGroupAsync));
             return Task.FromResult<UserGroupDescription?>(null);
         }
 
         public Task<bool> TryUpdateUserGroupAsync(UserGroupId groupId, UserGroupProperties properties, ICreateOrUpdateUserGroupReporter reporter, CancellationToken cancellationToken)
         {
-            reporter.NotImplemented(nameof(IUsersConfigurationRepository.TryUpdateUserGroupAsync));
+            reporter.NotImplemented(nameof(IUsersRepository.TryUpdateUserGroupAsync));
             return Task.FromResult(false);
         }
 
         public Task<bool> TryDeleteUserGroupAsync(UserGroupId groupId, IDeleteUserGroupReporter reporter, CancellationToken cancellationToken)
         {
-            reporter.NotImplemented(nameof(IUsersConfigurationRepository.TryDeleteUserGroupAsync));
+            reporter.NotImplemented(nameof(IUsersRepository.TryDeleteUserGroupAsync));
             return Task.FromResult(false);
         }
 
@@ -332,7 +332,7 @@ namespace TelreRex.Enterprise.Services.Storages
 
         public Task<IEnumerable<TreeItem<Entity>>> GetUsersByNameAsync(string filter, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
         {
-            reporter.NotImplemented(nameof(IUsersConfigurationRepository.GetUsersByNameAsync));
+            reporter.NotImplemented(nameof(IUsersRepository.GetUsersByNameAsync));
             return Task.FromResult(Enumerable.Empty<TreeItem<Entity>>());
         }
 
@@ -343,7 +343,7 @@ namespace TelreRex.Enterprise.Services.Storages
 
         public Task<bool> TryMoveUserToGroupAsync(UserId userId, UserGroupId groupId, IMoveUserToGroupReporter reporter, CancellationToken cancellationToken)
         {
-            reporter.NotImplemented(nameof(IUsersConfigurationRepository.TryMoveUserToGroupAsync));
+            reporter.NotImplemented(nameof(IUsersRepository.TryMoveUserToGroupAsync));
             return Task.FromResult(false);
         }
     }

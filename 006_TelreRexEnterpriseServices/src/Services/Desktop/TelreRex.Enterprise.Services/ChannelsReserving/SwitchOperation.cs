@@ -1,9 +1,6 @@
 using TelreRex.Enterprise.Commons;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
-using TelreRex.Enterprise.Domain.Servers;
-using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.System;
 
 using Microsoft.Extensions.Logging;
 
