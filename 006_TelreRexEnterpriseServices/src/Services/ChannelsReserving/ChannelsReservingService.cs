@@ -141,11 +141,13 @@ namespace TelreRex.Enterprise.Services.ChannelsReserving
                 .Select(r => new SwitchOperation(r.ReservedChannel, r.BackupChannel, services))
                 .ToList();
 
-            return Task.FromResult(
-                new ChannelsReservingService(
-                    services,
-                    config,
-                    existingOperations));
+            var service = new ChannelsReservingService(
+                services,
+                config,
+                existingOperations);
+            service.UpdateConfig(config.ChannelsToReserve);
+            service.UpdateConfig(config.BackupServers);
+            return Task.FromResult(service);
         }
         /// <summary>
         /// Dispose service

@@ -107,7 +107,7 @@ internal sealed class BackupChannelsMap : IDisposable
         {
             lock (_licensesCheckCriticalSection)
             {
-                var occupiedCount = _map.Values.Select(x => x.Channels).Count(x => x.Values.Contains(true));
+                var occupiedCount = _map.Values.Sum(x => x.Channels.Count);
                 if (GuardantService.Instance.ChannelReservingLicensesCachedValue > (uint)occupiedCount)
                 {
                     foreach (var (serverId, backupState) in _map)

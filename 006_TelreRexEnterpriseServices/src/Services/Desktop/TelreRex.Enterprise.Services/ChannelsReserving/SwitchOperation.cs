@@ -91,7 +91,7 @@ namespace TelreRex.Enterprise.Services.ChannelsReserving
 
         public void Start()
         {
-            if(_runTask is { })
+            if(_runTask is { IsCompleted: false })
             {
                 return;
             }
