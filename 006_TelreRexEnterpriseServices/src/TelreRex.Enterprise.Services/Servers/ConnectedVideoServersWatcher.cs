@@ -208,6 +208,7 @@ public sealed class ConnectedVideoServersWatcher
     private void ListenerOnConnectionReceived(UplinkServersListener listener, UplinkConnection connection)
     {
         _logger.ConnectionReceived(connection.Inn, connection.RemoteHost, connection.RemotePort, connection.Title);
+        _lastErrors.RemoveErrors(connection.Inn);
         if (_servers.ContainsKey(connection.Inn))
             _logger.ConnectionConflict(connection.Inn, connection.RemoteHost, connection.RemotePort, connection.Title);
 
