@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -12,7 +11,6 @@ using AdStorage.Tools;
 using TelreRex.Enterprise.Commons;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Tools;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using Novell.Directory.Ldap;
 
@@ -196,7 +194,7 @@ internal class UserPermissionsReaderWriter : IDisposable
 
         var groupFilter = FiltersBuilder.BuildGroupFilter();
 
-        return RequestWithExceptionsHandling(
+        return RequestWithExceptionsHandling<UserTreeNode>(
             async () =>
             {
                 var group = await GetGroupByIdAsync(groupId, reporter, cancellationToken);
@@ -1031,7 +1029,7 @@ internal class UserPermissionsReaderWriter : IDisposable
         public static RolePermissionsDTO<VideoServerPermissionsDTO> ReadRolePermissionsForVideoServers(
             LdapEntry ldapEntry)
         {
-            return ReadRolePermissions(ldapEntry, VideoServersPermissions,
+            return ReadRolePermissions<VideoServerPermissionsDTO>(ldapEntry, VideoServersPermissions,
                 (roleIdentity, serversPermissions) => new RolePermissionsDTO<VideoServerPermissionsDTO>(roleIdentity, serversPermissions));
         }
 
@@ -1043,7 +1041,7 @@ internal class UserPermissionsReaderWriter : IDisposable
         public static RolePermissionsDTO<AnalyticsServerPermissionsDTO> ReadRolePermissionsForAnalyticsServers(
             LdapEntry ldapEntry)
         {
-            return ReadRolePermissions(ldapEntry, AnalyticsServersPermissions,
+            return ReadRolePermissions<AnalyticsServerPermissionsDTO>(ldapEntry, AnalyticsServersPermissions,
                 (roleIdentity, serversPermissions) => new RolePermissionsDTO<AnalyticsServerPermissionsDTO>(roleIdentity, serversPermissions));
         }
 

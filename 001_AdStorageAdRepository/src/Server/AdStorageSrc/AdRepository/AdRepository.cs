@@ -56,7 +56,7 @@ public partial class AdUsersRepository : IUsersRepository, IRolesRepository, IDi
     }
 
     public static async Task<AdUsersRepository> CreateAsync(DomainConfiguration configuration, TimeSpan cacheRefreshPeriod,
-        IUserGroupOperationReporter reporter, ILdapLogger logger, CancellationToken cancellationToken)
+        IUserGroupOperationReporter reporter, ILdapLogger logger, CancellationToken cancellationToken = default)
     {
         var ldapClient = UserPermissionsReaderWriter.Create(configuration, logger);
 
