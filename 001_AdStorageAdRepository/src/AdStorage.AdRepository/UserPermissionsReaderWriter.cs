@@ -930,7 +930,7 @@ internal class UserPermissionsReaderWriter : IDisposable
         {
             AccountName, ObjectGuid, 
             MemberOf,  Member, 
-            DomProfile, DomUseAuthServer
+            DomProfile, DomUseAuthServer, DomSubjectProperties
         };
 
         public static RoleGraphEntry ReadRoleFullInfo(LdapEntry ldapEntry, LdapConnection ldapConnection,
@@ -1095,7 +1095,7 @@ internal class UserPermissionsReaderWriter : IDisposable
 
         public static string[] ReadUserOrGroupAttributes => new[]
         {
-            ObjectGuid, AccountName, GroupName, ObjectClass, ObjectCategory
+            ObjectGuid, AccountName, GroupName, ObjectClass, ObjectCategory, DomProfile
         };
 
         public static Entity ReadUserOrGroup(LdapEntry ldapEntry, string domainName)
