@@ -3,7 +3,7 @@ using TelreRex.Enterprise.Domain.Shared;
 namespace TelreRex.Enterprise.Domain.UsersConfig;
 
 /// <summary>
-/// Репортер операции над одной ролью поверх репортера операции над ролями: RoleNotFound() сообщает идентификатор роли
+/// Отчеты операции над одной ролью, переданные отчету операции над ролями: RoleNotFound() - RoleNotFound(roleId)
 /// </summary>
 public sealed class RoleOperationReporterWrapper : IRoleOperationReporter
 {
@@ -19,8 +19,8 @@ public sealed class RoleOperationReporterWrapper : IRoleOperationReporter
     public void Dispose() { }
     public void RoleNotFound() => _reporter.RoleNotFound(_roleId);
     public void OperationCanceled() => _reporter.OperationCanceled();
-    public void UnknownError(Exception ex) => _reporter.UnknownError(ex);
     public void NotImplemented(string operationDescription = "") => _reporter.NotImplemented(operationDescription);
+    public void UnknownError(Exception ex) => _reporter.UnknownError(ex);
     public void UnsupportedType(Type type) => _reporter.UnsupportedType(type);
     public void UnsupportedEnumValue(object value) => _reporter.UnsupportedEnumValue(value);
     public void ConnectionClosed(Exception ex) => _reporter.ConnectionClosed(ex);
