@@ -1,5 +1,4 @@
 using Microsoft.IdentityModel.Tokens;
-using TelreRex.Enterprise.Api.Infrastructure.Claim;
 using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Connection;

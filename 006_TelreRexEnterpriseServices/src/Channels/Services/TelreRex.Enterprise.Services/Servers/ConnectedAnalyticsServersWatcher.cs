@@ -4,13 +4,13 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TelreRex.Analytics.SDK;
 using TelreRex.Analytics.SDK.Http;
+using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Shared.Enumeration;
 using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Services.Cache;
@@ -621,7 +621,7 @@ public class ConnectedAnalyticsServersWatcher
 
         var serverIdentity = new AnalyticsServerIdentity(id, context.Description.Address, context.Description.Name);
         var args = new ServersListChangedArgs<ServerIdentity<AnalyticsServerId>>(
-            ServersListChangedAction.ServerConnected, serverIdentity);
+            ServersListChangedAction.Add, serverIdentity);
         ServersListChanged?.Invoke(this, args);
     }
 
@@ -631,7 +631,7 @@ public class ConnectedAnalyticsServersWatcher
         {
             var serverIdentity = new AnalyticsServerIdentity(id, context.Description.Address, context.Description.Name);
             var args = new ServersListChangedArgs<ServerIdentity<AnalyticsServerId>>(
-                ServersListChangedAction.ServerDisconnected, serverIdentity);
+                ServersListChangedAction.Remove, serverIdentity);
             ServersListChanged?.Invoke(this, args);
         }
     }
