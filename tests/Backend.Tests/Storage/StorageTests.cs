@@ -33,7 +33,7 @@ public partial class StorageTests
     private static DataBaseConfiguration Config(string dataBase) => new(dataBase, Env("USER", "telrerex"), Env("PASSWORD", "telrerex"),
         int.Parse(Env("PORT", "55432")), Env("HOST", "127.0.0.1"), false, false);
 
-    private static async Task<(StorageService Storage, string DataBase)> CreateAsync([CallerMemberName] string test = "")
+    internal static async Task<(StorageService Storage, string DataBase)> CreateAsync([CallerMemberName] string test = "")
     {
         var dataBase = $"{test.ToLowerInvariant()[..Math.Min(test.Length, 28)]}_{Guid.NewGuid():N}";
         var storage = new StorageService(Config(dataBase), GuardantService.Instance, NullLoggerFactory.Instance);
