@@ -1,5 +1,4 @@
 using TelreRex.Enterprise.Domain.Infrastructure;
-using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
 
