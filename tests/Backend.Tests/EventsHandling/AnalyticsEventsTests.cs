@@ -196,12 +196,16 @@ public sealed class AnalyticsEventsTests : IAsyncLifetime
         Assert.IsType<EventEscalated>(firstNotifications.Current);
         Assert.Equal([@event.Id], dispatcher.GetHistoryFor(second.Id, 10).Select(e => e.Id));
 
+        using var reporter = HandlingReporters.CreateEventsHandlingReporter(@event.Id, first.Id, errors);
+        Assert.True(dispatcher.CaptureEvent(@event.Id, first, reporter));
+        Assert.True(dispatcher.SetEventHandled(@event.Id, first with { UserName = new("", "renamed guard") }, "checked", reporter)); // known by his id
+        Assert.Empty(dispatcher.GetHistoryFor(second.Id, 10));
         HandlingEventHistory<AnalyticsServerId>? history = null;
-        for (var i = 0; i < 50 && history?.Actions.Count is not 1; i++, await Task.Delay(100))
+        for (var i = 0; i < 50 && history?.Actions.Count is not 3; i++, await Task.Delay(100))
             history = (HandlingEventHistory<AnalyticsServerId>?)await storage.TryGetEvent(@event.Id, Reporters.CreateEventsHandlingHistoryReporter(errors), Ct);
         Assert.Equal((new ChannelId<AnalyticsServerId>(_server.Id, 2), new AnalyticsEventKind("motion"), "{\"speed\":3}", new TriggerIdentity(trigger.Id, "Motion")),
             (history!.ChannelId, history.EventKind, history.EventArgs, history.Trigger));
-        Assert.IsType<EventEscalatedAction>(Assert.Single(history.Actions));
+        Assert.Equal([typeof(EventEscalatedAction), typeof(EventCapturedAction), typeof(EventHandledAction)], history.Actions.Select(a => a.GetType()));
         Assert.False(errors.HasErrors);
         await service.StopAsync(Ct);
     }

@@ -1324,7 +1324,7 @@ public class HandlingEventsDispatcher : IAsyncDisposable
                     return true;
 
                 case State.Captured: 
-                    if (user == @operator)
+                    if (user.Id == @operator?.Id)
                     {
                         return true;
                     }
@@ -1360,7 +1360,7 @@ public class HandlingEventsDispatcher : IAsyncDisposable
         
         private static bool IsOperatorTheSame(UserIdentity? @operator, UserIdentity user, State state, IEventsHandlingReporter reporter)
         {
-            if (@operator == user)
+            if (@operator?.Id == user.Id)
             {
                 return true;
             }
