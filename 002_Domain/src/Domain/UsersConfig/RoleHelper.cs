@@ -46,6 +46,17 @@ public static class RoleHelper
         return users.ToList();
     }
 
+    /// <returns>The roles' local security restrictions joined (any role's restriction holds), none when no role is found</returns>
+    public static async Task<SubjectLocalSecurity> GetComposedLocalSecurityOrDefaultAsync(IRolesRepository repository,
+        IEnumerable<RoleId> roleIds, IRolesOperationReporter reporter, CancellationToken cancellationToken)
+    {
+        var security = new SubjectLocalSecurity(false, false, false, false, false);
+        foreach (var roleId in roleIds)
+            if (await repository.TryGetRoleAsync(roleId, new RoleOperationReporterWrapper(roleId, reporter), cancellationToken) is { } role)
+                security = SubjectPropertiesHelper.Compose(security, role.Properties.LocalSecurity);
+        return security;
+    }
+
     private static async Task<SearchResult?> TrySearchAsync(IRolesRepository repository, UserId userId,
         Func<RoleDescription, bool> match, ISearchAllRolesForUserReporter reporter, CancellationToken cancellationToken)
     {

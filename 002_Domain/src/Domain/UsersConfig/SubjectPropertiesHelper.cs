@@ -13,6 +13,16 @@ public static class SubjectPropertiesHelper
         request.ForbidSettings ?? security.ForbidSettings);
 
     /// <summary>
+    /// Local security restrictions of both (a restriction of either holds)
+    /// </summary>
+    public static SubjectLocalSecurity Compose(SubjectLocalSecurity first, SubjectLocalSecurity second) => new(
+        first.PutWatermark || second.PutWatermark,
+        first.ForbidSnapshots || second.ForbidSnapshots,
+        first.ForbidArchiveExport || second.ForbidArchiveExport,
+        first.ForbidReports || second.ForbidReports,
+        first.ForbidSettings || second.ForbidSettings);
+
+    /// <summary>
     /// Свойства с примененными изменениями (null — без изменений)
     /// </summary>
     public static SubjectProperties With(SubjectProperties properties, SubjectPropertiesUpdateRequest? request) => new(

@@ -14,6 +14,7 @@ using Microsoft.FeatureManagement.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
 using AnalyticsEventTrigger = TelreRex.Enterprise.SDK.API.EventsHandlingConfigApi.AnalyticsEventTrigger;
 using RoleEntry = TelreRex.Enterprise.SDK.API.EventsHandlingConfigApi.RoleEntry;
+using Group = TelreRex.Enterprise.SDK.API.EventsHandlingConfigApi.Group;
 
 namespace TelreRex.Enterprise.Api.EventsHandling
 {

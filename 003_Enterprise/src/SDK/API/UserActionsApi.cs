@@ -1,5 +1,7 @@
 using System.Text.Json.Serialization;
 using TelreRex.Enterprise.Domain.Shared;
+using TelreRex.Enterprise.SDK.API.VideoServersApi;
+using TelreRex.Enterprise.SDK.Models.PermissionsApi;
 
 namespace TelreRex.Enterprise.SDK.API.UserActionsApi;
 
@@ -52,6 +54,49 @@ public sealed record UserTookSnapshootActionFilter(VideoServerId ServerId, IRead
     : UserActionFilter;
 
 /// <summary>
-/// A user action found (its kinds come with the converter from the domain actions).
+/// A user action found, with the titles of its server, channels, pins and events where known.
 /// </summary>
-public abstract record UserAction;
+[JsonPolymorphic]
+[JsonDerivedType(typeof(UserFailedToLoginAction), nameof(UserFailedToLoginAction))]
+[JsonDerivedType(typeof(UserLoggedInAction), nameof(UserLoggedInAction))]
+[JsonDerivedType(typeof(UserLoggedOutAction), nameof(UserLoggedOutAction))]
+[JsonDerivedType(typeof(UserWatchedChannelsInRealtimeAction), nameof(UserWatchedChannelsInRealtimeAction))]
+[JsonDerivedType(typeof(UserWatchedChannelsInArchiveAction), nameof(UserWatchedChannelsInArchiveAction))]
+[JsonDerivedType(typeof(UserExportedChannelsAction), nameof(UserExportedChannelsAction))]
+[JsonDerivedType(typeof(UserControlledCameraAction), nameof(UserControlledCameraAction))]
+[JsonDerivedType(typeof(UserSwitchedOutPinAction), nameof(UserSwitchedOutPinAction))]
+[JsonDerivedType(typeof(UserRanEventAction), nameof(UserRanEventAction))]
+[JsonDerivedType(typeof(UserGotServersLogAction), nameof(UserGotServersLogAction))]
+[JsonDerivedType(typeof(UserTookSnapshootAction), nameof(UserTookSnapshootAction))]
+public abstract record UserAction
+{
+    public DateTime Timestamp { get; init; }
+    public VideoServerDescription Server { get; init; } = null!;
+    public UserId? UserId { get; init; }
+    public string UserName { get; init; } = "";
+    public string UserAddress { get; init; } = "";
+}
+
+public sealed record WatchedChannelDescription(uint Index, string? Title, bool HasAudio);
+
+public sealed record UserFailedToLoginAction : UserAction;
+
+public sealed record UserLoggedInAction : UserAction;
+
+public sealed record UserLoggedOutAction : UserAction;
+
+public sealed record UserWatchedChannelsInRealtimeAction(IReadOnlyList<WatchedChannelDescription> Channels) : UserAction;
+
+public sealed record UserWatchedChannelsInArchiveAction(TimeRange Range, IReadOnlyList<WatchedChannelDescription> Channels) : UserAction;
+
+public sealed record UserExportedChannelsAction(TimeRange Range, IReadOnlyList<WatchedChannelDescription> Channels) : UserAction;
+
+public sealed record UserControlledCameraAction(ChannelDescription Channel) : UserAction;
+
+public sealed record UserSwitchedOutPinAction(ChannelDescription Channel, uint Pin, string? PinName, bool State) : UserAction;
+
+public sealed record UserRanEventAction(int EventId, string? EventName) : UserAction;
+
+public sealed record UserGotServersLogAction(TimeRange Range) : UserAction;
+
+public sealed record UserTookSnapshootAction(ChannelDescription Channel, DateTime SnapshootTime, string Description) : UserAction;

@@ -257,7 +257,7 @@ class NotificationsSubscriptionForClient : NotificationsSubscription
     {
         if (!_roleIds.Contains(role.Description.Identity.Id) &&
             !role.Users.Any(u => u.Id == UserId) &&
-            !role.ChildRoles.Any(r => _roleIds.Contains(r.Id)))
+            !role.Members.Any(r => _roleIds.Contains(r.Id)))
             return;
 
         UpdateUserRolesList();

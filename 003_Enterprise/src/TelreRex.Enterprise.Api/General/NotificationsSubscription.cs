@@ -7,14 +7,12 @@ using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Api.Infrastructure;
 using TelreRex.Enterprise.Commons;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Servers.Permissions;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.Security;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.SDK.API.UsersApi;
 using TelreRex.Enterprise.SDK.Models.LocalSecurityApi;
 using UserLocalSecurity = TelreRex.Enterprise.SDK.API.UsersApi.UserLocalSecurity;
 
@@ -144,7 +142,7 @@ abstract class NotificationsSubscription : IAsyncDisposable
 		using var rolesSearchReporter = reportersFactory.CreateSearchAllRolesForUserReporter();
 
 		var roleIds =
-			await rolesRepository.TryGetAllRolesForUserAsync(userId, rolesSearchReporter, cancellationToken);
+			await RoleHelper.TryGetAllRolesForUserAsync(rolesRepository, userId, rolesSearchReporter, cancellationToken);
 		if (roleIds == null)
 			return Array.Empty<RoleId>();
 		return roleIds.Select(r => r.Id).ToList();

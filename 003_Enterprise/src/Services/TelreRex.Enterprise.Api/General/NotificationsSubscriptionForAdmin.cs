@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Mvc;
 using TelreRex.Enterprise.Api.Infrastructure;
 using TelreRex.Enterprise.Api.UsersConfig.Converters;
 using TelreRex.Enterprise.Commons;
@@ -11,8 +10,6 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.Security;
 using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.SDK.API.StatusApi;
-using TelreRex.Enterprise.SDK.API.UsersApi;
 using TelreRex.Enterprise.SDK.Core;
 using TelreRex.Enterprise.SDK.Models;
 using System;

@@ -15,8 +15,6 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.EventsHandling;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.SDK.API.EventsHandlingHistoryApi;
-using TelreRex.Enterprise.SDK.API.UsersApi;
-using TelreRex.Enterprise.SDK.RequestHandler;
 using Swashbuckle.AspNetCore.Annotations;
 using HandlingEventKind = TelreRex.Enterprise.SDK.API.EventsHandlingHub.HandlingEventKind;
 using UserDescription = TelreRex.Enterprise.SDK.API.UsersApi.UserDescription;
@@ -117,10 +115,10 @@ public sealed class HistoryController : ControllerBase
                     {
                         switch (action)
                         {
-                            case HandlingEventKind.FalseMarked:
+                            case HandlingEventKind.MarkedAsFalse:
                                 actionFilterBuilder.IncludeFalse();
                                 break;
-                            case HandlingEventKind.DoubleMarked:
+                            case HandlingEventKind.MarkedAsDouble:
                                 actionFilterBuilder.IncludeDouble();
                                 break;
                             case HandlingEventKind.Captured:
@@ -129,16 +127,16 @@ public sealed class HistoryController : ControllerBase
                             case HandlingEventKind.Released:
                                 actionFilterBuilder.IncludeReleased();
                                 break;
-                            case HandlingEventKind.Process:
+                            case HandlingEventKind.Processing:
                                 actionFilterBuilder.IncludeProcess();
                                 break;
                             case HandlingEventKind.Handled:
                                 actionFilterBuilder.IncludeHandled();
                                 break;
-                            case HandlingEventKind.ExpireRelease:
+                            case HandlingEventKind.Expired:
                                 actionFilterBuilder.IncludeReleaseBecauseOfExpired();
                                 break;
-                            case HandlingEventKind.Escalate:
+                            case HandlingEventKind.Escalated:
                                 actionFilterBuilder.IncludeEscalated();
                                 break;
                             default:
@@ -218,7 +216,7 @@ public sealed class HistoryController : ControllerBase
     {
         IAsyncEnumerable<HistoryActionBase> ConvertActionsAsync()
         {
-            return history.Actions.ToAsyncEnumerable().SelectAwait(a => ConvertAsync(a, getUserAsync, reporter, cancellationToken));
+            return history.Actions.ToAsyncEnumerable().Select((a, ct) => ConvertAsync(a, getUserAsync, reporter, ct));
         }
 
         List<HistoryActionBase> convertedActions;
