@@ -1,10 +1,8 @@
-using Asp.Versioning;
 using Asp.Versioning.ApiExplorer;
 using AdStorage;
 using AdStorage.AdRepository;
 using Guardant;
 using Microsoft.AspNetCore;
-using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authentication.Negotiate;
 using Microsoft.AspNetCore.Authorization.Infrastructure;
 using Microsoft.AspNetCore.Builder;
@@ -17,42 +15,28 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.FeatureManagement;
 using TelreRex.Enterprise.Api.EventsHandling;
-using TelreRex.Enterprise.Api.Infrastructure;
 using TelreRex.Enterprise.App.Metrics;
-using TelreRex.Enterprise.Api.Infrastructure.Serializers;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
 using TelreRex.Enterprise.Domain.EventsHandling;
 using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Reporters.Exceptions;
 using TelreRex.Enterprise.Domain.Servers.Config;
-using TelreRex.Enterprise.Domain.Servers.Drivers.AnalyticsServer;
-using TelreRex.Enterprise.Domain.Servers.Drivers.VideoServer;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.Domain.Users.Drivers;
 using TelreRex.Enterprise.Domain.UserActions;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.Localization;
-using TelreRex.Enterprise.Localization.AdUsers;
-using TelreRex.Enterprise.Localization.Reporters;
-using TelreRex.Enterprise.Localization.Reporters.ChannelsReserving;
 using TelreRex.Enterprise.Services;
 using TelreRex.Enterprise.Services.ChannelsReserving;
 using TelreRex.Enterprise.Services.EventsHandling;
 using TelreRex.Enterprise.Services.Servers;
-using TelreRex.Enterprise.Services.ServerSettings;
 using TelreRex.Enterprise.Services.Storages;
-using TelreRex.Enterprise.Services.Users;
 using TelreRex.Enterprise.Services.UsersActions;
 using TelreRex.Enterprise.Storage;
 using Prometheus;
-using Prometheus.SystemMetrics;
 using Serilog;
 using Serilog.Sinks.Elasticsearch;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using Topshelf;
@@ -60,7 +44,6 @@ using Topshelf.Runtime;
 using ErrorsMessages = TelreRex.Enterprise.Localization.Reporters.ErrorsMessages;
 
 namespace TelreRex.Enterprise.App;
-using TelreRex.Enterprise.Api;
 
 public partial class AuthService : SingleInstanceApplication
 {
@@ -137,7 +120,7 @@ public partial class AuthService : SingleInstanceApplication
 
         builder.ConfigureLogging(loggingConfiguration => loggingConfiguration.ClearProviders());
 
-        builder.UseSerilog((hostingContext, loggerConfiguration) =>
+        builder.ConfigureServices((hostingContext, services) => services.AddSerilog(loggerConfiguration =>
         {
             loggerConfiguration
                 .ReadFrom
@@ -160,7 +143,7 @@ public partial class AuthService : SingleInstanceApplication
                         }
                     );
             }
-        });
+        }));
 
         builder.ConfigureServices(ConfigureServices);
 
@@ -346,7 +329,7 @@ public partial class AuthService : SingleInstanceApplication
 
     private static IPEndPoint ReadDominationListenerEndpoint(IConfigurationSection section)
     {
-        IPAddress address = section.GetValue("Address", IPAddress.Any) ?? IPAddress.Any;
+        IPAddress address = section["Address"] is { } text ? IPAddress.Parse(text) : IPAddress.Any;
         int port = section.GetValue("Port", 8000);
         return new IPEndPoint(address, port);
     }

@@ -11,7 +11,7 @@ using System.Net;
 
 namespace TelreRex.Enterprise.Services.Users;
 
-public sealed class ConnectedUsersWatcher: IConnectedUsersWatcher
+public sealed class ConnectedUsersWatcher: IConnectedUsersWatcher, IHostedService
 {
     private readonly IReportersFactory _reportersFactory;
 

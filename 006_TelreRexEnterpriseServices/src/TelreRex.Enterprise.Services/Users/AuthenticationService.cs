@@ -15,7 +15,7 @@ public class AuthenticationService: IAuthenticationService
     
     public async Task<AuthenticatedUser<EnterpriseRoles>?> TryAuthenticateAsync(UserName name, string password, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {
-        if (name.IsApproximatelyEqual(_admin.Identity.UserName) && password == _adminPassword)
+        if (_adminPassword != "" && name.IsApproximatelyEqual(_admin.Identity.UserName) && password == _adminPassword)
         {
             return _admin;
         }

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 
 using TelreRex.Enterprise.Api.Infrastructure;
-using TelreRex.Enterprise.Domain.Base;
 using TelreRex.Enterprise.Domain.Infrastructure;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Shared;
@@ -85,7 +84,7 @@ public sealed class AuthController : ControllerBase
             }
 
         // Проверяем лицензию
-        if (user.Role == EnterpriseRoles.Administrator)
+        if (user.Role == EnterpriseRoles.Admin)
            {
             using IGuardantErrorReporter ruleReporter = _reportersFactory.CreateGuardantErrorReporter();
 

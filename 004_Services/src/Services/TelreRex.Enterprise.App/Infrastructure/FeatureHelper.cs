@@ -11,8 +11,8 @@ namespace TelreRex.Enterprise.App.Infrastructure
 		{
 			IAsyncEnumerable<string> definedFeatures = featureManager.GetFeatureNamesAsync();
 
-			return definedFeatures.AnyAwaitWithCancellationAsync((feature, cancel) => feature == featureName
-				? new ValueTask<bool>(featureManager.IsEnabledAsync(featureName, cancel))
+			return definedFeatures.AnyAsync((feature, cancel) => feature == featureName
+				? new ValueTask<bool>(featureManager.IsEnabledAsync(featureName))
 				: new ValueTask<bool>(false), cancellationToken);
 		}
 	}
