@@ -17,9 +17,6 @@ AD_BASE='DC=test,DC=local' AD_PASSWORD='Passw0rd!x'
 export TELREREX_TEST_AD_HOST=127.0.0.1 TELREREX_TEST_AD_PORT=389 TELREREX_TEST_AD_DOMAIN=TEST TELREREX_TEST_AD_BASE=$AD_BASE
 export TELREREX_TEST_AD_USER=Administrator TELREREX_TEST_AD_PASSWORD=$AD_PASSWORD
 
-as_root() { if [ "$(id -u)" = 0 ]; then "$@"; else sudo "$@"; fi; }
-as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
-
 stop_ad() {
     local pid
     pid=$(cat "$AD_DIR/run/samba.pid" 2>/dev/null) || return 0
@@ -28,24 +25,9 @@ stop_ad() {
 }
 trap stop_ad EXIT
 
-if ! ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1; then
-    as_root apt-get update
-    as_root env DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
-fi
-PG_BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
-
-if ! as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" status >/dev/null 2>&1; then
-    rm -rf "$PG_DIR"
-    mkdir -p "$PG_DIR"
-    if [ "$(id -u)" = 0 ]; then chown postgres:postgres "$PG_DIR"; fi
-    as_pg "$PG_BIN/initdb" -D "$PG_DIR" -U postgres --auth-local=trust --auth-host=scram-sha-256 --no-sync >/dev/null
-    as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" -l "$PG_DIR/server.log" -w \
-        -o "-c listen_addresses=127.0.0.1 -p $PG_PORT -k $PG_DIR -c fsync=off" start >/dev/null
-    trap 'stop_ad; as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" -m fast -w stop >/dev/null' EXIT
-fi
-as_pg "$PG_BIN/psql" -h "$PG_DIR" -p $PG_PORT -U postgres -d postgres -v ON_ERROR_STOP=1 -qc "DO \$\$ BEGIN
-    IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'telrerex') THEN
-        CREATE ROLE telrerex LOGIN CREATEDB PASSWORD 'telrerex'; END IF; END \$\$;"
+PG_FRESH=1
+source scripts/pg.sh
+if [ -n "$PG_STARTED" ]; then trap 'stop_ad; pg_stop' EXIT; fi
 
 # Samba AD DC (a DC left by an interrupted run from the same folder is stopped first)
 AD_PKGS="samba samba-ad-provision samba-dsdb-modules samba-vfs-modules ldap-utils openssl libldap-2.5-0"
