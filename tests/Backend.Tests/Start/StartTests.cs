@@ -1,5 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.SDK.API.StatusApi;
 using TelreRex.Enterprise.SDK.API.VersionInfoApi;
 using Xunit;
@@ -30,6 +35,13 @@ public class StartTests
         Assert.True(license.IsDemo); // the Guardant stand-in refuses the licence
         Assert.Equal((0u, 0u, 0u), (license.MaxChannelsCount, license.UsedChannelsCount, license.MaxReservedChannelsCount!.Value));
         Assert.NotEmpty(license.Errors);
+
+        using (var hub = await host.Client.PostAsync("hub/EventsHandling/negotiate?negotiateVersion=1", null))
+            Assert.Equal(HttpStatusCode.OK, hub.StatusCode);
+        var json = host.Services.GetRequiredService<IOptions<JsonOptions>>().Value.JsonSerializerOptions;
+        var ids = new Dictionary<RoleId, VideoServerId?> { [new(Guid.Empty)] = VideoServerId.Parse("0180101900AAAAAAAAAAAA") };
+        Assert.Equal("""{"00000000-0000-0000-0000-000000000000":"0180101900AAAAAAAAAAAA"}""", JsonSerializer.Serialize(ids, json));
+        Assert.Equal(ids, JsonSerializer.Deserialize<Dictionary<RoleId, VideoServerId?>>(JsonSerializer.Serialize(ids, json), json));
 
         var metrics = await anonymous.GetStringAsync("metrics");
         Assert.Contains("total_onlineUsers", metrics);

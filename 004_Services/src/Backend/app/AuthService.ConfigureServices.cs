@@ -44,11 +44,11 @@ public partial class AuthService
     {
         IConfiguration configuration = context.Configuration;
         _useSwagger = configuration.GetValue<bool>("UseSwagger");
-        bool isEnabled(string feature) => configuration.GetValue<bool>($"FeatureManagement:{feature}");
-        IReportersFactory reporters<T>(IServiceProvider provider) => ServiceReportersFactory<T>.Create(provider.GetRequiredService<ILoggerFactory>());
+        bool IsEnabled(string feature) => configuration.GetValue<bool>($"FeatureManagement:{feature}");
+        IReportersFactory Reporters<T>(IServiceProvider provider) => ServiceReportersFactory<T>.Create(provider.GetRequiredService<ILoggerFactory>());
 
         // Журнал до построения контейнера: для ключа токенов и схем входа, которые создаются здесь
-        ILoggerFactory loggerFactory = new SerilogLoggerFactory(new LoggerConfiguration().ReadFrom.Configuration(configuration).CreateLogger(), true);
+        ILoggerFactory loggerFactory = new SerilogLoggerFactory(new LoggerConfiguration().ReadFrom.Configuration(configuration).CreateLogger(), dispose: true);
         // Без домена (хранилище не AD и нет раздела LdapConnection) Negotiate работает без LDAP
         var domainConfiguration = new Lazy<DomainConfiguration>(() =>
             configuration["StorageScheme:Users"] != "AD" && !configuration.GetSection("LdapConnection").Exists()
@@ -124,13 +124,13 @@ public partial class AuthService
         services.AddSingleton<IUsersProfilesRepository, UsersProfilesRepository>();
         services.AddSingleton<IHubConnectionsManager, HubConnectionsManager>();
         services.AddSingleton(provider => new ServersPermissionsService(provider.GetRequiredService<IRolesRepository>(),
-            provider.GetRequiredService<ConnectedVideoServersWatcher>().TryGetLicenseApprovedChannelsCount, reporters<ServersPermissionsService>(provider)));
+            provider.GetRequiredService<ConnectedVideoServersWatcher>().TryGetLicenseApprovedChannelsCount, Reporters<ServersPermissionsService>(provider)));
         services.AddSingleton<IVideoServersPermissionsService>(provider => provider.GetRequiredService<ServersPermissionsService>());
         services.AddSingleton<IAnalyticsServersPermissionsService>(provider => provider.GetRequiredService<ServersPermissionsService>());
 
         // Серверы аналитики
         services.AddSingleton(provider => ActivatorUtilities.CreateInstance<ConnectedAnalyticsServersWatcher>(provider,
-            (Func<DateTime>)(() => DateTime.Now), jwtFactory, reporters<ConnectedAnalyticsServersWatcher>(provider)));
+            (Func<DateTime>)(() => DateTime.Now), jwtFactory, Reporters<ConnectedAnalyticsServersWatcher>(provider)));
         services.AddSingleton<IConnectedAnalyticsServersWatcher>(provider => provider.GetRequiredService<ConnectedAnalyticsServersWatcher>());
         services.AddSingleton(provider => provider.GetRequiredService<ConnectedAnalyticsServersWatcher>().UsersMap);
         services.AddSingleton(provider => provider.GetRequiredService<ConnectedAnalyticsServersWatcher>().TitlesCache);
@@ -140,7 +140,7 @@ public partial class AuthService
         // Видеосерверы: подключаются к слушателю
         services.AddSingleton(provider => ActivatorUtilities.CreateInstance<ConnectedVideoServersWatcher>(provider,
             ReadDominationListenerEndpoint(configuration.GetSection("DominationListener")), (Func<DateTime>)(() => DateTime.Now),
-            reporters<ConnectedVideoServersWatcher>(provider)));
+            Reporters<ConnectedVideoServersWatcher>(provider)));
         services.AddSingleton<IConnectedVideoServersWatcher>(provider => provider.GetRequiredService<ConnectedVideoServersWatcher>());
         services.AddSingleton<IUserPermissionsSender<VideoServerId, IServerPermissions>>(provider => provider.GetRequiredService<ConnectedVideoServersWatcher>());
         services.AddSingleton(provider => provider.GetRequiredService<ConnectedVideoServersWatcher>().UsersMap);
@@ -151,7 +151,7 @@ public partial class AuthService
             new VideoServersComponentsDescriptionsCache(provider.GetRequiredService<ConnectedVideoServersWatcher>()));
         services.AddSingleton<IUserIdsMatches>(provider => new UserIdsMatches(provider.GetRequiredService<ConnectedVideoServersWatcher>()));
         services.AddSingleton(provider => ActivatorUtilities.CreateInstance<ConnectedUsersWatcher>(provider,
-            isEnabled(FeatureFlags.ShowServersLocalUsers), reporters<ConnectedUsersWatcher>(provider)));
+            IsEnabled(FeatureFlags.ShowServersLocalUsers), Reporters<ConnectedUsersWatcher>(provider)));
         services.AddSingleton<IConnectedUsersWatcher>(provider => provider.GetRequiredService<ConnectedUsersWatcher>());
 
         // Метрики (InitMetrics)
@@ -163,9 +163,9 @@ public partial class AuthService
         services.AddHostedService(provider => provider.GetRequiredService<ConnectedAnalyticsServersWatcher>());
         services.AddHostedService(provider => provider.GetRequiredService<ConnectedUsersWatcher>());
         services.AddHostedService(provider => ActivatorUtilities.CreateInstance<RolesPermissionsWatcherForVideoServers>(provider,
-            reporters<RolesPermissionsWatcherForVideoServers>(provider)));
-        services.AddHostedService(provider => ActivatorUtilities.CreateInstance<UserActionsWatcher>(provider, reporters<UserActionsWatcher>(provider)));
-        if (isEnabled(FeatureFlags.ChannelsReserving))
+            Reporters<RolesPermissionsWatcherForVideoServers>(provider)));
+        services.AddHostedService(provider => ActivatorUtilities.CreateInstance<UserActionsWatcher>(provider, Reporters<UserActionsWatcher>(provider)));
+        if (IsEnabled(FeatureFlags.ChannelsReserving))
             services.AddHostedService(provider =>
             {
                 var watcher = provider.GetRequiredService<ConnectedVideoServersWatcher>();
@@ -181,7 +181,7 @@ public partial class AuthService
             provider.GetRequiredService<IVideoServersComponentsDescriptionsCache>();
             return provider.GetRequiredService<ConnectedVideoServersWatcher>();
         });
-        if (isEnabled(FeatureFlags.EventsHandling))
+        if (IsEnabled(FeatureFlags.EventsHandling))
         {
             services.AddSingleton(provider => ActivatorUtilities.CreateInstance<EventsHandlingService>(provider,
                 configuration.GetValue("EventsHandling:MaxActiveEventsCount", 1000u)));
@@ -191,6 +191,6 @@ public partial class AuthService
         else
             services.AddSingleton<IEventsHandlingService, EventsHandlingServiceStub>();
         services.AddHostedService(provider => ActivatorUtilities.CreateInstance<StorageOutdatedRecordsCleaner>(provider,
-            reporters<StorageOutdatedRecordsCleaner>(provider)));
+            Reporters<StorageOutdatedRecordsCleaner>(provider)));
     }
 }
