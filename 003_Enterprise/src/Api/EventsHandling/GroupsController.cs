@@ -232,7 +232,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
 
             return trigger == null
                        ? errors.BuildResult()
-                       : Ok(Convert(trigger, _titlesCache, _reportersFactory.Localization));
+                       : Convert(trigger, _titlesCache, _reportersFactory.Localization);
         }
 
         [HttpPost("{groupId}/Triggers")]
@@ -254,7 +254,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
 
                 return trigger == null
                            ? errors.BuildResult()
-                           : Ok(Convert(trigger, _titlesCache, _reportersFactory.Localization));
+                           : Convert(trigger, _titlesCache, _reportersFactory.Localization);
             }
 
             return ErrorsFactory.BadRequestResult(string.Format(_reportersFactory.Localization.UnsupportedTypeTemplate,
@@ -284,7 +284,7 @@ namespace TelreRex.Enterprise.Api.EventsHandling
 
                 return trigger == null
                            ? errors.BuildResult()
-                           : Ok(Convert(trigger, _titlesCache, _reportersFactory.Localization));
+                           : Convert(trigger, _titlesCache, _reportersFactory.Localization);
             }
 
             return ErrorsFactory.BadRequestResult(string.Format(_reportersFactory.Localization.UnsupportedTypeTemplate,

@@ -89,6 +89,9 @@ public partial class AuthService
             {
                 options.SwaggerDoc("v1", new OpenApiInfo { Title = "Domination Management Server", Version = "v1" });
                 options.EnableAnnotations();
+                // одни и те же имена в разных пространствах SDK (GetEventsRequest): схема - по полному имени
+                var schemaId = options.SchemaGeneratorOptions.SchemaIdSelector;
+                options.CustomSchemaIds(type => $"{type.Namespace}.{schemaId(type)}");
             });
         }
 

@@ -1377,6 +1377,7 @@ public class HandlingEventsDispatcher : IAsyncDisposable
                     reporter.EventHandledBy(@operator!);
                     return false;
                 default:
+                    reporter.EventIsNotCaptured();
                     return false;
             }
         }

@@ -404,14 +404,14 @@ public class EventsHandlingHub : Hub, IEventsHandlingHub
                 return new HandlingEventDTO(
                     HandlingEventKind.MarkedAsFalse, @event.Id, @event.TimeStamp, @event.EscalateTime,
                     sourceDescription, @event.EventId, @event.EventKind, @event.Trigger, @event.Severity,
-                    @event.ToDoListId, Convert(eventMarkedAsFalse.Operator), null
+                    @event.ToDoListId, Convert(eventMarkedAsFalse.Operator), eventMarkedAsFalse.OperatorComment
                 );
 
             case EventMarkedAsDouble eventMarkedAsDouble:
                 return new HandlingEventDTO(
                     HandlingEventKind.MarkedAsDouble, @event.Id, @event.TimeStamp, @event.EscalateTime,
                     sourceDescription, @event.EventId, @event.EventKind, @event.Trigger, @event.Severity,
-                    @event.ToDoListId, Convert(eventMarkedAsDouble.Operator), null
+                    @event.ToDoListId, Convert(eventMarkedAsDouble.Operator), eventMarkedAsDouble.OperatorComment
                 );
 
             case EventCaptured eventCaptured:
@@ -425,7 +425,7 @@ public class EventsHandlingHub : Hub, IEventsHandlingHub
                 return new HandlingEventDTO(
                     HandlingEventKind.Released, @event.Id, @event.TimeStamp, @event.EscalateTime,
                     sourceDescription, @event.EventId, @event.EventKind, @event.Trigger, @event.Severity,
-                    @event.ToDoListId, Convert(eventReleased.Operator), null
+                    @event.ToDoListId, Convert(eventReleased.Operator), eventReleased.OperatorComment
                 );
 
             case EventProcessing eventProcessing:

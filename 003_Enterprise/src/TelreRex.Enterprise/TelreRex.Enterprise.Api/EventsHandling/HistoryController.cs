@@ -67,7 +67,7 @@ public sealed class HistoryController : ControllerBase
         using (var reporter = _reportersFactory.CreateCommonReporter(errors))
         {
             if (_eventsHandlingService.TryGetCachedHistory(eventId, out EventFullDescription? @event))
-                return Ok(Convert(@event, reporter));
+                return Convert(@event, reporter);
 
             errors = new ErrorsList();
             using (var historyStorageReporter = _reportersFactory.CreateEventsHandlingHistoryReporter(errors))
@@ -82,7 +82,7 @@ public sealed class HistoryController : ControllerBase
                 {
                     var usersCache = new UsersCache(_usersRepository, usersOperationReporter);
                     var result = await TryConvertAsync(history, usersCache.GetUserAsync, converterReporter, cancellationToken);
-                    return result is null ? errors.BuildResult(default) : Ok(result);
+                    return result is null ? errors.BuildResult(default) : result;
                 }
             }
         }

@@ -10,7 +10,8 @@ internal class ServerSentEventSender
 {
     private static readonly JsonSerializerOptions JsonSerializerOptions = new(JsonSerializerDefaults.Web)
     {
-        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        Converters = { new Serializers.IdJsonConverterFactory() }
     };
     
     private TimeSpan KeepAliveInterval { get; }
