@@ -27,6 +27,18 @@ public static class RoleHelper
         Func<RoleDescription, bool> match, ISearchAllRolesForUserReporter reporter, CancellationToken cancellationToken)
         => await TrySearchAsync(repository, userId, match, reporter, cancellationToken) ?? new SearchResult(null);
 
+    /// <returns>The local security of the roles together (see <see cref="SubjectPropertiesHelper.Compose"/>); no restriction for no role</returns>
+    public static async Task<SubjectLocalSecurity> GetComposedLocalSecurityOrDefaultAsync(IRolesRepository repository, IEnumerable<RoleId> roleIds,
+        IRolesOperationReporter reporter, CancellationToken cancellationToken)
+    {
+        var result = new SubjectLocalSecurity(false, false, false, false, false);
+        foreach (var roleId in roleIds)
+            if (await repository.TryGetRoleAsync(roleId, new RoleOperationReporterWrapper(roleId, reporter), cancellationToken) is { } role)
+                result = SubjectPropertiesHelper.Compose(result, role.Properties.LocalSecurity);
+
+        return result;
+    }
+
     public static async Task<IReadOnlyList<UserIdentity>> GetAllUsersForRoleAsync(IRolesRepository repository, RoleId roleId,
         ISearchAllUsersForRoleReporter reporter, CancellationToken cancellationToken)
     {

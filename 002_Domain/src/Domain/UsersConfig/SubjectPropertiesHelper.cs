@@ -13,6 +13,16 @@ public static class SubjectPropertiesHelper
         request.ForbidSettings ?? security.ForbidSettings);
 
     /// <summary>
+    /// Локальные ограничения двух субъектов вместе: ограничено то, что ограничено хотя бы одним
+    /// </summary>
+    public static SubjectLocalSecurity Compose(SubjectLocalSecurity security, SubjectLocalSecurity other) => new(
+        security.PutWatermark || other.PutWatermark,
+        security.ForbidSnapshots || other.ForbidSnapshots,
+        security.ForbidArchiveExport || other.ForbidArchiveExport,
+        security.ForbidReports || other.ForbidReports,
+        security.ForbidSettings || other.ForbidSettings);
+
+    /// <summary>
     /// Свойства с примененными изменениями (null — без изменений)
     /// </summary>
     public static SubjectProperties With(SubjectProperties properties, SubjectPropertiesUpdateRequest? request) => new(

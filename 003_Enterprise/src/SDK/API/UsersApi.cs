@@ -35,3 +35,10 @@ public sealed record ConnectedUser(UserId? Id, string Name, IReadOnlyList<VideoS
 /// Id and title of an analytics server.
 /// </summary>
 public sealed record AnalyticsServerDescription(AnalyticsServerId Id, string? Title);
+
+public sealed record AddUserRequest(string Login, string Password, UserGroupId? GroupId, string? ProfileName);
+
+/// <summary>
+/// Change of a user: null leaves a value as it is.
+/// </summary>
+public sealed record UpdateUserRequest(string? Login, string? Password, string? ProfileName, bool? UseAuthServer);

@@ -2,9 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 
-using TelreRex.Enterprise.Api.Hubs;
 using TelreRex.Enterprise.Api.Infrastructure;
-using TelreRex.Enterprise.Domain.Base;
 using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Connection;
 using TelreRex.Enterprise.Domain.Servers.Permissions;

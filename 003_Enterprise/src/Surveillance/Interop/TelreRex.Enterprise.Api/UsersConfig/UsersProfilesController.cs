@@ -1,13 +1,10 @@
 namespace TelreRex.Enterprise.Api.UsersConfig;
 
 using System;
-using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
-using Microsoft.Extensions.Logging;
-using Domain;
 using Domain.UsersConfig;
 using Domain.Reporters;
 using Infrastructure;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -8,10 +7,9 @@ using Microsoft.Extensions.Logging;
 using TelreRex.Enterprise.Api.Infrastructure;
 using TelreRex.Enterprise.Api.UsersConfig.Converters;
 using TelreRex.Enterprise.Domain.Reporters;
-using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.Domain.UsersConfig;
-using TelreRex.Enterprise.SDK.API.UsersApi;
+using UserDescription = TelreRex.Enterprise.SDK.API.UsersApi.UserDescription;
 using TelreRex.Enterprise.SDK.Models.LocalSecurityApi;
 
 namespace TelreRex.Enterprise.Api.UsersConfig

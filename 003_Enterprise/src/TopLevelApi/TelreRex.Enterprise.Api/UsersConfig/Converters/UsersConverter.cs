@@ -5,21 +5,19 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Domain;
 using Domain.Reporters;
 using Domain.Shared;
-using Domain.Servers;
 using Domain.Servers.Config;
-using Domain.Servers.State;
 using Domain.Servers.Connection;
 using Domain.UsersConfig;
 using SDK.API.UsersApi;
 using SDK.Models.PermissionsApi;
+using AnalyticsServerDescription = SDK.API.UsersApi.AnalyticsServerDescription;
 
     internal static class UsersConverter
     {
         public static async Task<IReadOnlyList<ConnectedUser>?> TryEnrichOnlineUsersAsync(
-            ConnectedUsersInfo connectedUsers,
+            this ConnectedUsersInfo connectedUsers,
             IVideoServersConfigurationRepository videoServersRepository,
             IAnalyticsServersConfigurationRepository analyticsServersRepository,
             IUsersRepository usersRepository,
