@@ -209,8 +209,9 @@ public partial class AuthService : SingleInstanceApplication
             case "AD":
                 return CreateAdUserStorages(configuration, domainConfiguration.Value, loggerFactory);
             default:
-                return (new DebugUsersRepository(),
-                        new DebugRolesRepository(new DebugUsersRepository(), new DebugServersRepository()));
+                var debugUsersRepository = new DebugUsersRepository();
+                return (debugUsersRepository,
+                        new DebugRolesRepository(debugUsersRepository, new DebugServersRepository()));
         }
     }
 
