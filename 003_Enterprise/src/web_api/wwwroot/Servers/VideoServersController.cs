@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -17,7 +16,6 @@ using TelreRex.Enterprise.Domain.System;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.SDK.API.VideoServersApi;
 using TelreRex.Enterprise.SDK.Core;
-using TelreRex.Enterprise.Api.ChannelsReserving;
 using static TelreRex.Enterprise.Api.ChannelsReserving.ChannelsReservingController;
 using static TelreRex.Enterprise.Api.ChannelsReserving.ChannelsReservingController.PermissionsChecksHelper;
 using UserEventDescription = TelreRex.Enterprise.SDK.API.VideoServersApi.UserEventDescription;
@@ -107,7 +105,9 @@ public sealed class VideoServersController : ControllerBase
 
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _serverAddressesCache);
 
-        var result = savedInformation.Select(identity => converter.ToEntry(identity));
+        var result = savedInformation.Select(identity => converter.ToLicensedServersListEntryAsync(
+                                                identity, _connectedServers.TryGetLastError,
+                                                _connectedServers.TryGetLicenseApprovedChannelsCount));
 
         return Ok(result);
     }

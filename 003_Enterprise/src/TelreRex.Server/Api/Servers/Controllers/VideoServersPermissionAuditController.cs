@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using TelreRex.Enterprise.Api.Infrastructure;
@@ -8,7 +7,6 @@ using TelreRex.Enterprise.Domain.Reporters;
 using TelreRex.Enterprise.Domain.Servers.Permissions;
 using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.Shared.Security;
-using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.SDK.Models.PermissionsApi;
 
 namespace TelreRex.Enterprise.Api.Servers;

@@ -1,9 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using TelreRex.Enterprise.Domain.Infrastructure;
-using TelreRex.Enterprise.Domain.Servers;
 using TelreRex.Enterprise.Domain.Servers.Config;
 using TelreRex.Enterprise.Domain.Shared;
-using TelreRex.Enterprise.SDK.API;
+using VideoServersApi = TelreRex.Enterprise.SDK.API.VideoServersApi;
 using TelreRex.Enterprise.SDK.Models.PermissionsApi;
 
 namespace TelreRex.Enterprise.Api.Servers.Converters;
