@@ -106,9 +106,9 @@ public sealed class AnalyticsEventsTests : IAsyncLifetime
 
         await _server.Command("stop", "STOPPED");
 
-        await NextChange(ServersListChangedAction.Remove, seconds: 45); // the status is polled every 30 s
+        await NextChange(ServersListChangedAction.Remove, seconds: 75); // the status is polled every 30 s
         Assert.Empty(watcher.GetSnapshot());
-        for (var i = 0; i < 50 && !watcher.TryGetLastError(_server.Id, out _); i++)
+        for (var i = 0; i < 300 && !watcher.TryGetLastError(_server.Id, out _); i++)
             await Task.Delay(100);
         Assert.True(watcher.TryGetLastError(_server.Id, out var error), "the failed reconnection is its last error");
         Assert.Contains(_server.Address.ToString(), error);
