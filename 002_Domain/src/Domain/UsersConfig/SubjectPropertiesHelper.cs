@@ -13,14 +13,14 @@ public static class SubjectPropertiesHelper
         request.ForbidSettings ?? security.ForbidSettings);
 
     /// <summary>
-    /// Local security restrictions of both (a restriction of either holds)
+    /// Локальные ограничения двух субъектов вместе: ограничено то, что ограничено хотя бы одним
     /// </summary>
-    public static SubjectLocalSecurity Compose(SubjectLocalSecurity first, SubjectLocalSecurity second) => new(
-        first.PutWatermark || second.PutWatermark,
-        first.ForbidSnapshots || second.ForbidSnapshots,
-        first.ForbidArchiveExport || second.ForbidArchiveExport,
-        first.ForbidReports || second.ForbidReports,
-        first.ForbidSettings || second.ForbidSettings);
+    public static SubjectLocalSecurity Compose(SubjectLocalSecurity security, SubjectLocalSecurity other) => new(
+        security.PutWatermark || other.PutWatermark,
+        security.ForbidSnapshots || other.ForbidSnapshots,
+        security.ForbidArchiveExport || other.ForbidArchiveExport,
+        security.ForbidReports || other.ForbidReports,
+        security.ForbidSettings || other.ForbidSettings);
 
     /// <summary>
     /// Свойства с примененными изменениями (null — без изменений)
