@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.Logging;
 using Microsoft.FeatureManagement.Mvc;
+using TelreRex.Enterprise.Api.ChannelsReserving.Converters;
 using TelreRex.Enterprise.Api.Infrastructure;
 using TelreRex.Enterprise.Api.Servers.Converters;
 using TelreRex.Enterprise.Domain.ChannelsReserving;
@@ -194,7 +195,7 @@ public sealed class ChannelsReservingController : ControllerBase
 
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _addressesCache);
 
-        var list = backupServers.Select(converter.Convert);
+        var list = backupServers.Select(x => converter.ToServersListEntry(x, _connectedServers.TryGetLastError));
 
         return Ok(list);
     }
@@ -213,7 +214,7 @@ public sealed class ChannelsReservingController : ControllerBase
 
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _addressesCache);
 
-        var list = backupableServers.Select(converter.Convert);
+        var list = backupableServers.Select(x => converter.ToServersListEntry(x, _connectedServers.TryGetLastError));
 
         return Ok(list);
     }
@@ -247,7 +248,7 @@ public sealed class ChannelsReservingController : ControllerBase
 
         var converter = new VideoServerConverter(_connectedServers.GetSnapshot(), _titlesCache, _addressesCache);
 
-        var list = reservableServers.Select(converter.Convert);
+        var list = reservableServers.Select(x => converter.ToServersListEntry(x, _connectedServers.TryGetLastError));
 
         return Ok(list);
     }

@@ -12,9 +12,9 @@ internal class ErrorsList : IErrorsCollector
     
     public bool IsOperationCanceled { get; private set; }
 
-    public ErrorsList(int maxLength = 16)
+    public ErrorsList(int capacity = 16)
     {
-        _maxLength = maxLength;
+        _maxLength = capacity;
         _errors = new List<string>(1);
     }
 
