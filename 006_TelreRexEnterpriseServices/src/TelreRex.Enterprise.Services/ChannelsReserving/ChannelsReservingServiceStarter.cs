@@ -118,7 +118,9 @@ namespace TelreRex.Enterprise.Services.ChannelsReserving
             }
             ConfigStorage.ReservingChannelsChanged -= ChannelsReservingService.UpdateConfig;
             ConfigStorage.BackupServersChanged -= ChannelsReservingService.UpdateConfig;
-            await ChannelsReservingService.WhenAllOperationsCompleted();
+            var operations = ChannelsReservingService.WhenAllOperationsCompleted();
+            ChannelsReservingService.Dispose(); // отменяет операции, ждущие резервный канал
+            await operations;
             await Task.WhenAll(
                 SwitchingRepository.StopAsync(cancellationToken),
                 HistoryWriter.StopAsync(cancellationToken));
