@@ -41,38 +41,27 @@ public abstract class HandlingEventNotification
 }
 
 /// <summary>
+/// Оповещение о действии оператора с его комментарием
+/// </summary>
+public abstract class OperatorCommentedNotification(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
+    : HandlingEventNotification(@event, timeStamp)
+{
+    public UserIdentity Operator { get; } = @operator;
+
+    public string? OperatorComment { get; } = operatorComment;
+}
+
+/// <summary>
 /// Событие помечено как ложное
 /// </summary>
-public sealed class EventMarkedAsFalse : HandlingEventNotification
-{
-    public EventMarkedAsFalse(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
-        : base(@event, timeStamp)
-    {
-        Operator = @operator;
-        OperatorComment = operatorComment;
-    }
-
-    public UserIdentity Operator { get; }
-
-    public string? OperatorComment { get; }
-}
+public sealed class EventMarkedAsFalse(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
+    : OperatorCommentedNotification(@event, timeStamp, @operator, operatorComment);
 
 /// <summary>
 /// Событие помечено как повторное
 /// </summary>
-public sealed class EventMarkedAsDouble : HandlingEventNotification
-{
-    public EventMarkedAsDouble(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
-        : base(@event, timeStamp)
-    {
-        Operator = @operator;
-        OperatorComment = operatorComment;
-    }
-
-    public UserIdentity Operator { get; }
-
-    public string? OperatorComment { get; }
-}
+public sealed class EventMarkedAsDouble(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
+    : OperatorCommentedNotification(@event, timeStamp, @operator, operatorComment);
 
 /// <summary>
 /// Событие захвачено оператором
@@ -91,53 +80,20 @@ public sealed class EventCaptured : HandlingEventNotification
 /// <summary>
 /// Событие освобождено оператором
 /// </summary>
-public sealed class EventReleased : HandlingEventNotification
-{
-    public EventReleased(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
-        : base(@event, timeStamp)
-    {
-        Operator = @operator;
-        OperatorComment = operatorComment;
-    }
-
-    public UserIdentity Operator { get; }
-
-    public string? OperatorComment { get; }
-}
+public sealed class EventReleased(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
+    : OperatorCommentedNotification(@event, timeStamp, @operator, operatorComment);
 
 /// <summary>
 /// Этап обработки события (комментарий оператора)
 /// </summary>
-public sealed class EventProcessing : HandlingEventNotification
-{
-    public EventProcessing(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
-        : base(@event, timeStamp)
-    {
-        Operator = @operator;
-        OperatorComment = operatorComment;
-    }
-
-    public UserIdentity Operator { get; }
-
-    public string? OperatorComment { get; }
-}
+public sealed class EventProcessing(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
+    : OperatorCommentedNotification(@event, timeStamp, @operator, operatorComment);
 
 /// <summary>
 /// Событие обработано
 /// </summary>
-public sealed class EventHandled : HandlingEventNotification
-{
-    public EventHandled(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
-        : base(@event, timeStamp)
-    {
-        Operator = @operator;
-        OperatorComment = operatorComment;
-    }
-
-    public UserIdentity Operator { get; }
-
-    public string? OperatorComment { get; }
-}
+public sealed class EventHandled(NewEventDescription @event, DateTime timeStamp, UserIdentity @operator, string? operatorComment)
+    : OperatorCommentedNotification(@event, timeStamp, @operator, operatorComment);
 
 /// <summary>
 /// Событие освобождено, так как истекло время до эскалации
