@@ -189,7 +189,7 @@ public class ChannelsReservingTests
         var storage = host.Services.GetRequiredService<IChannelsReservingHistoryStorage>();
         IReadOnlyList<ChannelReservingRecord> records = [];
         await Until(async () => (records = await storage.ReadHistoryAsync(Reporters.CreateRepositoryReporter(_errors), CancellationToken.None))
-            .Single().BackupRange.End < DateTime.MaxValue.AddDays(-1));
+            .Count == 1 && records[0].BackupRange.End < DateTime.MaxValue.AddDays(-1));
         Assert.True(records[0].ReservedRange.End <= DateTime.Now);
         Assert.Empty(Reserving(host).Kit.SwitchingRepository.GetAllReserving());
         Assert.False(_errors.HasErrors);

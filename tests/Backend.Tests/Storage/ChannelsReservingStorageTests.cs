@@ -58,6 +58,9 @@ public partial class StorageTests
         Assert.True(errors.HasErrors);
         await storage.TrimAsync(Video3, Now.AddHours(1), reporter, Ct);
         Assert.Empty(await storage.ReadHistoryAsync(repository, Ct));
+        await storage.StartReservingRecordAsync(reserved, backup, Now.AddHours(11), Now.AddHours(11), Now, reporter, Ct); // 23:00
+        await storage.EndReservingRecordAsync(reserved, backup, Now.AddHours(2), channelReporter, Ct); // 01:00 the next day
+        Assert.Equal([Now.Date, Now.Date.AddDays(1)], Assert.Single(await storage.ReadDaysHistoryAsync(Video1, [0], serverNow, reporter, Ct)).Days);
 
         await storage.StartReservingRecordAsync(reserved, backup, Now, Now, Now, reporter, Ct);
         await storage.RemoveBackupsAsync(Video3, reporter, Ct);

@@ -51,10 +51,12 @@ internal sealed class BackupChannelsMap : IDisposable
     private readonly ConcurrentDictionary<VideoServerId, BackupServerState> _map = new();
     private TaskCompletionSource? _freeChannelsAvailableEvent;
     private readonly CancellationTokenSource _lifetime = new();
+    private readonly CancellationToken _lifetimeToken; // взят один раз: после Dispose операция, ждущая канал, отменяется, а не падает
     private readonly object _licensesCheckCriticalSection = new();
 
     public BackupChannelsMap(IReadOnlyList<ChannelReplacement> states)
     {
+        _lifetimeToken = _lifetime.Token;
         foreach (var replacementChannel in states.Select(s => s.BackupChannel))
         {
             _map.GetOrAdd(replacementChannel.ServerId, _ => BackupServerState.Create(0)).Channels.TryAdd(replacementChannel.Index, true);
@@ -123,7 +125,7 @@ internal sealed class BackupChannelsMap : IDisposable
             var freeChannelEvent = new TaskCompletionSource();
             var freeChannelConditionTask = Interlocked.CompareExchange(ref _freeChannelsAvailableEvent, freeChannelEvent, null)?.Task ?? freeChannelEvent.Task;
             using var _ = new DisposableToken<int>(0, _ => GuardantService.Instance.LicenseMaxNumChangedEvent += OnLicenseMaxNumChanged, _ => GuardantService.Instance.LicenseMaxNumChangedEvent -= OnLicenseMaxNumChanged);
-            using var combined = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetime.Token);
+            using var combined = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetimeToken);
             await freeChannelConditionTask.WaitAsync(combined.Token);
         }
     }

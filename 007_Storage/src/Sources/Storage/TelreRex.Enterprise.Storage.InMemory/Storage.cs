@@ -1117,7 +1117,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
             var end = reserv.BackupChannelDateTimeEnd == LocalDateTime.MaxIsoValue
                 ? LocalDateTime.FromDateTime(serverCurrentTime)
                 : reserv.ReservedChannelDateTimeEnd;
-            for (var start = reserv.ReservedChannelDateTimeStart; start <= end; start = start.PlusDays(1))
+            for (var start = reserv.ReservedChannelDateTimeStart.Date.AtMidnight(); start <= end; start = start.PlusDays(1))
             {
                 if (!result.TryGetValue(reserv.ReservedChannelIndex, out var days))
                 {
