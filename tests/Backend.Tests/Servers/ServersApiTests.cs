@@ -91,6 +91,22 @@ public class ServersApiTests
         Assert.Equal((int)host.Services.GetRequiredService<IAnalyticsServersConfigurationRepository>().Capabilities,
             await client.GetFromJsonAsync<int>("api/AnalyticsServers/Capabilities"));
 
+        // the analytics sign-in: refused by a role without permissions on the server and to an unknown server, given with them
+        var reporters = new WebApiReportersFactory<ServersApiTests>(NullLoggerFactory.Instance, new HttpContextAccessor { HttpContext = new DefaultHttpContext() });
+        var (errors, roles) = (new ErrorsList(), host.Services.GetRequiredService<IRolesRepository>());
+        var user = (await host.Services.GetRequiredService<IUsersRepository>().TryAddUserAsync(new UserName("", "ivan"), "pwd", null, null,
+            reporters.CreateCreateOrUpdateUserReporter(null, errors), default))!.UserIdentity;
+        var role = (await roles.TryAddRoleAsync("Operators", reporters.CreateCreateOrUpdateRoleReporter(null, errors), default))!;
+        await roles.TryUpdateRoleRelationsAsync(role.Id, new RoleRelations(null, [user.Id]), reporters.CreateRoleOperationReporter(role.Id, errors), default);
+        using var ivan = await host.CreateClientAsync("ivan", "pwd");
+        foreach (var id in new[] { server.Id, new AnalyticsServerId(Guid.NewGuid()) })
+            using (var refused = await ivan.PostAsJsonAsync("api/AnalyticsServerAuth", id.ToString()))
+                Assert.Equal((HttpStatusCode.NotFound, $"[\"{Resource.ServerNotFound}\"]"), (refused.StatusCode, await refused.Content.ReadAsStringAsync()));
+        await roles.TryAddOrUpdateServerPermissionsAsync(role.Id, server.Id, _ => AnalyticsServerPermissions.EventsHandling,
+            reporters.CreateServerPermissionsOperationReporter(server.Id, errors), default);
+        Assert.Equal(HttpStatusCode.OK, (await ivan.PostAsJsonAsync("api/AnalyticsServerAuth", server.Id.ToString())).StatusCode);
+        Assert.False(errors.HasErrors);
+
         await server.Command("name Lobby analytics", "NAME");
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/AnalyticsServers/UpdateTitles", null)).StatusCode);
         Assert.Equal("Lobby analytics", (string)(await GetArrayAsync(client, "api/AnalyticsServers"))[0]!["title"]!);

@@ -118,9 +118,10 @@ public partial class StorageTests
         Assert.Equal(AnalyticsServerPermissions.EventsHandling, await roles.TryGetServerPermissionsAsync(role.Id, analyticsId, analytics, Ct));
         Assert.Equal([analyticsId], await roles.TryGetAnalyticsServersAsync(role.Id, roleReporter, Ct));
         Assert.Equal([role.Id], await roles.RemoveServerForAllRolesAsync(analyticsId, Reporters.CreateRepositoryReporter(errors), Ct));
-        Assert.Null(await roles.TryGetServerPermissionsAsync(role.Id, analyticsId, analytics, Ct));
         Assert.True(await roles.TryDeleteServerPermissionsAsync(role.Id, Video1, video, Ct));
         Assert.False(errors.HasErrors);
+        Assert.Null(await roles.TryGetServerPermissionsAsync(role.Id, analyticsId, analytics, Ct));
+        Assert.Equal(404, Status(errors));
         Assert.False(await roles.TryDeleteServerPermissionsAsync(role.Id, Video1, video, Ct));
         Assert.Equal(404, Status(errors));
 

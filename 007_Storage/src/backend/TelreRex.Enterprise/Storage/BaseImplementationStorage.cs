@@ -178,6 +178,11 @@ public abstract partial class BaseImplementationStorage: IStorage
 
         var serverPermissionDto =
             roleDto.AnalyticsServerPermissions.FirstOrDefault(r => r.InternalId == serverId.ToString());
+        if (serverPermissionDto == null)
+        {
+            reporter.ServerNotFound();
+            return null;
+        }
 
         return serverPermissionDto?.AnalyticsServerPermissions;
     }
