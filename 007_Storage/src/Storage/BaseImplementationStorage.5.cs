@@ -104,6 +104,10 @@ public abstract partial class BaseImplementationStorage
     public async Task<bool> TryRemoveGroupAsync(ConfigGroupId groupId, IConfigGroupOperationReporter reporter, CancellationToken cancellationToken)
     {
         await using var deleteContext = GetContext();
+        // триггеры группы отвязываются, как при удалении одного триггера: без списка дел и каналов
+        var triggers = deleteContext.EventsHandlingTriggers.Where(t => t.GroupId == groupId.InternalId);
+        await deleteContext.EventsHandlingTriggersChannels.Where(c => triggers.Any(t => t.Id == c.TriggerId)).ExecuteDeleteAsync(cancellationToken);
+        await triggers.ExecuteUpdateAsync(s => s.SetProperty(t => t.ToDoListId, (Guid?)null), cancellationToken);
         if (await deleteContext.EventsHandlingConfigGroups.Where(g => g.Id == groupId.InternalId).ExecuteDeleteAsync(cancellationToken) == 0)
         {
             reporter.GroupNotFound(groupId);
