@@ -29,7 +29,7 @@ public class AdUsersRepositoryTests
 
     private static string Env(string name, string fallback) => Environment.GetEnvironmentVariable("TELREREX_TEST_AD_" + name) ?? fallback;
 
-    private static readonly DomainConfiguration Domain = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    internal static readonly DomainConfiguration Domain = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
     {
         ["LdapConnection:Address"] = Env("HOST", "127.0.0.1"), ["LdapConnection:Port"] = Env("PORT", "389"),
         ["LdapConnection:Name"] = Env("USER", "Administrator"), ["LdapConnection:Password"] = Env("PASSWORD", "Passw0rd!x"),

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Backend.Tests.Ad;
+using Backend.Tests.EventsHandling;
 using Backend.Tests.Servers;
 using Backend.Tests.Start;
 using Microsoft.AspNetCore.Http;
@@ -31,7 +33,12 @@ namespace Backend.Tests.UsersConfig;
 public class UsersConfigTests
 {
     private static Task<ProgramHost> StartAsync(string users = "DB", [CallerMemberName] string test = "") =>
-        ProgramHost.StartAsync(settings => settings["StorageScheme"]!["Users"] = users, test);
+        ProgramHost.StartAsync(settings =>
+        {
+            settings["StorageScheme"]!["Users"] = users;
+            if (users == "AD") // the test domain controller of scripts/test.sh
+                settings["LdapConnection"] = JsonSerializer.SerializeToNode(AdUsersRepositoryTests.Domain);
+        }, test);
 
     private static JsonSerializerOptions Json(ProgramHost host) =>
         host.Services.GetRequiredService<IOptions<JsonOptions>>().Value.JsonSerializerOptions;
@@ -76,6 +83,7 @@ public class UsersConfigTests
         Assert.Equal(2, permissions.AccessLevelForEvents);
 
         var analytics = $"api/Roles/{role.Id.InternalId}/permissions/analytics?serverId=deadc0de-4f4c-4550-5244-4f4d35444556";
+        Assert.Equal(HttpStatusCode.OK, await StatusAsync(client, HttpMethod.Get, analytics, null, json)); // no permissions yet: empty ones
         await SendAsync<object>(client, HttpMethod.Post, analytics, new UpdateAnalyticsServerPermissionsRequest(AnalyticsServerPermissions.EventsHandling), json);
         Assert.Equal(AnalyticsServerPermissions.EventsHandling, await SendAsync<AnalyticsServerPermissions>(client, HttpMethod.Get, analytics, null, json));
 
@@ -185,6 +193,33 @@ public class UsersConfigTests
         Assert.Equal(security, await SendAsync<LocalSecurity>(client, HttpMethod.Get, "api/ClientSettings/localSecurity", null, json));
         Assert.Equal(login, (await SendAsync<UserDescription>(client, HttpMethod.Get, "api/ClientSettings/userDescription", null, json)).UserName.Name);
         Assert.Equal(HttpStatusCode.Forbidden, await StatusAsync(client, HttpMethod.Get, "api/Roles", null, json));
+    }
+
+    [Theory]
+    [InlineData("DB")]
+    [InlineData("AD")]
+    public async Task Admin_SetsAUsersOwnLocalSecurity_TheUserGetsItWithHisRoles_AndTheAdminStreamTellsOfIt(string users)
+    {
+        await using var host = await StartAsync(users);
+        var (client, json) = (host.Client, Json(host));
+        // in AD: bob of the role (group) Guards
+        var (login, password, role) = (@"TEST\bob", "B0bPass!xy", (await SendAsync<RolesPage>(client, HttpMethod.Get, "api/Roles", null, json)).Roles.FirstOrDefault(r => r.Name == "Guards"));
+        if (users == "DB")
+        {
+            (login, password, role) = ("olga", "pw", await SendAsync<RoleIdentity>(client, HttpMethod.Post, "api/Roles", new AddRoleRequest("Guards"), json));
+            var olga = await SendAsync<User>(client, HttpMethod.Post, "api/Users", new AddUserRequest(login, password, null, null), json);
+            await SendAsync<object>(client, HttpMethod.Patch, $"api/Roles/{role.Id.InternalId}/relations", new UpdateRoleRelationsRequest(null, [new UserId(olga.Id)]), json);
+        }
+        await SendAsync<object>(client, HttpMethod.Patch, $"api/Roles/{role!.Id.InternalId}/localSecurity", new LocalSecurityUpdateRequest(null, null, null, true, null), json);
+        using var user = await host.CreateClientAsync(login, password);
+        var userId = (await SendAsync<UserDescription>(user, HttpMethod.Get, "api/ClientSettings/userDescription", null, json)).Id;
+        using var admin = await EventsHandlingProgramTests.SubscribeAsync(client, "admin");
+
+        await SendAsync<object>(client, HttpMethod.Patch, $"api/Users/{userId}/localSecurity", new LocalSecurityUpdateRequest(true, null, null, null, null), json);
+        Assert.Equal(new LocalSecurity(true, false, false, false, false), await SendAsync<LocalSecurity>(client, HttpMethod.Get, $"api/Users/{userId}/localSecurity", null, json));
+        Assert.Equal(new LocalSecurity(true, false, false, true, false), await SendAsync<LocalSecurity>(user, HttpMethod.Get, "api/ClientSettings/localSecurity", null, json));
+        Assert.Equal(userId.ToString(), (await EventsHandlingProgramTests.NextEventAsync(admin, "user_local_security_changed")).GetProperty("id").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, await StatusAsync(client, HttpMethod.Get, $"api/Users/{Guid.NewGuid()}/localSecurity", null, json));
     }
 
     [Fact]

@@ -10,6 +10,7 @@ using TelreRex.Enterprise.Domain.Shared;
 using TelreRex.Enterprise.Domain.UsersConfig;
 using TelreRex.Enterprise.SDK.API.UsersApi;
 using TelreRex.Enterprise.SDK.Core;
+using TelreRex.Enterprise.SDK.Models.LocalSecurityApi;
 using User = TelreRex.Enterprise.SDK.API.UsersApi.User;
 using UserDescription = TelreRex.Enterprise.Domain.UsersConfig.UserDescription;
 
@@ -109,6 +110,28 @@ namespace TelreRex.Enterprise.Api.UsersConfig
             using IUserOperationReporter reporter = _reportersFactory.CreateUserOperationReporter(userId, errors);
             bool deleted = await _usersRepository.TryDeleteUserAsync(userId, reporter, HttpContext.RequestAborted);
             return deleted ? NoContent() : errors.BuildResult();
+        }
+
+        [HttpGet("{userId}/localSecurity")]
+        public async Task<ActionResult<LocalSecurity>> GetLocalSecurityAsync(UserId userId)
+        {
+            ErrorsList errors = new();
+            using IUserOperationReporter reporter = _reportersFactory.CreateUserOperationReporter(userId, errors);
+            UserDescription? description = await _usersRepository.TryGetUserByIdAsync(userId, reporter, HttpContext.RequestAborted);
+            if (description == null)
+                return errors.BuildResult();
+
+            return Ok(SubjectLocalSecurityConverter.Convert(description.Properties.LocalSecurity));
+        }
+
+        [HttpPatch("{userId}/localSecurity")]
+        public async Task<ActionResult<LocalSecurity>> SetLocalSecurityAsync(UserId userId, [FromBody][BindRequired] LocalSecurityUpdateRequest newLocalSecurity)
+        {
+            ErrorsList errors = new();
+            using ICreateOrUpdateUserReporter reporter = _reportersFactory.CreateCreateOrUpdateUserReporter(userId, errors);
+            UserPropertiesUpdateRequest request = new(null, null, new SubjectPropertiesUpdateRequest(null, null, LocalSecurityConverter.Convert(newLocalSecurity)));
+            bool updated = await _usersRepository.TryUpdateUserAsync(userId, request, reporter, HttpContext.RequestAborted);
+            return updated ? NoContent() : errors.BuildResult();
         }
 
         /// <summary>
