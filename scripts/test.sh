@@ -3,7 +3,7 @@
 # `postgresql` when missing, starts a throw-away cluster on 127.0.0.1 (a fresh data folder and its own port; one already
 # running there is reused), and stops the cluster it started at the end.
 # The AD tests need a domain controller: installs Debian's `samba` (and libldap for System.DirectoryServices.Protocols)
-# when missing, provisions a throw-away Samba AD DC into a fresh folder (LDAP on 127.0.0.1:389, the dom* attributes added
+# when missing, provisions a throw-away Samba AD DC into a fresh folder (LDAP on 127.0.0.1:389, KDC on :88, the dom* attributes added
 # to the schema, test users, OUs and groups), and stops it at the end.
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -46,7 +46,7 @@ as_root rm -rf "$AD_DIR"
 as_root mkdir -p "$AD_DIR/run" "$AD_DIR/log"
 as_root samba-tool domain provision --realm=TEST.LOCAL --domain=TEST --server-role=dc --dns-backend=NONE --host-name=DC1 \
     --adminpass="$AD_PASSWORD" --targetdir="$AD_DIR" --option="interfaces=127.0.0.1" --option="bind interfaces only=yes" \
-    --option="server services=ldap" --option="pid directory=$AD_DIR/run" --option="ncalrpc dir=$AD_DIR/run/ncalrpc" \
+    --option="server services=ldap kdc" --option="pid directory=$AD_DIR/run" --option="ncalrpc dir=$AD_DIR/run/ncalrpc" \
     --option="winbindd socket directory=$AD_DIR/run/winbindd" --option="ntp signd socket directory=$AD_DIR/run/ntp_signd" \
     --option="log file=$AD_DIR/log/log.%m" >"$AD_DIR/log/provision.log" 2>&1 || { tail -20 "$AD_DIR/log/provision.log"; exit 1; }
 # simple binds on 389 (provision drops this option), schema extension over LDAP, and a ready TLS key and DH params
@@ -114,5 +114,14 @@ as_root samba-tool group add Guards --groupou=OU=TestUsers "${ST[@]}" >/dev/null
 as_root samba-tool group add Seniors --groupou=OU=TestUsers "${ST[@]}" >/dev/null
 as_root samba-tool group addmembers Guards alice,bob,Seniors "${ST[@]}" >/dev/null
 as_root samba-tool group addmembers Seniors alice "${ST[@]}" >/dev/null
+# Kerberos (the KDC on 127.0.0.1:88) for Negotiate: the service principal HTTP/localhost on an account of its own, its
+# keytab for the program, and a krb5.conf naming the KDC (the settings reach the tests as KRB5_CONFIG and KRB5_KTNAME)
+as_root samba-tool user create dms 'Dm5ServicePass!x' "${ST[@]}" >/dev/null
+as_root samba-tool spn add HTTP/localhost dms -s "$AD_DIR/etc/smb.conf" >/dev/null
+as_root samba-tool domain exportkeytab "$AD_DIR/http.keytab" --principal=HTTP/localhost -s "$AD_DIR/etc/smb.conf" >/dev/null
+as_root chmod 644 "$AD_DIR/http.keytab"
+printf '[libdefaults]\n default_realm = TEST.LOCAL\n dns_lookup_kdc = false\n rdns = false\n dns_canonicalize_hostname = false\n[realms]\n TEST.LOCAL = {\n  kdc = 127.0.0.1\n }\n' \
+    | as_root tee "$AD_DIR/krb5.conf" >/dev/null
+export KRB5_CONFIG=$AD_DIR/krb5.conf KRB5_KTNAME=FILE:$AD_DIR/http.keytab
 
 dotnet test tests/Backend.Tests/Backend.Tests.csproj

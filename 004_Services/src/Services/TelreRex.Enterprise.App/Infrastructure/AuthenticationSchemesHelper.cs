@@ -11,6 +11,8 @@ using Microsoft.Net.Http.Headers;
 using TelreRex.Enterprise.Localization.Reporters;
 using System;
 using System.DirectoryServices.Protocols;
+using System.Linq;
+using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -76,11 +78,27 @@ namespace TelreRex.Enterprise.App.Infrastructure
 
 				options.Events = new NegotiateEvents
 				{
-					OnChallenge = ProcessChallenge
+					OnChallenge = ProcessChallenge,
+					OnAuthenticated = context => RenameToDomainUser(context, domainConfiguration)
 				};
 			});
 
 			return builder;
+		}
+
+		/// <summary>
+		/// На Linux Negotiate называет пользователя name@REALM, а хранилища знают его как DOMAIN\name (LdapConnection:Domain)
+		/// </summary>
+		static Task RenameToDomainUser(AuthenticatedContext ctx, Lazy<DomainConfiguration> domainConfiguration)
+		{
+			if (ctx.Principal?.Identity is ClaimsIdentity { Name: { } name } identity && name.IndexOf('@') is > 0 and var at)
+			{
+				var renamed = new ClaimsIdentity(identity.Claims.Where(c => c.Type != identity.NameClaimType), identity.AuthenticationType,
+					identity.NameClaimType, identity.RoleClaimType);
+				renamed.AddClaim(new Claim(identity.NameClaimType, $"{domainConfiguration.Value.Domain}\\{name[..at]}"));
+				ctx.Principal = new ClaimsPrincipal(renamed);
+			}
+			return Task.CompletedTask;
 		}
 
 		static Task ProcessChallenge(ChallengeContext ctx)
