@@ -108,9 +108,9 @@ public sealed class AnalyticsEventsTests : IAsyncLifetime
 
         await NextChange(ServersListChangedAction.Remove, seconds: 75); // the status is polled every 30 s
         Assert.Empty(watcher.GetSnapshot());
-        for (var i = 0; i < 300 && !watcher.TryGetLastError(_server.Id, out _); i++)
+        string? error = null; // first the failed status check, then the failed reconnection (with the address)
+        for (var i = 0; i < 300 && !(watcher.TryGetLastError(_server.Id, out error) && error.Contains(_server.Address.ToString())); i++)
             await Task.Delay(100);
-        Assert.True(watcher.TryGetLastError(_server.Id, out var error), "the failed reconnection is its last error");
         Assert.Contains(_server.Address.ToString(), error);
     }
 
