@@ -746,9 +746,9 @@ internal class UserPermissionsReaderWriter : IDisposable
                     entities, 
                     reporter, 
                     cancellationToken)), 
-                    c => c.DistinguishedName, 
-                    c => GetParentDn(c.DistinguishedName), 
-                    rootGroup.DistinguishedName);
+                    c => DnKey(c.DistinguishedName), 
+                    c => DnKey(GetParentDn(c.DistinguishedName)), 
+                    DnKey(rootGroup.DistinguishedName));
             },
             Array.Empty<TreeItem<Entity>>,
             reporter, cancellationToken);
@@ -780,10 +780,13 @@ internal class UserPermissionsReaderWriter : IDisposable
     {
         var parent = entity;
         var result = new List<string>();
-        while (parent != root)
+        while (DnKey(parent) != DnKey(root))
         {
             result.Add(parent);
-            parent = GetParentDn(parent);
+            var next = GetParentDn(parent);
+            if (next == parent)
+                break;
+            parent = next;
         }
 
         return result;
@@ -803,7 +806,20 @@ internal class UserPermissionsReaderWriter : IDisposable
             .ToList();
     }
     
-    private static string GetParentDn(string distinguishedName) => distinguishedName.Split(',', 2).Last();
+    private static string DnKey(string distinguishedName) => distinguishedName.Replace(" ", "").ToUpperInvariant();
+
+    private static string GetParentDn(string distinguishedName)
+    {
+        for (var i = 0; i < distinguishedName.Length; i++)
+        {
+            if (distinguishedName[i] == '\\')
+                i++;
+            else if (distinguishedName[i] == ',')
+                return distinguishedName.Substring(i + 1);
+        }
+
+        return distinguishedName;
+    }
 
     private IEnumerable<LdapEntry> SafeEnumerable(ILdapSearchResults searchResults)
     {
@@ -1221,7 +1237,7 @@ internal class UserPermissionsReaderWriter : IDisposable
             var result = new LdapOrFilter();
             foreach (var dn in dNames)
             {
-                result = result.Or(DistinguishedName, OperatorLdap.Equal, dn);
+                result = result.Or(DistinguishedName, OperatorLdap.Equal, MaskIllegalSymbols(dn));
             }
 
             return result;

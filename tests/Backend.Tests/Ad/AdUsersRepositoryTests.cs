@@ -37,12 +37,13 @@ public class AdUsersRepositoryTests
         ["LdapConnection:RootGroup"] = "TestUsers"
     }).Build().GetSection("LdapConnection").Get<DomainConfiguration>()!;
 
-    private static async Task<AdUsersRepository> CreateAsync()
+    private static async Task<AdUsersRepository> CreateAsync(DomainConfiguration? domain = null)
     {
-        Assert.True(Domain.Validate(new StringBuilder()));
+        domain ??= Domain;
+        Assert.True(domain.Validate(new StringBuilder()));
         var reportersFactory = ServiceReportersFactory<AdUsersRepository>.Create(NullLoggerFactory.Instance);
-        using var reporter = reportersFactory.CreateUserGroupOperationReporter(Domain.RootGroup, null, LogLevel.Error, "CreateStorages");
-        return await AdUsersRepository.CreateAsync(Domain, TimeSpan.FromMinutes(60), reporter, reportersFactory.CreateLdapLogger());
+        using var reporter = reportersFactory.CreateUserGroupOperationReporter(domain.RootGroup, null, LogLevel.Error, "CreateStorages");
+        return await AdUsersRepository.CreateAsync(domain, TimeSpan.FromMinutes(60), reporter, reportersFactory.CreateLdapLogger());
     }
 
     private static IEnumerable<string> Names(UserTreeNode node) => node.Users.Select(u => u.UserIdentity.UserName.Name);
@@ -66,6 +67,9 @@ public class AdUsersRepositoryTests
         Assert.Equal(["bob"], Names(await repository.GetTreeItemAsync(root.Groups[0].Id, groupReporter, Ct)));
         var found = Assert.Single(await repository.GetUsersByNameAsync("bo", groupReporter, Ct));
         Assert.Equal(("Night", "bob"), (((Group)found.Item).Name, ((User)Assert.Single(found.Children!).Item).UserIdentity.UserName.Name));
+        // no root group: the search climbs to the configured base, written here in other case and spacing than the DC's names
+        using (var byBase = await CreateAsync(Domain with { RootGroup = null, RootDistinguishedName = "ou=testusers, " + Domain.RootDistinguishedName.ToLowerInvariant() }))
+            Assert.Equal("Night", ((Group)Assert.Single(await byBase.GetUsersByNameAsync("bo", groupReporter, Ct).WaitAsync(TimeSpan.FromMinutes(1))).Item).Name);
 
         var rolesReporter = Reporters.CreateRolesOperationReporter(errors);
         var guards = Assert.Single(await repository.GetRolesAsync("Guards", rolesReporter, Ct)).Identity;
