@@ -284,12 +284,12 @@ public partial class AdUsersRepository : IUsersRepository, IRolesRepository, IDi
         return null;
     }
 
-    public Task<IEnumerable<TreeItem<Entity>>> GetUsersByNameAsync(string filter, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
+    public async Task<IEnumerable<TreeItem<Entity>>> GetUsersByNameAsync(string filter, IUserGroupOperationReporter reporter, CancellationToken cancellationToken)
     {
         // Поиск по ActiveDirectory всегда осуществляется в полном дереве групп и пользователей
         try
         {
-            return LdapClient.GetUsersByNameAsync(filter, _rootGroupId, reporter, cancellationToken);
+            return await LdapClient.GetUsersByNameAsync(filter, _rootGroupId, reporter, cancellationToken);
         }
         catch (OperationCanceledException)
         {
@@ -299,7 +299,7 @@ public partial class AdUsersRepository : IUsersRepository, IRolesRepository, IDi
         {
             reporter.UnknownError(ex);
         }
-        return Task.FromResult(Enumerable.Empty<TreeItem<Entity>>());
+        return Enumerable.Empty<TreeItem<Entity>>();
     }
 
     public Task UpdateCacheAsync(CancellationToken cancellationToken)
