@@ -32,10 +32,7 @@ internal static class ErrorsFactory
 
     public static ActionResult NotModified(ILocalization localization)
     {
-        return new ObjectResult(new List<string>(1) { localization.NotModified })
-        {
-            StatusCode = 304
-        };
+        return new StatusCodeResult(304);
     }
 
     public static ActionResult Unauthorized(ILocalization localization)
