@@ -14,7 +14,7 @@ internal static class LocalizationHelper
         {
             try
             {
-                return CultureInfo.CreateSpecificCulture(acceptLanguageString);
+                return CultureInfo.CreateSpecificCulture(acceptLanguageString.Split(',')[0].Split(';')[0].Trim());
             }
             catch (Exception)
             {
