@@ -105,6 +105,9 @@ public class ServersApiTests
         await roles.TryAddOrUpdateServerPermissionsAsync(role.Id, server.Id, _ => AnalyticsServerPermissions.EventsHandling,
             reporters.CreateServerPermissionsOperationReporter(server.Id, errors), default);
         Assert.Equal(HttpStatusCode.OK, (await ivan.PostAsJsonAsync("api/AnalyticsServerAuth", server.Id.ToString())).StatusCode);
+        // with the permission he reads the server's channels, not the servers' list
+        Assert.Equal(2, (await GetArrayAsync(ivan, $"api/AnalyticsServers/{server.Id}/channels")).Count);
+        Assert.Equal(HttpStatusCode.Forbidden, (await ivan.GetAsync("api/AnalyticsServers")).StatusCode);
         Assert.False(errors.HasErrors);
 
         await server.Command("name Lobby analytics", "NAME");

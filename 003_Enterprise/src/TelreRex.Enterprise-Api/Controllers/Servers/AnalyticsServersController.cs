@@ -20,7 +20,7 @@ namespace TelreRex.Enterprise.Api.Servers;
 /// <summary>
 /// Контроллер, предоставляющий методы управления активными подключениями к аналитическим серверам.
 /// </summary>
-[Authorize(AuthenticationSchemes = "Bearer,Negotiate", Policy = "AdminRoleRequirements")]
+[Authorize(AuthenticationSchemes = "Bearer,Negotiate")]
 [ApiController]
 [Route("api/[controller]")]
 public sealed class AnalyticsServersController : ControllerBase
@@ -53,6 +53,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// Возвращает возможности используемого хранилища конфигурации аналитических серверов.
     /// </summary>
     /// <response code="200">Возможности успешно получены.</response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpGet("Capabilities")]
     public ActionResult<RepositoryCapabilities> GetCapabilities()
     {
@@ -64,6 +65,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// </summary>
     /// <response code="200">Список аналитических серверов успешно получен.</response>
     /// <response code="401">Получение информации о текущем пользователе из хранилища закончилось неудачей.</response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpGet]
     public async Task<ActionResult<IReadOnlyList<ServersListEntry>>> GetAllAsync()
     {
@@ -98,6 +100,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// <response code="500">
     /// Произошла ошибка при работе с конфигурацией сервера или не удалось провести подключение по указанным параметрам в связи с ошибкой протокола или сети.
     /// </response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpPost]
     public async Task<ActionResult<ServersListEntry>> AddAsync([FromBody, BindRequired] AddAnalyticsServerRequest addRequest)
     {
@@ -134,6 +137,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// <response code="500">
     /// Произошла ошибка при работе с конфигурацией сервера или не удалось провести подключение по новому адресу в связи с ошибкой протокола или сети.
     /// </response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpPatch("{serverId}/uri")]
     public async Task<ActionResult> UpdateUriAsync([FromRoute, BindRequired] AnalyticsServerId serverId, [FromBody] ChangeAddressRequest request)
     {
@@ -155,6 +159,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// <response code="500">
     /// Произошла ошибка при работе с конфигурацией сервера или не удалось провести подключение по новому адресу в связи с ошибкой протокола или сети.
     /// </response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpPatch("{serverId}/password")]
     public async Task<ActionResult> UpdatePasswordAsync([FromRoute] AnalyticsServerId serverId, [FromBody, BindRequired] ChangePasswordRequest request)
     {
@@ -173,6 +178,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// <response code="204">Конфигурация и права успешно удалены.</response>
     /// <response code="404">Сервер аналитики с указанным идентификатором не найден.</response>
     /// <response code="500">Произошла ошибка при работе с хранилищем.</response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpDelete("{serverId}")]
     public async Task<ActionResult> RemoveConfiguredAsync([FromRoute] AnalyticsServerId serverId, [FromQuery] bool updateUsers)
     {
@@ -240,6 +246,7 @@ public sealed class AnalyticsServersController : ControllerBase
     /// серверов.
     /// </summary>
     /// <response code="204">Обновление списков успешно завершено.</response>
+    [Authorize(Policy = "AdminRoleRequirements")]
     [HttpPost("UpdateTitles")]
     public async Task<IActionResult> UpdateCacheAsync(CancellationToken cancellationToken)
     {
