@@ -35,9 +35,11 @@ namespace Topshelf
         TopshelfExitCode Run();
     }
 
-    /// <summary>Handed to the service's start; the callers use none of its members.</summary>
+    /// <summary>Handed to the service's start.</summary>
     public interface HostControl
     {
+        /// <summary>Asks the host to stop the service, as Ctrl+C does.</summary>
+        void Stop();
     }
 
     /// <summary>Handed to the before-start hook.</summary>
@@ -147,6 +149,8 @@ namespace Topshelf
         public ConsoleHost(HostConfigurator configuration) => _configuration = configuration;
 
         public void RequestAdditionalTime(TimeSpan timeRemaining) => _additionalStartTime += timeRemaining;
+
+        public void Stop() => _stopRequested.Set();
 
         public TopshelfExitCode Run()
         {

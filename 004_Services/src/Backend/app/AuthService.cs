@@ -65,11 +65,32 @@ public partial class AuthService : SingleInstanceApplication
     public bool Start(HostControl hostControl)
     {
         IWebHost server = CreateHostBuilder().Build();
-        InitMetrics(server.Services);
+        try
+        {
+            InitMetrics(server.Services);
+            server.Start();
+        }
+        catch
+        {
+            server.Dispose();
+            throw;
+        }
         Task.Run(async () =>
         {
-            await server.RunAsync(_serviceLifetime.Token).ConfigureAwait(false);
-            server.Dispose();
+            try
+            {
+                await server.WaitForShutdownAsync(_serviceLifetime.Token).ConfigureAwait(false);
+            }
+            catch (Exception exception)
+            {
+                server.Services.GetService<ILogger<AuthService>>()?.LogError(exception, exception.Message);
+            }
+            finally
+            {
+                server.Dispose();
+            }
+            if (!_serviceLifetime.IsCancellationRequested)
+                hostControl.Stop();
         });
         return true;
     }
