@@ -29,7 +29,7 @@ namespace TelreRex.Enterprise.App.Infrastructure
 
 		static AuthenticationBuilder AddJwtScheme(this AuthenticationBuilder builder, TokenValidationParameters tokenValidationParameters)
 		{
-			IdentityModelEventSource.ShowPII = true;
+			IdentityModelEventSource.ShowPII = false;
 			builder.AddJwtBearer(options =>
 			{
 				options.RequireHttpsMetadata = false;
