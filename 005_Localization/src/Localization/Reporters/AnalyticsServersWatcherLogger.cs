@@ -40,7 +40,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
   {
     string localizedInfo = $"{ Resource.AnalyticsServersWatcher_JwtAuthError } ({serverId}): { message }";
     _errorsCollectorFetcher (serverId).Add (localizedInfo);
-    _logger.LogWarning (localizedInfo + " ({serverId})", serverId);
+    _logger.LogWarning ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
   public void GetServerInfoError (
@@ -53,7 +53,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
     {
       _errorsCollectorFetcher (serverId).Add (localizedInfo);
     }
-    _logger.LogWarning (localizedInfo + " ({serverId})", serverId);
+    _logger.LogWarning ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
   public void GetServerIdInvalidFormat (
@@ -66,7 +66,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
     {
       _errorsCollectorFetcher (serverId).Add (localizedInfo);
     }
-    _logger.LogWarning (localizedInfo + " ({serverId})", serverId);
+    _logger.LogWarning ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
   public void GetApiVersionInvalidFormat (
@@ -79,7 +79,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
     {
       _errorsCollectorFetcher (serverId).Add (localizedInfo);
     }
-    _logger.LogWarning (localizedInfo + " ({serverId})", serverId);
+    _logger.LogWarning ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
   public void GetKeyError (
@@ -89,7 +89,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
   {
     string localizedInfo = $"{ Resource.AnalyticsServersWatcher_GetKeyError } ({serverId}): { message }";
     _errorsCollectorFetcher (serverId).Add (localizedInfo);
-    _logger.LogWarning (localizedInfo + " ({serverId})", serverId);
+    _logger.LogWarning ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
 
@@ -108,7 +108,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
     string localizedInfo = string.Format (
       Resource.AnalyticsServersWatcher_UpdateTitlesError, serverId) + ": " + message;
     _errorsCollectorFetcher (serverId).Add (localizedInfo);
-    _logger.LogTrace (localizedInfo + " ({serverId})", serverId);
+    _logger.LogTrace ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
   #region Server update
@@ -124,7 +124,7 @@ internal class AnalyticsServersWatcherLogger : IAnalyticsServersWatcherLogger
   {
     string localizedInfo = Resource.AnalyticsServersWatcher_CheckStatusError + ": " + message;
     _errorsCollectorFetcher (serverId).Add (localizedInfo);
-    _logger.LogWarning (localizedInfo + " ({serverId})", serverId);
+    _logger.LogWarning ("{localizedInfo} ({serverId})", localizedInfo, serverId);
   }
 
   #endregion
