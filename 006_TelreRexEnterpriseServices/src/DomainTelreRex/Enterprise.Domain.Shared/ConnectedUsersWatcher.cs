@@ -256,8 +256,10 @@ public sealed class ConnectedUsersWatcher: IConnectedUsersWatcher, IHostedServic
                 .ToList();
             if (!approvedUsers.SequenceEqual(_previousEnterpriseApprovedUserIds))
             {
-                _enterpriseUsersListChanged(_server.Inn, approvedUsers.Except(_previousEnterpriseApprovedUserIds).ToList(),
-                    _previousEnterpriseApprovedUserIds.Except(approvedUsers).ToList());
+                List<UserWithIp<uint>> removedUsers = _previousEnterpriseApprovedUserIds.Except(approvedUsers).ToList();
+                _enterpriseUsersListChanged(_server.Inn, approvedUsers.Except(_previousEnterpriseApprovedUserIds)
+                        .Concat(approvedUsers.Where(a => removedUsers.Any(r => r.Id == a.Id))).Distinct().ToList(),
+                    removedUsers);
                 _previousEnterpriseApprovedUserIds = approvedUsers;
             }
 
@@ -416,7 +418,8 @@ public sealed class ConnectedUsersWatcher: IConnectedUsersWatcher, IHostedServic
         bool userListChanged = false;
         bool serverListChanged = false;
         ProcessEnterpriseUserListChanging(serverId, addedIds.Select(item => item.Id),
-            removedIds.Select(item => item.Id), matches, ref userListChanged, ref serverListChanged);
+            removedIds.Select(item => item.Id).Except(addedIds.Select(item => item.Id)), matches,
+            ref userListChanged, ref serverListChanged);
 
         IEnumerable<EnterpriseUserWithIp> addedLocalNames = addedIds.Select(item =>
         {
