@@ -134,34 +134,40 @@ namespace TelreRex.Enterprise.Services.ChannelsReserving
             {
                 return;
             }
-            var cancellationToken = lifetime.Token;
-            var timer = Interlocked.Exchange(ref _checkServersStateTimer, null);
-            if (timer != null)
+            try
             {
-                await timer.DisposeAsync();
-            }
-
-            var connectedServers = ConnectedVideoServersWatcher.GetSnapshot();
-            using var reporter = ReportersFactory.CreateServerConfigurationReporter(
-                null,
-                Microsoft.Extensions.Logging.LogLevel.Error,
-                "CheckServersState");
-            var backupServers = await ConfigStorage.GetBackupVideoServersAsync(reporter, cancellationToken);
-            foreach (var backupServer in backupServers)
-            {
-                if (connectedServers.All((desc) => desc.Id != backupServer.ServerId))
+                var cancellationToken = lifetime.Token;
+                var timer = Interlocked.Exchange(ref _checkServersStateTimer, null);
+                if (timer != null)
                 {
-                    ChannelsReservingService.OnServerDisconnected(backupServer.ServerId);
+                    await timer.DisposeAsync();
+                }
+
+                var connectedServers = ConnectedVideoServersWatcher.GetSnapshot();
+                using var reporter = ReportersFactory.CreateServerConfigurationReporter(
+                    null,
+                    Microsoft.Extensions.Logging.LogLevel.Error,
+                    "CheckServersState");
+                var backupServers = await ConfigStorage.GetBackupVideoServersAsync(reporter, cancellationToken);
+                foreach (var backupServer in backupServers)
+                {
+                    if (connectedServers.All((desc) => desc.Id != backupServer.ServerId))
+                    {
+                        ChannelsReservingService.OnServerDisconnected(backupServer.ServerId);
+                    }
+                }
+
+                var reservingChannels = await ConfigStorage.GetReservingChannelsDescriptionsAsync(reporter, cancellationToken);
+                foreach (var reservingChannel in reservingChannels)
+                {
+                    if (connectedServers.All((desc) => desc.Id != reservingChannel.Channel.ServerId))
+                    {
+                        ChannelsReservingService.OnServerDisconnected(reservingChannel.Channel.ServerId);
+                    }
                 }
             }
-
-            var reservingChannels = await ConfigStorage.GetReservingChannelsDescriptionsAsync(reporter, cancellationToken);
-            foreach (var reservingChannel in reservingChannels)
+            catch (Exception)
             {
-                if (connectedServers.All((desc) => desc.Id != reservingChannel.Channel.ServerId))
-                {
-                    ChannelsReservingService.OnServerDisconnected(reservingChannel.Channel.ServerId);
-                }
             }
         }
     }
