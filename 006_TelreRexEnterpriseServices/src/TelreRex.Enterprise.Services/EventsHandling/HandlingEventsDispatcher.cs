@@ -615,9 +615,9 @@ public class HandlingEventsDispatcher : IAsyncDisposable
             }
 
             using var reporter = _reportersFactory.CreateRepositoryReporter(LogLevel.Error);
-            using var timeout = new CancellationTokenSource(HistoryWriterTimeout);
             while (_notificationsToStore.Reader.TryRead(out var notification))
             {
+                using var timeout = new CancellationTokenSource(HistoryWriterTimeout);
                 await _historyWriter.TryAddNotification(notification, reporter, timeout.Token);
             }
         }
