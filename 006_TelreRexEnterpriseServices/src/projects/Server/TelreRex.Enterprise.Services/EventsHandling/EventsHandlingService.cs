@@ -189,7 +189,11 @@ public class EventsHandlingService : IEventsHandlingService, IHostedService
 			ApplyConfig(config);
 		}
 
-		_dispatcher?.ApplyConfig(config);
+		if (_dispatcher == null)
+			_dispatcher = await HandlingEventsDispatcher.CreateNewAsync(config, _timeService, _historyWriter,
+				_rolesRepository,_usersRepository, _titlesCache, _maxActiveEventsCount, _reporterFactory, cancellationToken);
+		else
+			_dispatcher.ApplyConfig(config);
 	}
 
 	private void AnalyticsServersWatcherOnServersListChanged(IConnectedServersWatcher<AnalyticsServerId> sender, ServersListChangedArgs<ServerIdentity<AnalyticsServerId>> args)
