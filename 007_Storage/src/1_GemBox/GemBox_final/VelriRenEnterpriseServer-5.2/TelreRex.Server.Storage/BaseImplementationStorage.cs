@@ -34,13 +34,14 @@ namespace TelreRex.Enterprise.Storage
                     return true;
                 }
 
+                var converted = this.TryConvert(serverId, rec, reporter, out var newConfigration);
                 rec.Url = newServerAddress.ToString();
                 await context.SaveChangesAsync(cancellationToken);
-            }
 
-            if(this.TryConvert(serverId, rec!, reporter, out var newConfigration))
-            {
-                this.AnalyticsServerUpdated?.Invoke(serverId, newConfigration, newConfigration with { Address = newServerAddress });
+                if(converted)
+                {
+                    this.AnalyticsServerUpdated?.Invoke(serverId, newConfigration, newConfigration with { Address = newServerAddress });
+                }
             }
 
             return true;
