@@ -54,6 +54,11 @@ public partial class StorageTests
 
         await storage.EndReservingRecordAsync(reserved, backup, Now.AddMinutes(30), channelReporter, Ct);
         Assert.Equal(new TimeRange(Now, Now.AddMinutes(30)), Assert.Single(await storage.ReadHistoryAsync(repository, Ct)).ReservedRange);
+        var (reserved1, backup1) = (new ChannelId<VideoServerId>(Video1, 1), new ChannelId<VideoServerId>(Video3, 1));
+        await storage.StartReservingRecordAsync(reserved1, backup1, Now, Now.AddSeconds(5), Now, reporter, Ct);
+        await storage.EndReservingRecordAsync(reserved1, backup1, Now.AddMinutes(20), channelReporter, Ct);
+        Assert.Equal([reserved, reserved1], // the record before the time on each channel
+            (await storage.ReadNearbyHistoryAsync(Video1, [0, 1], Now.AddMinutes(35), serverNow, repository, Ct)).Select(r => r.ReservedChannel).OrderBy(c => c.Index));
         await storage.EndReservingRecordAsync(reserved, backup, Now.AddMinutes(40), channelReporter, Ct);
         Assert.True(errors.HasErrors);
         await storage.TrimAsync(Video3, Now.AddHours(1), reporter, Ct);

@@ -48,25 +48,31 @@ public abstract partial class BaseImplementationStorage :
                                                         )
                                                         .OrderBy(dto => dto.ReservedChannelDateTimeStart)
                                                         .ToArrayAsync(cancellationToken);
-            ReservationHistoryDTO[] previous = await context.ReservationHistories
-                                                            .AsNoTracking()
-                                                            .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
-                                                                && channelsIndexes.Contains(dto.ReservedChannelIndex)
-                                                                && dto.ReservedChannelDateTimeEnd <= nTime
-                                                            )
-                                                            .OrderByDescending(dto => dto.ReservedChannelDateTimeStart)
-                                                            .Take(1)
-                                                            .ToArrayAsync(cancellationToken);
+            List<ReservationHistoryDTO> previousList = new();
+            List<ReservationHistoryDTO> nextList = new();
+            foreach (uint channelIndex in channelsIndexes.Distinct()) {
+                previousList.AddRange(await context.ReservationHistories
+                                                   .AsNoTracking()
+                                                   .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
+                                                       && dto.ReservedChannelIndex == channelIndex
+                                                       && dto.ReservedChannelDateTimeEnd <= nTime
+                                                   )
+                                                   .OrderByDescending(dto => dto.ReservedChannelDateTimeStart)
+                                                   .Take(1)
+                                                   .ToArrayAsync(cancellationToken));
 
-            ReservationHistoryDTO[] next = await context.ReservationHistories
-                                                        .AsNoTracking()
-                                                        .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
-                                                            && channelsIndexes.Contains(dto.ReservedChannelIndex)
-                                                            && dto.ReservedChannelDateTimeStart >= nTime
-                                                        )
-                                                        .OrderBy(dto => dto.ReservedChannelDateTimeStart)
-                                                        .Take(1)
-                                                        .ToArrayAsync(cancellationToken);
+                nextList.AddRange(await context.ReservationHistories
+                                               .AsNoTracking()
+                                               .Where(dto => dto.ReservedVideoServerInternalId == serverId.ToString()
+                                                   && dto.ReservedChannelIndex == channelIndex
+                                                   && dto.ReservedChannelDateTimeStart >= nTime
+                                               )
+                                               .OrderBy(dto => dto.ReservedChannelDateTimeStart)
+                                               .Take(1)
+                                               .ToArrayAsync(cancellationToken));
+            }
+            ReservationHistoryDTO[] previous = previousList.ToArray();
+            ReservationHistoryDTO[] next = nextList.ToArray();
 
             IEnumerable<ReservationHistoryDTO> enumerable = AmendEndByServerTime(previous.Concat(dtos).Concat(next), serverCurrentTime);
 
