@@ -2181,7 +2181,7 @@ public abstract partial class BaseImplementationStorage :
             }
 
             foreach (var number in registrationNumbers)
-                await context.EventsHandlingEvents.Where(e => e.RegistrationNumber == number).ExecuteDeleteAsync();
+                await context.EventsHandlingEvents.Where(e => e.RegistrationNumber == number && e.ToDoListId == toDoListId.InternalId).ExecuteDeleteAsync();
 
             reporter.EventsRemoved();
 	        return true;
