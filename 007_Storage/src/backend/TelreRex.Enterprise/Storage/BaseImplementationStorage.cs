@@ -299,7 +299,7 @@ public abstract partial class BaseImplementationStorage: IStorage
         }
         catch (Exception)
         {
-            return Array.Empty<RoleId>();
+            throw;
         }
             
         await deleteAction(updateContext, serverId);
