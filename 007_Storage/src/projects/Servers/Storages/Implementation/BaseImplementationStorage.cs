@@ -42,6 +42,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
                 && (
                    (((GotServersLog)dto).Details.Start >= start && ((GotServersLog)dto).Details.Start <= end)
                    || (((GotServersLog)dto).Details.End >= start && ((GotServersLog)dto).Details.End <= end)
+                   || (((GotServersLog)dto).Details.Start <= start && ((GotServersLog)dto).Details.End >= end)
                 );
 
             _orExpressions = _orExpressions == null ? expression : Or(_orExpressions, expression);
