@@ -42,6 +42,12 @@ public partial class StorageTests
         Assert.Equal(3, (await Search(f => f.IncludeLogins().IncludeLoginFails().IncludePinsSwitching(Video1, 2, 1, null))).Count);
         Assert.Equal("door", Assert.IsType<UserTookSnapshotAction>(Assert.Single(await Search(f => f.IncludeSnapshoots(Video1, [3],
             new TimeRange(Now.AddMinutes(-1), Now.AddMinutes(1)))))).Description);
+        // an archive session and a log request that began before the searched range and ended after it
+        var inside = new TimeRange(Now.AddHours(-1.75), Now.AddHours(-1.25));
+        Assert.Single(await Search(f => f.IncludeArchiveWatching(Video1, [5], inside)));
+        await actions.WriteAsync(new UserGotServersLogAction(Now.AddMinutes(5), Video1, userId, "ivan", "pc1",
+            new TimeRange(Now.AddHours(-2), Now.AddHours(-1))), reporter, Ct);
+        Assert.Single(await Search(f => f.IncludeLogsRequests(Video1, inside)));
         Assert.False(errors.HasErrors);
     }
 }

@@ -120,7 +120,7 @@ public abstract partial class BaseImplementationStorage
                         ) ||
                         (
                             ((WatchedChannelsInArchive)dto).Details.End >= start &&
-                            ((WatchedChannelsInArchive)dto).Details.End <= end
+                            ((WatchedChannelsInArchive)dto).Details.Start <= end
                         )
                     );
             _orExpressions = _orExpressions == null ? exp : Or(_orExpressions, exp);
