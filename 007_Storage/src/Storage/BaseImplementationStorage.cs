@@ -147,7 +147,7 @@ public abstract partial class BaseImplementationStorage
                                     cancellationToken);
     }
 
-#if OUT_OF_BUILD // alternates using another Guardant API; the copies built are TelreRex.Enterprise.Storage/Storages/BaseImplementationStorage.cs TryUpdatePasswordAsync (analytics) and 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs TryUpdateUriAsync
+#if OUT_OF_BUILD // alternates using another Guardant API; the copies built are TelreRex.Enterprise.Storage/Storages/BaseImplementationStorage.cs TryUpdatePasswordAsync (analytics) and TelreRex.Enterprise.Storage/BaseImplementationStorage.Updates.cs TryUpdateUriAsync
     public async Task<bool>
         TryUpdatePasswordAsync(AnalyticsServerId serverId,
                                string            password,
@@ -587,7 +587,7 @@ public abstract partial class BaseImplementationStorage
         return Convert(dtos, dtos.Length, reporter);
     }
 
-#if OUT_OF_BUILD // broken (written against another schema: ReservationHistoryPlayInfoDTO, EndpointMediaType, Source* members exist nowhere); the copies built are TelreRex.Enterprise.Storage/BaseImplementationStorage.3.cs ReadHistoryAsync (by server) and Enterprise/Storage/BaseImplementationStorage.cs ReadNearbyHistoryAsync
+#if OUT_OF_BUILD // broken (written against another schema: ReservationHistoryPlayInfoDTO, EndpointMediaType, Source* members exist nowhere); the copies built are TelreRex.Enterprise.Storage/BaseImplementationStorage.ReservingHistory.cs ReadHistoryAsync (by server) and Enterprise/Storage/BaseImplementationStorage.cs ReadNearbyHistoryAsync
     public async Task<IReadOnlyList<ChannelReservingRecord>>
         ReadHistoryAsync(VideoServerId               serverId,
                          IReadOnlyList<uint>         channelsIndexes,

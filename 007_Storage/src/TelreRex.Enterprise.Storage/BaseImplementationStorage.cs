@@ -216,7 +216,7 @@ namespace TelreRex.Enterprise.Storage
             return false;
         }
 
-#if OUT_OF_BUILD // broken (HandlingEventsFilterBuilderReference exists nowhere); the copy built is Storage/BaseImplementationStorage.3.cs TryGetHistoryAsync
+#if OUT_OF_BUILD // broken (HandlingEventsFilterBuilderReference exists nowhere); the copy built is Storage/BaseImplementationStorage.HistoryAndServerConfiguration.cs TryGetHistoryAsync
         public async Task<IReadOnlyList<HandlingEventHistoryBase>> TryGetHistoryAsync(Action<IHandlingEventsFilterBuilder> tryBuildFilter, IQueryBuilderReporter reporter, CancellationToken cancellationToken)
         {
             var filterBuilder = new HandlingEventsFilterBuilderReference();

@@ -35,7 +35,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
     IEventsHandlingHistoryStorage,
     IEventsHandlingHistoryWriter
 {
-#if OUT_OF_BUILD // alternate (no emptiness check; TrySave and GroupNotFound exist nowhere); the copy built is TelreRex.Enterprise.Storage/BaseImplementationStorage.2.cs TryDeleteUserGroupAsync
+#if OUT_OF_BUILD // alternate (no emptiness check; TrySave and GroupNotFound exist nowhere); the copy built is TelreRex.Enterprise.Storage/BaseImplementationStorage.Users.cs TryDeleteUserGroupAsync
     public async Task<bool> Delete(UserGroupId groupId, CancellationToken cancellationToken, 
         IDeleteUserGroupReporter reporter)
     {

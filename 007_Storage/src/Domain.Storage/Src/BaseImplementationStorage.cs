@@ -73,7 +73,7 @@ public abstract partial class BaseImplementationStorage :
         return true;
     }
 
-#if OUT_OF_BUILD // broken (Name/ParentId members the request lacks, RoleDTO.Identity, a 5-argument RolePropertiesChanged); the copy built is Storage/BaseImplementationStorage.4.cs TryUpdateRolePropertiesAsync
+#if OUT_OF_BUILD // broken (Name/ParentId members the request lacks, RoleDTO.Identity, a 5-argument RolePropertiesChanged); the copy built is Storage/BaseImplementationStorage.RolesAndTriggersUpdates.cs TryUpdateRolePropertiesAsync
     public async Task<bool> TryUpdateRolePropertiesAsync(
         RoleId id, RolePropertiesUpdateRequest properties,
         ICreateOrUpdateRoleReporter reporter, CancellationToken cancellationToken)

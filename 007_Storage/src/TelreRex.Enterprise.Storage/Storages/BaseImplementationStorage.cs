@@ -159,7 +159,7 @@ public abstract partial class BaseImplementationStorage : IStorage
 
         return true;
     }
-#if OUT_OF_BUILD // alien (RoleLocalSecurity.TryCreate, RolesValidator, context.UpdateRole exist nowhere); the copy built of TryUpdateRolePropertiesAsync is Storage/BaseImplementationStorage.4.cs
+#if OUT_OF_BUILD // alien (RoleLocalSecurity.TryCreate, RolesValidator, context.UpdateRole exist nowhere); the copy built of TryUpdateRolePropertiesAsync is Storage/BaseImplementationStorage.RolesAndTriggersUpdates.cs
     public async Task<bool> UpdateRole(RoleId id, RolePropertiesUpdateRequest properties,
         ICreateOrUpdateRoleReporter reporter,
         CancellationToken cancellationToken)

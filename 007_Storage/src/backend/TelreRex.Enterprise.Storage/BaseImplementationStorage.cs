@@ -97,7 +97,7 @@ public abstract partial class BaseImplementationStorage :
         return trigger;
     }
     
-#if OUT_OF_BUILD // broken (RequestProperty, Expression, ReplaceChannels exist nowhere); the copy built is Storage/BaseImplementationStorage.4.cs TryUpdateTriggerAsync
+#if OUT_OF_BUILD // broken (RequestProperty, Expression, ReplaceChannels exist nowhere); the copy built is Storage/BaseImplementationStorage.RolesAndTriggersUpdates.cs TryUpdateTriggerAsync
     public async Task<AnalyticsEventTrigger?> TryUpdateTriggerAsync(TriggerId triggerId, UpdateAnalyticsEventTriggerRequest request, ITriggerOperationReporter reporter, CancellationToken cancellationToken)
     {
         var updateContext = GetContext();

@@ -158,7 +158,7 @@ public abstract partial class BaseImplementationStorage : IStorage,
         ConfigGroupTriggersChanged?.Invoke();
         return updatedTrigger;
     }
-#if OUT_OF_BUILD // alien (context.AnalyticsServers, Address, AnalyticsServerAddressChanged exist nowhere); the copy built of TryUpdateUriAsync is 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs
+#if OUT_OF_BUILD // alien (context.AnalyticsServers, Address, AnalyticsServerAddressChanged exist nowhere); the copy built of TryUpdateUriAsync is TelreRex.Enterprise.Storage/BaseImplementationStorage.Updates.cs
     /// <inheritdoc/>
     public async Task<bool> SetServerAddressAsync(
         AnalyticsServerId serverId,

@@ -100,7 +100,7 @@ namespace TelreRex.Enterprise.Storage
       return await readContext.Users.FirstOrDefaultAsync(r => r.Login == login, cancellationToken);
     }
 
-#if OUT_OF_BUILD // broken (Password/Profile/GroupId members that UserDTO lacks); the copies built are TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAddUserAsync and 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs TryUpdateUserAsync
+#if OUT_OF_BUILD // broken (Password/Profile/GroupId members that UserDTO lacks); the copies built are TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAddUserAsync and TelreRex.Enterprise.Storage/BaseImplementationStorage.Updates.cs TryUpdateUserAsync
     public async Task<UserDescription?> TryAddUserAsync(UserName name, string password, UserGroupId? groupId, string? profileName, ICreateOrUpdateUserReporter reporter, CancellationToken cancellationToken)
     {
       var writeSettings = await GetSettingsWroteWithoutCacheOptimizedAsync(cancellationToken);
@@ -199,7 +199,7 @@ namespace TelreRex.Enterprise.Storage
 
     }
 
-#if OUT_OF_BUILD // broken (Password/Profile/Roles members that UserDTO and GroupDTO lack); the copies built are TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAuthenticateAsync, TryAddUserGroupAsync and 1_GemBox/.../TelreRex.Server.Storage/BaseImplementationStorage.cs TryUpdateUserGroupAsync
+#if OUT_OF_BUILD // broken (Password/Profile/Roles members that UserDTO and GroupDTO lack); the copies built are TelreRex/TelreRex.Enterprise.Storage/BaseImplementationStorage.cs TryAuthenticateAsync, TryAddUserGroupAsync and TelreRex.Enterprise.Storage/BaseImplementationStorage.Updates.cs TryUpdateUserGroupAsync
     public async Task<UserIdentity?> TryAuthenticateAsync(UserName login, string password, IUserOperationReporter reporter, CancellationToken cancellationToken)
     {
       await using var readContext = GetContext();
@@ -428,7 +428,7 @@ namespace TelreRex.Enterprise.Storage
       return ConvertToServersIdentities(settings, reporter);
     }
 
-#if OUT_OF_BUILD // broken (looks up r.Id == serverId.InternalId; ToConfig, InternalErrors exist nowhere); the copy built is Storage/BaseImplementationStorage.3.cs TryGetServerConfigurationAsync (video)
+#if OUT_OF_BUILD // broken (looks up r.Id == serverId.InternalId; ToConfig, InternalErrors exist nowhere); the copy built is Storage/BaseImplementationStorage.HistoryAndServerConfiguration.cs TryGetServerConfigurationAsync (video)
     public async Task<VideoServerConfiguration?> TryGetServerConfigurationAsync(VideoServerId serverId, IServerConfigurationReporter reporter, CancellationToken cancellationToken)
     {
       await using var readContext = GetContext();
