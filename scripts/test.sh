@@ -49,19 +49,21 @@ as_root samba-tool domain provision --realm=TEST.LOCAL --domain=TEST --server-ro
     --option="server services=ldap kdc" --option="pid directory=$AD_DIR/run" --option="ncalrpc dir=$AD_DIR/run/ncalrpc" \
     --option="winbindd socket directory=$AD_DIR/run/winbindd" --option="ntp signd socket directory=$AD_DIR/run/ntp_signd" \
     --option="log file=$AD_DIR/log/log.%m" >"$AD_DIR/log/provision.log" 2>&1 || { tail -20 "$AD_DIR/log/provision.log"; exit 1; }
-# simple binds on 389 (provision drops this option), schema extension over LDAP, and a ready TLS key and DH params
-# (else every start spends seconds making them)
+# schema extension over LDAP, and a ready TLS key (for 127.0.0.1: simple binds need StartTLS, as the DC's default asks)
+# and DH params (else every start spends seconds making them); the tests trust its certificate through LDAPTLS_CACERT
 TLS=$AD_DIR/private/tls
 as_root mkdir -p "$TLS"
 as_root openssl req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -days 3650 -keyout "$TLS/key.pem" \
-    -out "$TLS/cert.pem" -subj /CN=localhost 2>/dev/null
+    -out "$TLS/cert.pem" -subj /CN=localhost -addext subjectAltName=IP:127.0.0.1,DNS:localhost 2>/dev/null
 as_root cp "$TLS/cert.pem" "$TLS/ca.pem"
+as_root install -m 644 "$TLS/cert.pem" "$AD_DIR/ca.pem"
+export LDAPTLS_CACERT=$AD_DIR/ca.pem
 as_root openssl genpkey -genparam -algorithm DH -pkeyopt group:ffdhe2048 -out "$TLS/dh.pem"
-for option in 'ldap server require strong auth = no' 'dsdb:schema update allowed = true' "tls dh params file = $TLS/dh.pem"; do
+for option in 'dsdb:schema update allowed = true' "tls dh params file = $TLS/dh.pem"; do
     as_root sed -i "/^\[global\]/a\\	$option" "$AD_DIR/etc/smb.conf"
 done
 as_root samba -M single -s "$AD_DIR/etc/smb.conf" </dev/null >"$AD_DIR/log/samba.out" 2>&1 # a daemon: its pid in run/samba.pid
-AD=(-x -H ldap://127.0.0.1:389 -D "Administrator@TEST.LOCAL" -w "$AD_PASSWORD")
+AD=(-x -ZZ -H ldap://127.0.0.1:389 -D "Administrator@TEST.LOCAL" -w "$AD_PASSWORD")
 for _ in $(seq 1 300); do ldapsearch "${AD[@]}" -b '' -s base >/dev/null 2>&1 && break; sleep 0.1; done
 
 # the attributes AdUsersRepository keeps on users and groups (JSON or text, multi-valued), allowed on both

@@ -1,6 +1,6 @@
 // Stand-in for Novell.Directory.Ldap's LdapConnection (the Novell LDAP client library is not served here).
 // Written from its callers (001 UserPermissionsReaderWriter.cs): only the members they call.
-// The work is handed on to System.DirectoryServices.Protocols: simple bind over plain LDAP on host:port.
+// The work is handed on to System.DirectoryServices.Protocols: LDAP on host:port, StartTLS, simple bind.
 using System.Net;
 using Sds = System.DirectoryServices.Protocols;
 
@@ -56,6 +56,19 @@ public class LdapConnection : IDisposable
             _connection = connection;
             _connected = true;
         }
+    }
+
+    /// <summary>
+    /// Starts TLS on the connection (StartTLS); the server's certificate and name are checked as libldap's settings say
+    /// (ldap.conf, LDAPTLS_CACERT).
+    /// </summary>
+    public void StartTls()
+    {
+        Execute(connection =>
+        {
+            connection.SessionOptions.StartTransportLayerSecurity(null);
+            return 0;
+        });
     }
 
     /// <summary>Simple bind with <paramref name="dn"/> (a DN, or DOMAIN\name for AD) and password.</summary>

@@ -93,6 +93,7 @@ internal class UserPermissionsReaderWriter : IDisposable
     {
         var connection = new LdapConnection();
         connection.Connect(configuration.Address, configuration.Port);
+        connection.StartTls();
 
         var login = string.IsNullOrEmpty(configuration.Domain)
             ? configuration.Name

@@ -31,10 +31,12 @@ public class LdapConnectionsFactory
             if (string.IsNullOrEmpty(configuration.Domain))
                 return false;
 
-            connection = new LdapConnection(new LdapDirectoryIdentifier(configuration.Address, configuration.Port),
-                new NetworkCredential(configuration.Domain + "\\" + configuration.Name, configuration.Password), AuthType.Basic);
+            var credential = new NetworkCredential(configuration.Domain + "\\" + configuration.Name, configuration.Password);
+            connection = new LdapConnection(new LdapDirectoryIdentifier(configuration.Address, configuration.Port), credential, AuthType.Basic);
             connection.SessionOptions.ProtocolVersion = 3;
-            connection.Bind();
+            connection.Bind(new NetworkCredential()); // anonymous: StartTLS goes to the server only once it is connected
+            connection.SessionOptions.StartTransportLayerSecurity(null);
+            connection.Bind(credential);
             return true;
         }
         catch (Exception e)

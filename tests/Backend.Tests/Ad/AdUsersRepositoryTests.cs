@@ -134,9 +134,15 @@ public class AdUsersRepositoryTests
         var errors = new ErrorsList();
         var groupReporter = Reporters.CreateUserGroupOperationReporter(null, errors);
         var carol = (await repository.GetTreeItemAsync(null, groupReporter, Ct)).Users.Single(u => u.UserIdentity.UserName.Name == "carol").UserIdentity;
-        using (var ldap = new LdapConnection(new LdapDirectoryIdentifier(Domain.Address, Domain.Port),
-                   new NetworkCredential($@"{Domain.Domain}\{Domain.Name}", Domain.Password), AuthType.Basic))
+        var credential = new NetworkCredential($@"{Domain.Domain}\{Domain.Name}", Domain.Password);
+        using (var ldap = new LdapConnection(new LdapDirectoryIdentifier(Domain.Address, Domain.Port), credential, AuthType.Basic))
+        {
+            ldap.SessionOptions.ProtocolVersion = 3;
+            ldap.Bind(new NetworkCredential());
+            ldap.SessionOptions.StartTransportLayerSecurity(null);
+            ldap.Bind(credential);
             ldap.SendRequest(new DeleteRequest($"CN=carol,OU=TestUsers,{Domain.RootDistinguishedName}"));
+        }
 
         Assert.Contains("carol", Names(await repository.GetTreeItemAsync(null, groupReporter, Ct))); // still cached
         UserIdentity? removed = null;
