@@ -1,5 +1,4 @@
 using System.DirectoryServices.Protocols;
-using System.Net;
 using System.Text;
 using AdStorage;
 using AdStorage.AdRepository;
@@ -134,15 +133,9 @@ public class AdUsersRepositoryTests
         var errors = new ErrorsList();
         var groupReporter = Reporters.CreateUserGroupOperationReporter(null, errors);
         var carol = (await repository.GetTreeItemAsync(null, groupReporter, Ct)).Users.Single(u => u.UserIdentity.UserName.Name == "carol").UserIdentity;
-        var credential = new NetworkCredential($@"{Domain.Domain}\{Domain.Name}", Domain.Password);
-        using (var ldap = new LdapConnection(new LdapDirectoryIdentifier(Domain.Address, Domain.Port), credential, AuthType.Basic))
-        {
-            ldap.SessionOptions.ProtocolVersion = 3;
-            ldap.Bind(new NetworkCredential());
-            ldap.SessionOptions.StartTransportLayerSecurity(null);
-            ldap.Bind(credential);
-            ldap.SendRequest(new DeleteRequest($"CN=carol,OU=TestUsers,{Domain.RootDistinguishedName}"));
-        }
+        Assert.True(new LdapConnectionsFactory(new(Domain), NullLogger.Instance).TryCreate(out var ldap));
+        using (ldap)
+            ldap!.SendRequest(new DeleteRequest($"CN=carol,OU=TestUsers,{Domain.RootDistinguishedName}"));
 
         Assert.Contains("carol", Names(await repository.GetTreeItemAsync(null, groupReporter, Ct))); // still cached
         UserIdentity? removed = null;
